@@ -1,0 +1,20 @@
+namespace ZENTATRO.HitCall.Data
+{
+    /// <summary>
+    /// A reservation placed in a grid: it starts at StartingCell and covers CellSpan cells.
+    /// </summary>
+    public class OverlappedReserveItem
+    {
+        public int StartingCell { get; set; }
+        public int CellSpan { get; set; }
+        public ResourceTime Reserve { get; set; }
+
+        public OverlappedReserveItem() { }
+        public OverlappedReserveItem(int staringCell, int startingCellSpan, ResourceTime reserve)
+        {
+            StartingCell = staringCell;
+            CellSpan = startingCellSpan;
+            Reserve = reserve;
+        }
+    }
+}

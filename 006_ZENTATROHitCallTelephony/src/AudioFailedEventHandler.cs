@@ -1,0 +1,7 @@
+namespace ZENTATRO.HitCall.Telephony
+{
+    /// <summary>
+    /// Raised when audio fails; no event data.
+    /// </summary>
+    public delegate void AudioFailedEventHandler(object sender);
+}

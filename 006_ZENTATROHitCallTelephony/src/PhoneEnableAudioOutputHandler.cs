@@ -1,0 +1,7 @@
+namespace ZENTATRO.HitCall.Telephony
+{
+    /// <summary>
+    /// Asks listeners to turn audio output on.
+    /// </summary>
+    public delegate void PhoneEnableAudioOutputHandler(object sender, PhoneEnableAudioOutputEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace ZENTATRO.HitCall.Telephony
+{
+    /// <summary>
+    /// Delivers a single SMS message.
+    /// </summary>
+    public delegate void SmsMessageEventHandler(object sender, SmsEventArgs e);
+}
