@@ -55,7 +55,7 @@ namespace ZENTATRO.HitCall.Database
                                                                          InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                                                          PropagationFlags.InheritOnly,
                                                                          AccessControlType.Allow));
-                Directory.SetAccessControl(ApplicationDataFolder, directorySecurity);
+                dInfo.SetAccessControl(directorySecurity);
             }
         }
 

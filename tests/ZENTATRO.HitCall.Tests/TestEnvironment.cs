@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using Xunit;
+
+// Every test shares the one data folder and database file of the program, so none run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZENTATRO.HitCall.Tests
+{
+    static class TestEnvironment
+    {
+        /// <summary>
+        /// FolderManager's ACL code throws on Linux when it creates the data folder itself,
+        /// so the tests create it first (shared/PLAN.md).
+        /// </summary>
+        public static string DataFolder
+        {
+            get
+            {
+                var folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\HitCall\";
+                Directory.CreateDirectory(folder);
+                return folder;
+            }
+        }
+
+        public static string RepositoryRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                while (!File.Exists(Path.Combine(dir.FullName, "ZENTATRO.HitCall.sln")))
+                    dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
+        /// <summary>The build configuration the tests were built in (bin/&lt;Configuration&gt;/net10.0).</summary>
+        public static string Configuration
+        {
+            get { return new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name; }
+        }
+    }
+}
