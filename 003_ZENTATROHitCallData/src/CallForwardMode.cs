@@ -10,6 +10,11 @@ namespace ZENTATRO.HitCall.Data
         All = 0,
         Busy = 1,
         NoReply = 2,
-        NotReachable = 3
+        NotReachable = 3,
+        // the names the settings window uses
+        OFF = Disabled,
+        ALWAYS = All,
+        NO_ANSWER = NoReply,
+        UNREACHABLE = NotReachable
     }
 }

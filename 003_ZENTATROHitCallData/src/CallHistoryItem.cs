@@ -346,7 +346,7 @@ namespace ZENTATRO.HitCall.Data
             }
         }
 
-        public CallHistoryItem(int id, int taskId, Contact contact, Campaign campaign, TaskPhoneCall call, List<Note> notes)
+        public CallHistoryItem(int id, int taskId, Contact contact, Campaign campaign, TaskPhoneCall call, List<Note> notes = null)
         {
             Id = id;
             TaskId = taskId;
@@ -370,6 +370,19 @@ namespace ZENTATRO.HitCall.Data
             // matches on it.
             Id = db.Query("INSERT INTO call_history(api_key, number, request_queue_item_id, contact, campaign, notes, incoming, datetime_start, outcome, completed) VALUES(?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
                 api_key, _phonenumber, _requestQueueItemId, contact, CampaignId, notes, _incoming, _datetimeStart, Outcome, completed);
+        }
+
+        public void RemoveFromCache(SQLiteDatabase db, string api_key)
+        {
+            db.Query("DELETE FROM call_history WHERE id = ? AND api_key = ?", Id, api_key);
+        }
+
+        /// <summary>
+        /// Every cached call of the api key, not just this one.
+        /// </summary>
+        public DataTable LoadFromCache(SQLiteDatabase db, string api_key)
+        {
+            return db.All("SELECT * FROM call_history WHERE api_key = ?", api_key);
         }
 
         /// <summary>

@@ -381,6 +381,31 @@ namespace ZENTATRO.HitCall.Data
         {
             return db.All("SELECT * FROM campaigns WHERE api_key = ?", api_key);
         }
+
+        /// <summary>
+        /// Rewrites the cached row, keeping what RemoveFromCache keeps.
+        /// </summary>
+        public void Update(SQLiteDatabase db, string api_key, bool skip = false)
+        {
+            RemoveFromCache(db, api_key);
+            AddToCache(db, api_key);
+        }
+
+        /// <summary>
+        /// A campaign has no outcome, so this is Update.
+        /// </summary>
+        public void UpdateRedial(SQLiteDatabase db, string api_key, JObject request, bool skip = false)
+        {
+            Update(db, api_key, skip);
+        }
+
+        /// <summary>
+        /// A campaign has no outcome: always null.
+        /// </summary>
+        public JObject GetOutcomeJson(SQLiteDatabase db, string api_key)
+        {
+            return null;
+        }
         #endregion
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ZENTATRO.HitCall.Database;
 using System.Data;
 using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 
 namespace ZENTATRO.HitCall.Data
 {
@@ -38,6 +39,26 @@ namespace ZENTATRO.HitCall.Data
             items.Clear();
 
             return this;
+        }
+
+        /// <summary>
+        /// The first cached campaign whose column key has the value; the key must be a plain column
+        /// name, or null comes back.
+        /// </summary>
+        public ICacheable LoadOne(SQLiteDatabase db, string key, string value)
+        {
+            if (key == null || !Regex.IsMatch(key, "^[A-Za-z_][A-Za-z0-9_]*$")) { return null; }
+            DataRow row = db.Row("SELECT * FROM campaigns WHERE " + key + " = ?", value);
+            return row == null ? null : JsonConvert.DeserializeObject<Campaign>(row["json"].ToString());
+        }
+
+        /// <summary>
+        /// The campaign cached last.
+        /// </summary>
+        public ICacheable LoadNewest(SQLiteDatabase db)
+        {
+            DataRow row = db.Row("SELECT * FROM campaigns ORDER BY rowid DESC LIMIT 1");
+            return row == null ? null : JsonConvert.DeserializeObject<Campaign>(row["json"].ToString());
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using ZENTATRO.HitCall.Constant;
 
 namespace ZENTATRO.HitCall.Data
 {

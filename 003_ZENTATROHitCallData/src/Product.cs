@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.ComponentModel;
 using System.Globalization;
 using Newtonsoft.Json;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace ZENTATRO.HitCall.Data {
     /// <summary>
@@ -99,6 +100,30 @@ namespace ZENTATRO.HitCall.Data {
         public DataTable LoadFromCache(SQLiteDatabase db, string api_key)
         {
             return db.All("SELECT key,value FROM settings WHERE api_key = ?", api_key);
+        }
+
+        /// <summary>
+        /// Same as AddToCache, which replaces the key's rows.
+        /// </summary>
+        public void Update(SQLiteDatabase db, string api_key, bool skip = false)
+        {
+            AddToCache(db, api_key);
+        }
+
+        /// <summary>
+        /// Settings have no outcome, so this is Update.
+        /// </summary>
+        public void UpdateRedial(SQLiteDatabase db, string api_key, JObject request, bool skip = false)
+        {
+            Update(db, api_key, skip);
+        }
+
+        /// <summary>
+        /// Settings have no outcome: always null.
+        /// </summary>
+        public JObject GetOutcomeJson(SQLiteDatabase db, string api_key)
+        {
+            return null;
         }
 
         /// <summary>

@@ -21,7 +21,14 @@ namespace ZENTATRO.HitCall.Data {
             Add_Offer,
             Add_Booking,
             Add_Booking_And_Order,
-            Unknown
+            Unknown,
+            // the names the phone window and task forms use
+            CallRequest = Add_Call_Request,
+            Order_Offer_And_Booking = Add_Booking_And_Order,
+            PhoneStatisChanged = Add_Offer,
+            CallLater = Return_To_List,
+            CheckCallHistory = Return_To_List,
+            Ending = Delete_From_List
         }
 
         [JsonConverter(typeof(TolerantEnumConverter))]
@@ -29,7 +36,10 @@ namespace ZENTATRO.HitCall.Data {
             Yes,
             No,
             Machine,
-            Unknown
+            Unknown,
+            // the names the phone window uses: not reached, and hung up within seconds
+            OperatorNotAvailable = No,
+            AboutSeconds = Machine
         }
         public int Id { get; set; }
         public string Name { get; set; }

@@ -20,7 +20,14 @@ namespace ZENTATRO.HitCall.Data {
             Redial,
             Prospect,
             Offer,
-            Unknown
+            Unknown,
+            // the names the task lists use
+            NotStarted = Open,
+            Waiting = Open,
+            InProgress = Active,
+            Call = Redial,
+            Sale = Offer,
+            Completed = Offer
         }
 
         public int Id;
@@ -168,6 +175,22 @@ namespace ZENTATRO.HitCall.Data {
         {
             // Returns every cached task for the API key, not just this one.
             return db.All("SELECT * FROM tasks WHERE api_key = ?", api_key);
+        }
+
+        /// <summary>
+        /// The outcome is kept with the call, not the task, so this is Update.
+        /// </summary>
+        public void UpdateRedial(SQLiteDatabase db, string api_key, JObject request, bool skip = false)
+        {
+            Update(db, api_key, skip);
+        }
+
+        /// <summary>
+        /// The outcome is kept with the call, not the task: always null.
+        /// </summary>
+        public JObject GetOutcomeJson(SQLiteDatabase db, string api_key)
+        {
+            return null;
         }
     }
 }

@@ -196,13 +196,16 @@ namespace ZENTATRO.HitCall.Data
     }
     public enum LoadingBarText
     {
-        none, lng_loadingcontacts, lng_fetchingcontactsfromserver
+        none, lng_loadingcontacts, lng_fetchingcontactsfromserver,
+        Default = none,
+        FetchingTasks = lng_fetchingcontactsfromserver
     }
  
     public enum TransportProtocol
     {
         UDP = 0,
-        TCP = 1
+        TCP = 1,
+        NOT_SET = -1
     }
  
     /// <summary>
@@ -221,7 +224,14 @@ namespace ZENTATRO.HitCall.Data
         /// <summary>
         /// Last member, so adding a type before it shifts its numeric value.
         /// </summary>
-        Unknown                 // 6
+        Unknown,                // 6
+        // the names the task view uses
+        Contact = CallNote,
+        Redial = RedialCallNote,
+        Offer = OfferCallNote,
+        Other = EventNote,
+        Sms = SmsNote,
+        External = ExternalNote
     }
  
     public enum SystemMode
@@ -229,13 +239,29 @@ namespace ZENTATRO.HitCall.Data
         G2 = 0,
         G3 = 1,
         G2Pref = 2,
-        G3Pref = 3
+        G3Pref = 3,
+        NOT_SET = -1,
+        // the names the settings, log and phone windows use
+        GSMOnly = G2,
+        UMTSOnly = G3,
+        GSMPreferred = G2Pref,
+        UMTSPreferred = G3Pref,
+        GSM = G2,
+        WCDMA = G3,
+        Dual = G2Pref,
+        Auto = G3Pref
     }
  
     public enum DeviceType
     {
         OutDevice=0,
-        InDevice=1
+        InDevice=1,
+        // the names the settings, phone and player windows use
+        OUT = OutDevice,
+        Out = OutDevice,
+        OutputDevice = OutDevice,
+        ALL_OUT_DEVICES = OutDevice,
+        IN = InDevice
     }
  
     [JsonConverter(typeof(TolerantEnumConverter))]
@@ -248,7 +274,14 @@ namespace ZENTATRO.HitCall.Data
         /// <summary>
         /// Numbers are explicit, so reordering members keeps their values.
         /// </summary>
-        Unknown=4
+        Unknown=4,
+        // the names the forms use
+        NONE = No,
+        ON_ORDER_OR_OFFER = Order,
+        ALL = Always,
+        ON_BOOKING = Booking,
+        Required = Always,
+        Yes = Order
     }
  
     [JsonConverter(typeof(TolerantEnumConverter))]
@@ -259,7 +292,13 @@ namespace ZENTATRO.HitCall.Data
         Contact_Extra = 2,
         Booking = 3,
         Booking_Template = 4,
-        Unknown = 5
+        Unknown = 5,
+        // the names the forms and task lists use
+        Sale = Order,
+        CustomFields = Contact_Extra,
+        Task = Contact_Extra,
+        Template = Booking_Template,
+        TEMPLATE = Booking_Template
     }
  
     public enum ReserveType
@@ -288,6 +327,38 @@ namespace ZENTATRO.HitCall.Data
         SmsCheckboxText,								// type_id=9 FIELD_TYPE_SMS_CHECKBOX_TEXT
         ListBox,										// type_id=10 FIELD_TYPE_LISTBOX
         Time,											// type_id=11 FIELD_TYPE_TIME
-        Phone											// type_id=12 FIELD_TYPE_PHONE
+        Phone,											// type_id=12 FIELD_TYPE_PHONE
+        // the names the form template selector uses
+        TextInput = Text,
+        TextHyperlinkInput = TextHyperlink,
+        SelectInput = Select,
+        TextareaInput = Textarea,
+        CheckboxInput = CheckBox,
+        RadioboxInput = Radio,
+        DateInput = Date,
+        DatetimeInput = Datetime,
+        CheckboxTextInput = CheckboxText,
+        SmsCheckboxTextInput = SmsCheckboxText,
+        ListViewInput = ListBox,
+        TimeInput = Time,
+        TextPhoneInput = Phone,
+        // the names the form and task view models use
+        URL = TextHyperlink,
+        StreetAddress = TextHyperlink,
+        DROPDOWN = Select,
+        SelectList = Select,
+        SINGLE = Select,
+        TextArea = Textarea,
+        CHECKBOX = CheckBox,
+        MULTIPLE = CheckBox,
+        RADIOBUTTON = Radio,
+        STATUS = Radio,
+        DATE = Date,
+        DATETIME = Datetime,
+        DATEANDTIME = Datetime,
+        Email = CheckboxText,
+        Gsm = SmsCheckboxText,
+        SENDSMS = Time,
+        NumberToSms = Phone
     }
 }
