@@ -22,7 +22,7 @@ namespace ZENTATRO.HitCall.Data
         public CallHistory(List<Campaign> campaigns)
         {
             // The cut-off is fixed when the object is built, not each time LoadAll runs.
-            previousDayStr = Utils.AddWeekdays(DateTime.Now, -9).ToString("yyyy-MM-dd 00:00:00");
+            previousDayStr = Utils.AddWeekdays(DateTime.Now, -9).ToString("yyyy-MM-dd 00:00:00", System.Globalization.CultureInfo.InvariantCulture);
             this.Campaigns = campaigns;
         }
         public ICacheCollection LoadAll(SQLiteDatabase db, params object[] parameters)

@@ -20,6 +20,7 @@ namespace ZENTATRO.HitCall.Data
         private string _description;
         private string _productGroupId;
         private string _groupName;
+        [JsonProperty("sale_discount")]
         private string _saleDiscount;
         private double _vat;
         private int _discount;
@@ -145,7 +146,7 @@ namespace ZENTATRO.HitCall.Data
         /// Kept as text. The getter returns 0 whenever the stored text is not an int, including
         /// before any value is set.
         /// </summary>
-        [JsonProperty("sale_discount")]
+        [JsonIgnore]
         public int SaleDiscount
         {
             get
