@@ -11,7 +11,7 @@ namespace ZENTATRO.HitCall.Data
     /// </summary>
     public class Log : ILogger
     {
-        public const string LOG_NAME = "HitCall.log";
+        private const string LOG_NAME = "HitCall.log";
 
         private static readonly Log _instance = new Log();
         private readonly object _lock = new object();
@@ -26,7 +26,7 @@ namespace ZENTATRO.HitCall.Data
             get { return _instance; }
         }
 
-        public string LogFile
+        private string LogFile
         {
             get { return FolderManager.Instance.ApplicationDataFolder + LOG_NAME; }
         }
