@@ -33,7 +33,8 @@ namespace ZENTATRO.HitCall.Tests
             var note = new Note("x", DateTime.MinValue, "Agent", NoteType.Redial);
 
             Assert.Contains("\"note_type\":\"RedialCallNote\"", JsonConvert.SerializeObject(note));
-            Assert.Equal("Yes", Status.Answered.Yes.ToString());
+            // the task save sends the answered state by name
+            Assert.Equal(new[] { "Yes", "No", "Machine" }, new[] { Status.Answered.Yes, Status.Answered.OperatorNotAvailable, Status.Answered.AboutSeconds }.Select(a => a.ToString()));
             Assert.Equal("lng_fetchingcontactsfromserver", LoadingBarText.FetchingTasks.GetDictionaryKey());
         }
 
