@@ -8,7 +8,6 @@ using GsmComm.PduConverter;
 using ZENTATRO.HitCall.Data;
 using NAudio.Wave;
 using NAudio.Wave.Compression;
-using System.Management;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
@@ -83,6 +82,9 @@ namespace ZENTATRO.HitCall.Telephony
             _waitingCalls = new Dictionary<int, String>();
             _disconnectCalled = false;
             _multipartSms = new List<KeyValuePair<string, SmsMessage>>();
+            // A call's voice opens the audio and its recordings, and closes them before they are mixed.
+            EnableVoice += (sender, e) => InitWaveOut();
+            DisableVoice += (sender, e) => DisposeWaveOutResources();
         }
 
         public void AddExceptionHandler(PhoneATExceptionHandler handler)
@@ -206,16 +208,16 @@ namespace ZENTATRO.HitCall.Telephony
                 String modeString = "AT^SYSCFG=13,1,3FFFFFFF,1,2";
                 switch (mode)
                 {
-                    case SystemMode.AUTOMATIC:
+                    case SystemMode.G2:
                         modeString = "AT^SYSCFG=13,1,3FFFFFFF,1,2";
                         break;
-                    case SystemMode.WCDMA_PREF:
+                    case SystemMode.G3:
                         modeString = "AT^SYSCFG=14,2,3FFFFFFF,1,2";
                         break;
-                    case SystemMode.GSM_ONLY:
+                    case SystemMode.G2Pref:
                         modeString = "AT^SYSCFG=2,1,3FFFFFFF,1,2";
                         break;
-                    case SystemMode.WCDMA_ONLY:
+                    case SystemMode.G3Pref:
                         modeString = "AT^SYSCFG=2,2,3FFFFFFF,1,2";
                         break;
                     default:
@@ -737,7 +739,7 @@ namespace ZENTATRO.HitCall.Telephony
             }
             SetThreadPoolMinThreads(true);
             logLine = 0;
-            if (!this.dataPort.IsOpen)
+            if (!dataPort.IsOpen)
             {
                 dataPort.Open();
             }
@@ -761,7 +763,7 @@ namespace ZENTATRO.HitCall.Telephony
                 this.audioSync.ResetSilenceDetection();
                 this.audioSync.StartSyncTimer();
             }
-            if (!this.dataPort.IsOpen)
+            if (!dataPort.IsOpen)
             {
                 SetThreadPoolMinThreads(true);
                 dataPort.Open();
@@ -1233,12 +1235,13 @@ namespace ZENTATRO.HitCall.Telephony
 
         /// <summary>
         /// Returns one comma field after the first colon, with spaces and quotes trimmed. The enum
-        /// values are field indexes, so id is 0, type is 2 and number is 5; a shorter line throws
-        /// IndexOutOfRangeException.
+        /// values are field indexes, so id is 0, type is 2 and number is 5; a field the line does
+        /// not have, such as the number of a withheld caller, is empty.
         /// </summary>
         private String parseCallStatusCommand(String command, CallStatusParam param)
         {
-            return command.Split(':')[1].Split(',')[(int)param].Trim(' ', '"');
+            String[] fields = command.Split(':')[1].Split(',');
+            return (int)param < fields.Length ? fields[(int)param].Trim(' ', '"') : String.Empty;
         }
 
         public override int GetSelectedDeviceNumber(DeviceType type, String selectedDeviceName)
@@ -1361,12 +1364,12 @@ namespace ZENTATRO.HitCall.Telephony
         private String GetSubModeName(int submode)
         {
             String sub = String.Empty;
-            // Submodes in the enum range map to their names; 7 is given a combined label, and
+            // 7 is given a combined label, submodes in the enum range map to their names, and
             // anything else gives an empty string.
-            if (submode >= (int)SubSystems.GSM && submode <= (int)SubSystems.HSPA_PLUS)
-                sub = ((SubSystems)submode).ToString();
-            else if(submode == 7)
+            if (submode == 7)
                 sub = "HSDPA & HSUPA";
+            else if (submode >= (int)SubSystems.GSM && submode <= (int)SubSystems.HSPA_PLUS)
+                sub = ((SubSystems)submode).ToString();
             return sub;
         }
 
@@ -1384,6 +1387,9 @@ namespace ZENTATRO.HitCall.Telephony
         /// </summary>
         private void EndCall(String command)
         {
+            // A call ends once: a later end report, such as NO CARRIER after ^CEND, finds none.
+            if (status != PhoneStatus.Connecting && status != PhoneStatus.Connected)
+                return;
             if (this.audioSync != null)
             {
                 this.audioSync.StopSyncTimer();
@@ -1468,7 +1474,7 @@ namespace ZENTATRO.HitCall.Telephony
                 p.EnableRaisingEvents = true; // enable for p.exited
                 // The call-ended event and the switch to Idle happen only after the encoder exits,
                 // so listeners see the finished .ogg file. Meanwhile the status stays Hangup.
-                p.Exited += (sender, e) =>
+                EventHandler encoded = (sender, e) =>
                 {
                     if (combinedWavFilename != null)
                     {
@@ -1505,10 +1511,21 @@ namespace ZENTATRO.HitCall.Telephony
                     SetStatus(PhoneStatus.Idle);                
 
                 };
+                p.Exited += encoded;
                 // The encoder runs asynchronously. PostCallCleanUp below runs right away and
                 // deletes the source wavs, which is safe because the combined file was already
                 // written.
-                p.Start();
+                try
+                {
+                    p.Start();
+                }
+                catch (Exception startError)
+                {
+                    // Without the encoder the call is reported at once, with no .ogg file.
+                    Log.Instance.WriteLog("Failed to start oggenc2.exe");
+                    Log.Instance.logException(startError);
+                    encoded(p, EventArgs.Empty);
+                }
             }
             else
             {

@@ -11,5 +11,6 @@ namespace ZENTATRO.HitCall.Telephony
         WCDMA = 4,
         HSDPA = 5,
         HSUPA = 6,
+        HSPA_PLUS = 9,
     }
 }

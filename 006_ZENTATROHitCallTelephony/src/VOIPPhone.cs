@@ -9,7 +9,6 @@ using System.Timers;
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using PDUConverter;
 
 namespace ZENTATRO.HitCall.Telephony
 {
@@ -43,6 +42,22 @@ namespace ZENTATRO.HitCall.Telephony
         private string voipDomain;
 
         public event VoipErrorReceived VoipErrorReceived;
+
+        public VoIPPhone()
+        {
+            AbtoPhone = new CAbtoPhone();
+            LineConnections = new List<LineInfo>();
+            callTimer = new Stopwatch();
+
+            AbtoPhone.OnInitialized += AbtoPhone_OnInitialized;
+            AbtoPhone.OnRegistered += AbtoPhone_OnRegistered;
+            AbtoPhone.OnPhoneNotify += AbtoPhone_OnPhoneNotify;
+            AbtoPhone.OnEstablishedConnection += AbtoPhone_OnEstablishedConnection;
+            AbtoPhone.OnIncomingCall += AbtoPhone_OnIncomingCall;
+            AbtoPhone.OnEstablishedCall += AbtoPhone_OnEstablishedCall;
+            AbtoPhone.OnClearedConnection += AbtoPhone_OnClearedConnection;
+            AbtoPhone.OnClearedCall += AbtoPhone_OnClearedCall;
+        }
 
         protected virtual void OnVoipErrorReceived(PhoneEventErrorArgs e)
         {
@@ -371,7 +386,8 @@ namespace ZENTATRO.HitCall.Telephony
             SetPhoneStatusConnectingTimer();
         }
 
-        // Start a timer for setting the phone status to 'Connecting' a moment after user has initiated a call
+        // Start a timer for setting the phone status to 'Connecting' a moment after user has initiated a call,
+        // if line 1 is still calling then (not yet answered, failed or hung up)
         private void SetPhoneStatusConnectingTimer()
         {
             Log.Instance.WriteLog("VoIPPhone: Setup PhoneStatusConnectingTimer.");
@@ -379,7 +395,9 @@ namespace ZENTATRO.HitCall.Telephony
             PhoneStatusConnectingTimer.Elapsed += delegate (object source, ElapsedEventArgs e)
             {
                 Log.Instance.WriteLog("VoIPPhone: PhoneStatusConnectingTimer.Elapsed - Set phone status to connecting.");
-                SetStatus(PhoneStatus.Connecting);
+                LineInfo line = GetLine(1);
+                if (line != null && line.calling)
+                    SetStatus(PhoneStatus.Connecting);
                 Timer senderTimer = source as Timer;
                 senderTimer.Stop();
                 senderTimer.Dispose();
@@ -780,7 +798,7 @@ namespace ZENTATRO.HitCall.Telephony
                 // Echo tests raise no call-ended event; the flag is cleared instead.
                 if (!callingEchoTest)
                 {
-                    OnCallEnded(new PhoneCallEndedEventArgs() { PhoneNumber = phoneNumber, Filename = null, CallID = lineId, Duration = (int)duration, EndStatus = PhoneCallEndedEventArgs.CallEndStatus.CM_CALL_END_OFFLINE, WasIncomingCall = this.IsIncomingCall, CallFailed = failedCall });
+                    OnCallEnded(new PhoneCallEndedEventArgs() { PhoneNumber = phoneNumber, Filename = line.callEstablished ? Utils.AppRecordingsDir() + "lastCall.wav" : null, CallID = lineId, Duration = (int)duration, EndStatus = PhoneCallEndedEventArgs.CallEndStatus.CM_CALL_END_OFFLINE, WasIncomingCall = this.IsIncomingCall, CallFailed = failedCall });
                 }
                 else
                 {
