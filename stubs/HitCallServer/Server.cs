@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -221,16 +222,11 @@ namespace HitCallServer
             }
         }
 
+        /// <summary>A Content-Disposition attribute, quoted or not.</summary>
         private static string Attribute(string headers, string attribute)
         {
-            string key = " " + attribute + "=\"";
-            int at = headers.IndexOf(key);
-            if (at < 0)
-            {
-                return null;
-            }
-            at += key.Length;
-            return headers.Substring(at, headers.IndexOf('"', at) - at);
+            Match match = Regex.Match(headers, "(?:;|^)\\s*" + attribute + "=\"?([^\";\r\n]*)\"?");
+            return match.Success ? match.Groups[1].Value : null;
         }
 
         private static int IndexOf(byte[] data, byte[] pattern, int from)
