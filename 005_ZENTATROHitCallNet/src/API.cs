@@ -84,14 +84,15 @@ namespace ZENTATRO.HitCall.Net
         /// Sends one request and gives back the parsed reply, never null: a reply that did not come
         /// or was not JSON gives {"exception": message}.
         /// </summary>
-        private async System.Threading.Tasks.Task<JObject> Post(string url, JObject request, Dictionary<string, string> headers = null)
+        /// <param name="address">the absolute address, when it is not APIServer.Url + url</param>
+        private async System.Threading.Tasks.Task<JObject> Post(string url, JObject request, Dictionary<string, string> headers = null, string address = null)
         {
             string requestId = Guid.NewGuid().ToString();
             RequestSent?.Invoke(this, new RequestSentEventArgs { Url = url, RequestId = requestId, Request = request });
             JObject response;
             try
             {
-                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, APIServer.Url + url))
+                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, address ?? APIServer.Url + url))
                 {
                     message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
                     AddHeaders(message, headers);

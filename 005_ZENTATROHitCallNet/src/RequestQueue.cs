@@ -44,6 +44,8 @@ namespace ZENTATRO.HitCall.Net
         private bool _running;
         private Thread _thread;
         private int _failures;
+        /// <summary>The ids the server gave to the rows sent, for rows queued after their parent was sent.</summary>
+        private readonly Dictionary<int, int> _insertedIds = new Dictionary<int, int>();
 
         public RequestQueue(API api, SQLiteDatabase db, string apiKey, bool timetrack)
         {
@@ -225,6 +227,11 @@ namespace ZENTATRO.HitCall.Net
             int resourceId;
             int.TryParse(row["resource_id"].ToString(), out resourceId);
             item.ResourceId = resourceId;
+            int parentId;
+            if (int.TryParse(row["parent_id"].ToString(), out parentId) && item.Request["id"] == null && _insertedIds.ContainsKey(parentId))
+            {
+                item.Request["id"] = _insertedIds[parentId];
+            }
             item.Files = LoadFiles(item.Id);
             RequestQueueItemFile closure = item.Files.FirstOrDefault(IsClosure);
             item.ClosureFileName = closure == null ? null : closure.fileName;
@@ -330,6 +337,7 @@ namespace ZENTATRO.HitCall.Net
                 _db.Query("UPDATE api_request_queue SET request = ?, parent_id = NULL WHERE id = ?", request.ToString(Formatting.None), child["id"]);
             }
             _db.Query("DELETE FROM api_request_queue WHERE id = ?", item.Id);
+            _insertedIds[item.Id] = insertedId;
             Processed(item, insertedId, true);
             return true;
         }

@@ -31,6 +31,7 @@ namespace HitCallServer
             _handlers["save_task/"] = SaveTask;
             _handlers["upload_file/"] = UploadFile;
             _handlers["update_contact_and_task/"] = UpdateContactAndTask;
+            RegisterServices();
         }
 
         private object CheckClientVersion(Call call)
@@ -74,6 +75,11 @@ namespace HitCallServer
             reply.Remove("username");
             reply.Remove("password");
             reply["api_key"] = key;
+            // a user of the external CRM finds it on this server
+            if ((string)reply["Domain"] == "{server}")
+            {
+                reply["Domain"] = Url;
+            }
             reply["LoginExpires"] = DateTime.Now.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss");
             return Ok(new JObject { { "user", reply } });
         }
@@ -239,7 +245,7 @@ namespace HitCallServer
                 }
                 if (!string.IsNullOrEmpty((string)saved["comment"]))
                 {
-                    AddNote((int)task["contact_id"], (int)task["campaign_id"], (string)saved["comment"], Now(), "Note", (string)user["name"]);
+                    AddNote((int)task["contact_id"], (int)task["campaign_id"], (string)saved["comment"], Now(), "CallNote", (string)user["name"]);
                 }
                 Book(saved, task, callId);
             }
@@ -289,7 +295,7 @@ namespace HitCallServer
                     { "id", NextId("bookings") }, { "booking_id", callId }, { "resource_id", resource.Value["resource_id"] },
                     { "start_time", saved["booking_start_time"] }, { "end_time", saved["booking_end_time"] },
                     { "title", Find("campaigns", (int)task["campaign_id"])["Name"] }, { "description", saved["comment"] },
-                    { "contact_name", contact == null ? "" : (string)contact["company"] ?? (string)contact["name"] }
+                    { "contact_name", contact == null ? "" : string.IsNullOrEmpty((string)contact["company"]) ? (string)contact["name"] : (string)contact["company"] }
                 });
             }
         }

@@ -130,7 +130,9 @@ namespace HitCallServer
             catch (Refusal r)
             {
                 code = r.Code;
-                result = new JObject { { "status", "error" }, { "message", r.Message } };
+                // the external CRM (api/...) reports its errors as {"exception": ...}
+                result = context.Request.Url.AbsolutePath.StartsWith("/api/") ? new JObject { { "exception", r.Message } }
+                    : new JObject { { "status", "error" }, { "message", r.Message } };
             }
             catch (Exception e)
             {

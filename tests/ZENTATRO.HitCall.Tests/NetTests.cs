@@ -278,5 +278,222 @@ namespace ZENTATRO.HitCall.Tests
             Assert.Equal(0, api.RequestQueue.getTasksWaitingForUpload());
             Assert.False(api.RequestQueue.ResourceExists(5001));
         }
+
+        /// <summary>Waits until the server has answered a request to url (for calls that do not call back).</summary>
+        void AfterRequest(string url, Action send)
+        {
+            var done = new ManualResetEventSlim();
+            RequestCompleteEventHandler handler = (s, e) => { if (e.Url == url) done.Set(); };
+            api.RequestComplete += handler;
+            send();
+            Assert.True(done.Wait(15000), "no reply to " + url);
+            api.RequestComplete -= handler;
+        }
+
+        [Fact]
+        public void ErrorsAreTheServersMessageOrAnExceptionAndTheOpenTaskListsStayNonNull()
+        {
+            api.Key = "not-a-key";
+            var refused = Wait<(TaskList active, TaskList redials, object error)>(cb => api.GetTasks(1, "all", false, false, false, (a, r, e) => cb((a, r, e))));
+            Assert.Equal("invalid api key", refused.error);
+
+            server.Stop();
+            var away = Wait<(TaskList open, List<int> deleted, List<int> inactive, List<int> waiting, object error)>(cb =>
+                api.GetChangedOpenTasks(1, null, (o, d, i, w, t, e) => cb((o, d, i, w, e))));
+            Assert.IsAssignableFrom<Exception>(away.error);
+            Assert.Empty(away.open);
+            Assert.Empty(away.deleted);
+            Assert.Empty(away.inactive);
+            Assert.Empty(away.waiting);
+        }
+
+        [Fact]
+        public void ContactsAreFoundByNumberAndAnUnknownNumberGivesContactZero()
+        {
+            SignIn(api);
+            var search = Wait<(List<Contact> removed, List<Contact> updated, List<Contact> unchanged)>(cb =>
+                api.SearchContacts("2024-04-01 00:00:00", "2024-05-02 10:00:00", (r, u, n) => cb((r, u, n)), "0401000002"));
+            Assert.Equal("Maria Mäkinen", search.updated.Single().Name);
+            Assert.Empty(search.unchanged);
+
+            var known = Wait<(Contact contact, Campaign campaign, List<Note> notes, DataTask task)>(cb =>
+                api.QueryContactAndCampaign("+358 40 100 0001", 0, (c, k, n, t) => cb((c, k, n, t))));
+            Assert.Equal(1001, known.contact.Id);
+            Assert.Equal("Spring offers", known.campaign.Name);
+            Assert.Equal(5001, known.task.Id);
+            Assert.Single(known.notes);
+
+            var unknown = Wait<(Contact contact, Campaign campaign, List<Note> notes, DataTask task)>(cb =>
+                api.QueryContactAndCampaign("+358409999999", 1, (c, k, n, t) => cb((c, k, n, t))));
+            Assert.Equal(0, unknown.contact.Id);
+            Assert.Null(unknown.campaign);
+            Assert.Null(unknown.task);
+        }
+
+        [Fact]
+        public void NotesAndSmsNotesComeBackWithTheContactsTask()
+        {
+            SignIn(api);
+            AfterRequest("add_note/", () => api.AddNoteForContact(1002, "Wants a brochure", new DateTime(2024, 5, 2, 11, 0, 0), 1));
+            AfterRequest("add_sms_note/", () => api.AddSmsNoteForContact(new SmsMessageContent("+358401000002", "Brochure sent", 1, 1002), new DateTime(2024, 5, 2, 11, 5, 0)));
+
+            DataTask task = Wait<DataTask>(cb => api.GetTask(5002, false, (t, e) => cb(t)));
+            Assert.Equal(new[] { "Wants a brochure", "Brochure sent" }, task.Notes.Select(n => n.NoteComment));
+            Assert.Equal(NoteType.SmsNote, task.Notes[1].NoteType);
+            Assert.Equal("Anna Agent", task.Notes[0].NoteCreator);
+        }
+
+        [Fact]
+        public void AnSmsIsSentOrTheServersOrTheTransportsReasonIsGiven()
+        {
+            SignIn(api);
+            Assert.Equal((true, (string)null), Wait<(bool, string)>(cb => api.SendSms(new SmsMessageContent("+358401000001", "Hello", 1, 1001), (ok, m) => cb((ok, m)))));
+            Assert.Single(server.State["sms"]);
+
+            var refused = Wait<(bool ok, string message)>(cb => api.SendSms(new SmsMessageContent("12", "Hello", 1), (ok, m) => cb((ok, m))));
+            Assert.False(refused.ok);
+            Assert.Equal("invalid phone number or empty message", refused.message);
+
+            server.Stop();
+            var away = Wait<(bool ok, string message)>(cb => api.SendSms(new SmsMessageContent("+358401000001", "Hello", 1), (ok, m) => cb((ok, m))));
+            Assert.False(away.ok);
+            Assert.False(string.IsNullOrEmpty(away.message));
+        }
+
+        [Fact]
+        public void ChatMessagesArriveAsUnreadAndReadingTheConversationMarksThemRead()
+        {
+            User anna = Wait<User>(cb => api.Login("agent", "agent123", "1.0.0", "pc", "", cb));
+            api.Key = anna.ApiKey;
+            var second = new API(db) { APIServer = api.APIServer };
+            User bert = Wait<User>(cb => second.Login("second", "second123", "1.0.0", "pc", "", cb));
+            second.Key = bert.ApiKey;
+
+            Assert.Empty(Wait<List<Message>>(cb => second.SendMessage(new Message { To = anna.Id, Body = "Coffee at 10?" }, cb)));
+            Assert.Equal((true, 2), Wait<(bool, int)>(cb => api.HasNewMessages((n, c) => cb((n, c)))));
+
+            UserMessage chat = Wait<List<UserMessage>>(cb => api.GetChatUsers(cb)).Single(u => u.User.Id == bert.Id);
+            Assert.Equal("Coffee at 10?", chat.Message.Body);
+            Assert.False(chat.IsMessageRead);
+
+            List<Message> conversation = Wait<List<Message>>(cb => api.GetMessages(bert, cb));
+            Assert.Equal(new[] { "Remember the team meeting at 14", "Coffee at 10?" }, conversation.Select(m => m.Body));
+            Assert.All(conversation, m => Assert.False(m.IsOwner));
+            Assert.Equal((false, 0), Wait<(bool, int)>(cb => api.HasNewMessages((n, c) => cb((n, c)))));
+
+            List<Message> reply = Wait<List<Message>>(cb => api.SendMessage(new Message { To = bert.Id, Body = "Yes" }, cb));
+            Assert.Empty(reply);
+            Assert.Equal("Yes", Wait<List<Message>>(cb => second.GetUnreadMessages(anna, cb)).Single().Body);
+            Assert.Empty(Wait<List<Message>>(cb => second.GetUnreadMessages(anna, cb)));
+        }
+
+        [Fact]
+        public void AnActivityIsInsertedAndThenUpdatedWithItsIdThroughTheTimeTrackQueueStartedAtSignIn()
+        {
+            User user = Wait<User>(cb => api.Login("agent", "agent123", "1.0.0", "pc", "", cb));
+            api.Key = user.ApiKey;
+            api.createQueues();
+            api.TimetrackRequestQueue.RetryInterval = 100;
+            ApplicationActivity.InitalizeApplicationActivity(user);
+
+            Activity call = user.OutgoingCall();
+            ApplicationActivity.Instance.Start(call);
+            api.SendApplicationActivity(call);
+            Thread.Sleep(1100);
+            Activity end = ApplicationActivity.Instance.End(user.OutgoingCallEnd());
+            api.SendApplicationActivity(end);
+
+            SpinWait.SpinUntil(() => api.TimetrackRequestQueue.getTimetrackEntriesWaitingForUpload() == 0, 15000);
+            Assert.Equal(0, api.TimetrackRequestQueue.getTimetrackEntriesWaitingForUpload());
+            JObject activity = (JObject)server.State["activities"].Single();
+            Assert.Equal("OutgoingCall", (string)activity["state"]);
+            Assert.True((int)activity["duration"] >= 1);
+            Assert.Equal(Utils.DateTimeToMySQL(end.EndTime), (string)activity["end_time"]);
+        }
+
+        [Fact]
+        public void AProblemReportCarriesTheLogAndWhenAskedTheDatabase()
+        {
+            SignIn(api);
+            Log.Instance.WriteLog("problem report test line");
+            Assert.True(Wait<bool>(cb => api.SendApplicationLog("Calls drop", true, "1.0.0", "modem", "lang=en", "123", false, s => cb(s))));
+            JObject log = (JObject)server.State["logs"].Single();
+            Assert.Equal("Calls drop", (string)log["description"]);
+            Assert.Contains("problem report test line", (string)log["log"]);
+            Assert.True((int)log["database_size"] > 0);
+        }
+
+        [Fact]
+        public void ASavedBookingGivesItsResourceTimesAndTheResourcesAreListed()
+        {
+            SignIn(api);
+            int requestId = api.StartTask(5002, false);
+            api.TaskFilesReady(requestId);
+            JObject request = UiSaveRequest(5002);
+            request["status_qc_id"] = 15;
+            request["booking_objects"] = JObject.Parse("{'0': {'$type': 'x', 'booking_object_id': 1, 'booking_object_hitcall_id': 0}}");
+            request["booking_start_time"] = "2024-05-06 10:00:00";
+            request["booking_end_time"] = "2024-05-06 11:00:00";
+            api.SaveTask(request, requestId, true);
+            Wait<RequestQueueItemProcessedEventArgs>(cb => { api.RequestQueue.RequestProcessed += (s, e) => cb(e); api.RequestQueue.startProcessingRequestQueue(); });
+
+            ResourceTime time = Wait<List<ResourceTime>>(cb => api.GetResourceTimes(new List<int> { 1 }, "2024-05-06 00:00:00", "2024-05-07 00:00:00", cb, false)).Single();
+            Assert.Equal(1, time.ResourceId);
+            Assert.Equal("2024-05-06 10:00:00", time.StartTimeStr);
+            Assert.Equal("Maria Mäkinen", time.ContactName);
+            Assert.Empty(Wait<List<ResourceTime>>(cb => api.GetResourceTimes(new List<int> { 1 }, "2024-05-07 00:00:00", "2024-05-08 00:00:00", cb, false)));
+
+            JObject resources = Wait<JObject>(cb => api.Request("get_resources", new JObject { { "apikey", api.Key } }, r => cb(r)));
+            Assert.Equal("Meeting room", (string)resources["resources"][0]["name"]);
+        }
+
+        [Fact]
+        public void GuidesAreListedAndDownloadedAndAnUnknownOneIsRefused()
+        {
+            SignIn(api);
+            JObject guides = Wait<JObject>(cb => api.Request("get_downloadable_guides/", new JObject { { "apikey", api.Key } }, r => cb(r), api.GetLangHeaders()));
+            Assert.Equal("Getting started", (string)guides["guides"][0]["title"]);
+
+            string target = Path.Combine(Path.GetTempPath(), "guide-" + Guid.NewGuid() + ".pdf");
+            Assert.True(Wait<bool>(cb => api.DownloadFile(api.APIServer.Url + "download_guide_file/", new JObject { { "apikey", api.Key }, { "guide_id", 1 } }, target, cb)));
+            Assert.StartsWith("Sign in", File.ReadAllText(target));
+            Assert.False(Wait<bool>(cb => api.DownloadFile(api.APIServer.Url + "download_guide_file/", new JObject { { "apikey", api.Key }, { "guide_id", 9 } }, target + "2", cb)));
+        }
+
+        [Fact]
+        public void ACampaignAttachmentIsDownloadedAndOneOfAnotherCampaignIsRefused()
+        {
+            SignIn(api);
+            Assert.True(Wait<bool>(cb => api.DownloadCampaignAttachment(1, 1, "price-list.txt", cb)));
+            Assert.StartsWith("Spring offers", File.ReadAllText(FolderManager.Instance.DownLoadDirectory + "price-list.txt"));
+            Assert.False(Wait<bool>(cb => api.DownloadCampaignAttachment(1, 2, "price-list.txt", cb)));
+        }
+
+        [Fact]
+        public void TheExternalCrmOfTheUsersDomainGivesItsListsReservationsAndTakesCallsAndNotes()
+        {
+            User user = Wait<User>(cb => api.Login("crm", "crm123", "1.0.0", "pc", "", cb));
+            Assert.Equal(server.Url, user.Domain);
+            Assert.Null(Wait<string>(cb => api.GetToken(user.Domain, user.Email, "wrong", "1.0.0", cb)));
+            Assert.Null(Wait<JObject>(cb => api.VektoriRequest("api/v1/crm/contact-statuses?page[size]=9999", "GET", null, r => cb(r))));
+            Assert.False(string.IsNullOrEmpty(Wait<string>(cb => api.GetToken(user.Domain, user.Email, "crm123", "1.0.0", cb))));
+
+            JObject statuses = Wait<JObject>(cb => api.VektoriRequest("api/v1/crm/contact-statuses?page[size]=9999", "GET", null, r => cb(r)));
+            Assert.Equal("Customer", (string)statuses["data"][0]["name"]);
+            var products = new QueryParams();
+            products.Include("tax");
+            products.Add("page[size]", "9999");
+            JObject product = Wait<JObject>(cb => api.VektoriRequest("api/v1/producer/products", "GET", null, r => cb(r), products));
+            Assert.Equal(24, product["data"][0].ToObject<VektoriProduct>().Tax.Rate);
+
+            ResourceTime reservation = Wait<List<ResourceTime>>(cb => api.GetResourceTimes(new List<int> { 51 }, "2024-05-06 00:00:00", "2024-05-07 00:00:00", cb, true)).Single();
+            Assert.Equal("Olli Oksanen, Nordic Bakery Ltd", reservation.ContactName);
+
+            api.UpdateVektoriCall(JObject.FromObject(new { contactdata = new { id = 7 }, contactpersons = new object[0], sales = new object[0] }));
+            api.AddNoteForVektoriClient(7, "Called about the service visit");
+            SpinWait.SpinUntil(() => { lock (server.Lock) { return server.State["crm"]["notes"].Any() && server.State["crm"]["calls"].Any(); } }, 15000);
+            Assert.Equal("Called about the service visit", (string)server.State["crm"]["notes"][0]["note"]);
+            Assert.Equal(7, (int)server.State["crm"]["calls"][0]["contactdata"]["id"]);
+        }
     }
 }
