@@ -57,16 +57,12 @@ namespace ZENTATRO.HitCall.Net
         }
 
         /// <summary>
-        /// The servers named by the HITCALL_API_SERVERS environment variable, or this machine's
-        /// port 8080 when it is not set. Only the first unless debug, where the user chooses.
+        /// The servers named by the HITCALL_API_SERVERS environment variable (none when it is not
+        /// set). Only the first unless debug, where the user chooses.
         /// </summary>
         public static List<APIServer> GetAPIServers(bool debug)
         {
-            string setting = Environment.GetEnvironmentVariable(ServersSetting);
-            if (string.IsNullOrEmpty(setting))
-            {
-                setting = "http://127.0.0.1:8080/";
-            }
+            string setting = Environment.GetEnvironmentVariable(ServersSetting) ?? "";
             List<APIServer> servers = new List<APIServer>();
             foreach (string entry in setting.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
