@@ -196,15 +196,17 @@ namespace ZENTATRO.HitCall.Net
 
         /// <summary>
         /// Asks whether a newer client exists. validDateTime is false when the server's clock is
-        /// further than MaxClockDifference from this one (ErrorMessage then holds its language key);
-        /// without a reply the client may go on: (false, null, null, true).
+        /// further than MaxClockDifference from this one, or when there is no server clock to
+        /// compare with (no reply, or a refusal); ErrorMessage then holds the reason.
         /// </summary>
         public async void CheckClientVersion(string clientVersion, Action<bool, string, string, bool> callback)
         {
             JObject response = await Post("check_client_version/", new JObject { { "client_version", clientVersion } });
-            if (ErrorOf(response) != null)
+            object error = ErrorOf(response);
+            if (error != null)
             {
-                callback(false, null, null, true);
+                ErrorMessage = error is Exception ? "lng_noconnection" : error.ToString();
+                callback(false, null, null, false);
                 return;
             }
             DateTime serverTime;

@@ -72,7 +72,7 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
-        public void ANewerVersionIsReportedAndItsInstallerDownloadedAndAFarClockIsRefused()
+        public void ANewerVersionIsReportedAndItsInstallerDownloadedAndAFarOrMissingClockIsRefused()
         {
             lock (server.Lock) { server.State["client"]["version"] = "2.1.0"; }
             var check = Wait<(bool hasNew, string version, string path, bool validDate)>(cb => api.CheckClientVersion("2.0.5", (n, v, p, d) => cb((n, v, p, d))));
@@ -89,6 +89,11 @@ namespace ZENTATRO.HitCall.Tests
             server.ClockOffset = TimeSpan.FromDays(-3);
             Assert.False(Wait<bool>(cb => api.CheckClientVersion("2.1.0", (n, v, p, d) => cb(d))));
             Assert.Equal("lng_invaliddatetime", api.ErrorMessage);
+
+            // no server clock to compare with passes no check either
+            server.Stop();
+            Assert.False(Wait<bool>(cb => api.CheckClientVersion("2.1.0", (n, v, p, d) => cb(d))));
+            Assert.Equal("lng_noconnection", api.ErrorMessage);
         }
 
         [Fact]
