@@ -220,22 +220,14 @@ namespace ZENTATRO.HitCall.Net
             {
                 Id = Convert.ToInt32(row["id"]),
                 Url = row["url"].ToString(),
-                Request = string.IsNullOrEmpty(row["request"].ToString()) ? new JObject() : JObject.Parse(row["request"].ToString()),
-                Created = Utils.MySQLToDateTime(row["created"].ToString()),
-                VektoriStatus = row["vektori_status"].ToString()
+                Request = string.IsNullOrEmpty(row["request"].ToString()) ? new JObject() : JObject.Parse(row["request"].ToString())
             };
-            int resourceId;
-            int.TryParse(row["resource_id"].ToString(), out resourceId);
-            item.ResourceId = resourceId;
             int parentId;
             if (int.TryParse(row["parent_id"].ToString(), out parentId) && item.Request["id"] == null && _insertedIds.ContainsKey(parentId))
             {
                 item.Request["id"] = _insertedIds[parentId];
             }
             item.Files = LoadFiles(item.Id);
-            RequestQueueItemFile closure = item.Files.FirstOrDefault(IsClosure);
-            item.ClosureFileName = closure == null ? null : closure.fileName;
-            item.retryCounter = _failures;
             return item;
         }
 
