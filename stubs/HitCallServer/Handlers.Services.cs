@@ -31,7 +31,6 @@ namespace HitCallServer
             _handlers["send_application_log/"] = SendApplicationLog;
             _handlers["get_resource_times/"] = GetResourceTimes;
             _handlers["get_resources"] = c => { User(c); return Ok(new JObject { { "resources", Table("resources") } }); };
-            _handlers["get_resources/"] = _handlers["get_resources"];
             _handlers["get_downloadable_guides/"] = GetDownloadableGuides;
             _handlers["download_guide_file/"] = DownloadGuideFile;
             _handlers["download_campaign_attachment/"] = DownloadCampaignAttachment;
