@@ -298,7 +298,8 @@ namespace ZENTATRO.HitCall.Net
             {
                 Log.Instance.WriteLog("Request " + item.Url + " refused: " + error);
                 _db.Query("UPDATE api_request_queue SET requestFailed = 1 WHERE id = ?", item.Id);
-                Processed(item, 0, false);
+                // No call id: the call history takes only a non-negative one as saved.
+                Processed(item, -1, false);
                 return true;
             }
 

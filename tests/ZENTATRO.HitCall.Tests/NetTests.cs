@@ -279,6 +279,7 @@ namespace ZENTATRO.HitCall.Tests
                 api.RequestQueue.startProcessingRequestQueue();
             });
             Assert.False(processed.WasSuccessful);
+            Assert.Equal(-1, processed.InsertedEntryId);
             Assert.True((bool)db.Row("SELECT requestFailed FROM api_request_queue WHERE id = ?", requestId)[0]);
             Assert.Equal(0, api.RequestQueue.getTasksWaitingForUpload());
             Assert.False(api.RequestQueue.ResourceExists(5001));
