@@ -143,7 +143,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 						{
 							// Over GSM, with no other incoming calls queued, the modem is asked
 							// for its current call list, because no contact could be matched.
-							App.Phone.Command("AT+CLCC", true);
+							((GSMPhone)App.Phone).Command("AT+CLCC", true);
 						}
 					}
 				}
