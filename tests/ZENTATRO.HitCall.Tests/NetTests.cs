@@ -285,6 +285,81 @@ namespace ZENTATRO.HitCall.Tests
             Assert.False(api.RequestQueue.ResourceExists(5001));
         }
 
+        [Fact]
+        public void OpenTaskChangesListTheChangedTasksAndTheOnesThatLeftTheList()
+        {
+            SignIn(api);
+            var all = Wait<(TaskList open, List<int> deleted)>(cb => api.GetChangedOpenTasks(1, null, (o, d, i, w, t, e) => cb((o, d))));
+            Assert.Equal(new[] { 5001, 5002 }, all.open.Select(t => t.Id));
+
+            // "Not interested" takes 5002 off the list
+            int requestId = api.StartTask(5002, false);
+            api.TaskFilesReady(requestId);
+            JObject request = UiSaveRequest(5002);
+            request["status_qc_id"] = 14;
+            api.SaveTask(request, requestId, true);
+            Wait<RequestQueueItemProcessedEventArgs>(cb => { api.RequestQueue.RequestProcessed += (s, e) => cb(e); api.RequestQueue.startProcessingRequestQueue(); });
+
+            var changed = Wait<(TaskList open, List<int> deleted)>(cb => api.GetChangedOpenTasks(1, "2024-05-01 00:00:00", (o, d, i, w, t, e) => cb((o, d))));
+            Assert.Empty(changed.open);
+            Assert.Equal(new[] { 5002 }, changed.deleted);
+        }
+
+        [Fact]
+        public void UpdatingATaskChangesItsContactAndRedialOrGivesNull()
+        {
+            SignIn(api);
+            JObject data = JObject.FromObject(new
+            {
+                apikey = api.Key, task_id = 5002, campaign_id = 1,
+                contact = new { town = "Vantaa" }, redial = new { dial_after = "2024-05-07 09:00:00", comment = "After lunch", is_personal = 1 }
+            });
+            DataTask updated = Wait<DataTask>(cb => api.UpdataContactAndTask(data, cb));
+            Assert.Equal("Vantaa", updated.Contact.Town);
+            Assert.Equal(new DateTime(2024, 5, 7, 9, 0, 0), updated.DialAfter);
+
+            data["task_id"] = 9999;
+            Assert.Null(Wait<DataTask>(cb => api.UpdataContactAndTask(data, cb)));
+        }
+
+        [Fact]
+        public void SigningOutReleasesTheUsersReservedTasks()
+        {
+            SignIn(api);
+            Wait<(DataTask, object)>(cb => api.GetTask(5001, true, (t, e) => cb((t, e))));
+            var second = new API(db) { APIServer = api.APIServer };
+            second.Key = Wait<User>(cb => second.Login("second", "second123", "1.0.0", "pc", "", cb)).ApiKey;
+            Assert.Null(Wait<DataTask>(cb => second.GetTask(5001, true, (t, e) => cb(t))));
+
+            Wait<bool>(cb => api.Logout(() => cb(true)));
+            Assert.Equal(5001, Wait<DataTask>(cb => second.GetTask(5001, true, (t, e) => cb(t))).Id);
+        }
+
+        [Fact]
+        public void AClosureRecordingIsReplacedAndFilesTheCampaignDoesNotRecordAreDropped()
+        {
+            SignIn(api);
+            int requestId = api.StartTask(5001, false);
+            string Recording(string name)
+            {
+                string file = Path.Combine(Path.GetTempPath(), name + "-" + requestId + ".wav");
+                File.WriteAllText(file, name);
+                return file;
+            }
+            api.AddFileForTask(requestId, Recording("call"), new JObject { { "IsIncoming", 0 } }, false);
+            string firstClosure = Recording("closure");
+            api.AddFileForTask(requestId, firstClosure, new JObject(), true);
+            api.SearchAndDestroyClosureAudio(requestId);
+            Assert.False(File.Exists(firstClosure));
+            string secondClosure = Recording("closure again");
+            api.AddFileForTask(requestId, secondClosure, new JObject(), true);
+
+            // a campaign that records the closure but not the call
+            api.DeleteFilesFromTask(requestId, true, false, false);
+            var files = db.All("SELECT filename FROM api_request_queue_files WHERE request_queue_id = ?", requestId).Rows;
+            Assert.Equal(secondClosure, Assert.Single(files.Cast<System.Data.DataRow>())["filename"]);
+        }
+
         /// <summary>Waits until the server has answered a request to url (for calls that do not call back).</summary>
         void AfterRequest(string url, Action send)
         {
