@@ -60,6 +60,15 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
+        public void TheExternalCrmGetsTheContactApartFromItsContactPersons()
+        {
+            var contact = Newtonsoft.Json.Linq.JObject.Parse("{'company':'Acme','contact_status_id':'2','contact_1_name':'Olli','contact_1_phone':'040','contact_2_name':'','contact_3_email':'x@y'}");
+
+            Assert.Equal(new[] { "company", "contact_status_id" }, Contact.GetContactData(contact).Properties().Select(p => p.Name));
+            Assert.Equal("[{\"name\":\"Olli\",\"phone\":\"040\"},{\"email\":\"x@y\"}]", Contact.getContactPersonsData(contact).ToString(Formatting.None));
+        }
+
+        [Fact]
         public void CacheDatesAreMySqlTextAndTheHistoryCutOffSkipsWeekends()
         {
             var friday = new DateTime(2026, 12, 4, 15, 5, 9);
