@@ -17,11 +17,10 @@ namespace HitCallServer
 {
     /// <summary>
     /// A request as a handler sees it: the JSON body (or the form fields of a multipart body as
-    /// strings), the uploaded files, the query string and the signed-in user, if any.
+    /// strings), the uploaded files, the query string and the headers.
     /// </summary>
     public class Call
     {
-        public string Method;
         public string Path;
         public JObject Body = new JObject();
         public Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
@@ -169,7 +168,6 @@ namespace HitCallServer
         {
             Call call = new Call
             {
-                Method = request.HttpMethod,
                 Path = request.Url.AbsolutePath.TrimStart('/'),
                 Query = request.QueryString,
                 Headers = request.Headers
