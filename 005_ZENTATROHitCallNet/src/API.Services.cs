@@ -30,26 +30,16 @@ namespace ZENTATRO.HitCall.Net
         /// </summary>
         public async void VektoriRequest(string url, string method, JObject request, RequestCallback callback, QueryParams parameters = null)
         {
-            string requestId = Guid.NewGuid().ToString();
-            RequestSent?.Invoke(this, new RequestSentEventArgs { Url = url, RequestId = requestId, Request = request });
-            JObject response;
-            try
+            JObject response = await Exchange(url, request, () =>
             {
-                using (HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), _vektoriUrl + url + Query(url, parameters)))
+                HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), _vektoriUrl + url + Query(url, parameters));
+                if (method != "GET" && request != null)
                 {
-                    if (method != "GET" && request != null)
-                    {
-                        message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
-                    }
-                    message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
-                    response = await Receive(message);
+                    message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
                 }
-            }
-            catch (Exception e)
-            {
-                response = new JObject { { "exception", e.Message } };
-            }
-            RequestComplete?.Invoke(this, new RequestCompleteEventArgs { Url = url, RequestId = requestId, Request = request, Response = response });
+                message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
+                return message;
+            });
             callback?.Invoke(response["exception"] == null ? response : null);
         }
 

@@ -76,22 +76,32 @@ namespace ZENTATRO.HitCall.Net
 
         #region Transport
 
-        /// <summary>
-        /// Sends one request and gives back the parsed reply, never null: a reply that did not come
-        /// or was not JSON gives {"exception": message}.
-        /// </summary>
+        /// <summary>Posts the request as JSON; gives back the reply as Exchange does.</summary>
         /// <param name="address">the absolute address, when it is not APIServer.Url + url</param>
-        private async System.Threading.Tasks.Task<JObject> Post(string url, JObject request, Dictionary<string, string> headers = null, string address = null)
+        private System.Threading.Tasks.Task<JObject> Post(string url, JObject request, Dictionary<string, string> headers = null, string address = null)
+        {
+            return Exchange(url, request, () =>
+            {
+                HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, address ?? APIServer.Url + url);
+                message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
+                AddHeaders(message, headers);
+                return message;
+            });
+        }
+
+        /// <summary>
+        /// Sends the message that build makes, raising RequestSent and RequestComplete with url;
+        /// a reply that did not come or was not JSON gives {"exception": message}.
+        /// </summary>
+        private async System.Threading.Tasks.Task<JObject> Exchange(string url, JObject request, Func<HttpRequestMessage> build)
         {
             string requestId = Guid.NewGuid().ToString();
             RequestSent?.Invoke(this, new RequestSentEventArgs { Url = url, RequestId = requestId, Request = request });
             JObject response;
             try
             {
-                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, address ?? APIServer.Url + url))
+                using (HttpRequestMessage message = build())
                 {
-                    message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
-                    AddHeaders(message, headers);
                     response = await Receive(message);
                 }
             }
@@ -132,33 +142,19 @@ namespace ZENTATRO.HitCall.Net
         /// <summary>Posts a multipart form (fields and one file) and gives back the parsed reply.</summary>
         internal JObject SendFile(string url, Dictionary<string, string> fields, string fileName)
         {
-            JObject request = JObject.FromObject(fields);
-            string requestId = Guid.NewGuid().ToString();
-            RequestSent?.Invoke(this, new RequestSentEventArgs { Url = url, RequestId = requestId, Request = request });
-            JObject response;
-            try
+            return Exchange(url, JObject.FromObject(fields), () =>
             {
-                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, APIServer.Url + url))
-                using (MultipartFormDataContent form = new MultipartFormDataContent())
+                MultipartFormDataContent form = new MultipartFormDataContent();
+                foreach (KeyValuePair<string, string> field in fields)
                 {
-                    foreach (KeyValuePair<string, string> field in fields)
-                    {
-                        form.Add(new StringContent(field.Value ?? string.Empty), field.Key);
-                    }
-                    if (fileName != null)
-                    {
-                        form.Add(new ByteArrayContent(File.ReadAllBytes(fileName)), "file", Path.GetFileName(fileName));
-                    }
-                    message.Content = form;
-                    response = Receive(message).GetAwaiter().GetResult();
+                    form.Add(new StringContent(field.Value ?? string.Empty), field.Key);
                 }
-            }
-            catch (Exception e)
-            {
-                response = new JObject { { "exception", e.Message } };
-            }
-            RequestComplete?.Invoke(this, new RequestCompleteEventArgs { Url = url, RequestId = requestId, Request = request, Response = response });
-            return response;
+                if (fileName != null)
+                {
+                    form.Add(new ByteArrayContent(File.ReadAllBytes(fileName)), "file", Path.GetFileName(fileName));
+                }
+                return new HttpRequestMessage(HttpMethod.Post, APIServer.Url + url) { Content = form };
+            }).GetAwaiter().GetResult();
         }
 
         /// <summary>
