@@ -124,14 +124,12 @@ namespace HitCallServer
         private JObject TaskJson(JObject task)
         {
             JObject contact = (JObject)(Find("contacts", (int)task["contact_id"]) ?? new JObject()).DeepClone();
-            JArray notes = new JArray(Table("notes").Children<JObject>().Where(n => (int?)n["contact_id"] == (int)task["contact_id"])
-                .Select(n => new JObject { { "note", n["note"] }, { "note_added", n["note_added"] }, { "note_type", n["note_type"] }, { "note_creator", n["note_creator"] } }));
             return new JObject
             {
                 { "Id", task["id"] }, { "campaign_id", task["campaign_id"] }, { "call_list_id", task["call_list_id"] },
                 { "status", task["status"] }, { "user_id", task["user_id"] }, { "dial_after", task["dial_after"] },
                 { "dial_after_comment", task["dial_after_comment"] }, { "outcome", task["outcome"] }, { "sale", task["sale"] },
-                { "Contact", contact }, { "Notes", notes }
+                { "Contact", contact }, { "Notes", NotesOf((int)task["contact_id"]) }
             };
         }
 
