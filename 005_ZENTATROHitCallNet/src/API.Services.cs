@@ -32,7 +32,9 @@ namespace ZENTATRO.HitCall.Net
         {
             JObject response = await Exchange(url, request, () =>
             {
-                HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), _vektoriUrl + url + Query(url, parameters));
+                NameValueCollection values = parameters == null ? new NameValueCollection() : parameters.GetQueryParams();
+                string query = string.Join("&", values.AllKeys.Select(key => key + "=" + values[key]));
+                HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), _vektoriUrl + url + (query.Length == 0 ? "" : (url.Contains("?") ? "&" : "?") + query));
                 if (method != "GET" && request != null)
                 {
                     message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
@@ -41,18 +43,6 @@ namespace ZENTATRO.HitCall.Net
                 return message;
             });
             callback?.Invoke(response["exception"] == null ? response : null);
-        }
-
-        /// <summary>The parameters as a query string, joined to a url that may already have one.</summary>
-        private static string Query(string url, QueryParams parameters)
-        {
-            if (parameters == null)
-            {
-                return string.Empty;
-            }
-            NameValueCollection values = parameters.GetQueryParams();
-            string query = string.Join("&", values.AllKeys.Select(key => key + "=" + values[key]));
-            return query.Length == 0 ? string.Empty : (url.Contains("?") ? "&" : "?") + query;
         }
 
         #endregion

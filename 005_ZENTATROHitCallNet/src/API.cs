@@ -84,7 +84,10 @@ namespace ZENTATRO.HitCall.Net
             {
                 HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, address ?? APIServer.Url + url);
                 message.Content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json");
-                AddHeaders(message, headers);
+                foreach (KeyValuePair<string, string> header in headers ?? new Dictionary<string, string>())
+                {
+                    message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                }
                 return message;
             });
         }
@@ -111,17 +114,6 @@ namespace ZENTATRO.HitCall.Net
             }
             RequestComplete?.Invoke(this, new RequestCompleteEventArgs { Url = url, RequestId = requestId, Request = request, Response = response });
             return response;
-        }
-
-        private static void AddHeaders(HttpRequestMessage message, Dictionary<string, string> headers)
-        {
-            if (headers != null)
-            {
-                foreach (KeyValuePair<string, string> header in headers)
-                {
-                    message.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                }
-            }
         }
 
         private static async System.Threading.Tasks.Task<JObject> Receive(HttpRequestMessage message)
