@@ -104,8 +104,10 @@ namespace ZENTATRO.HitCall.Net
             try
             {
                 using (HttpRequestMessage message = build())
+                using (HttpResponseMessage reply = await client.SendAsync(message))
                 {
-                    response = await Receive(message);
+                    string body = await reply.Content.ReadAsStringAsync();
+                    response = string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
                 }
             }
             catch (Exception e)
@@ -114,15 +116,6 @@ namespace ZENTATRO.HitCall.Net
             }
             RequestComplete?.Invoke(this, new RequestCompleteEventArgs { Url = url, RequestId = requestId, Request = request, Response = response });
             return response;
-        }
-
-        private static async System.Threading.Tasks.Task<JObject> Receive(HttpRequestMessage message)
-        {
-            using (HttpResponseMessage reply = await client.SendAsync(message))
-            {
-                string body = await reply.Content.ReadAsStringAsync();
-                return string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
-            }
         }
 
         /// <summary>Sends on the calling thread; for the request queue's own thread.</summary>
