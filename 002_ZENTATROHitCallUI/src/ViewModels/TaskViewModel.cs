@@ -1397,7 +1397,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 comment = callData.Comment,
                 campaign_id = this._task.CampaignId
             });
-            return obj;
+            return API.ToStoredRequest(obj);
         }
 
         private bool TaskHasProducts()
