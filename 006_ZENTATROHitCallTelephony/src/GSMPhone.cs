@@ -985,6 +985,7 @@ namespace ZENTATRO.HitCall.Telephony
                 String[] statuses = inData.Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (String status in statuses)
+                try
                 {
                     OnDataReceived(new PhoneEventArgs() { Data = status });
 
@@ -1102,7 +1103,7 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                     }
 
-                    if (status.IndexOf("RING:") == 0)
+                    if (status.IndexOf("RING") == 0)
                     {
                         // RING alone carries no number, so the call list is polled and the +CLCC
                         // handler announces the call.
@@ -1223,6 +1224,14 @@ namespace ZENTATRO.HitCall.Telephony
                     {
                         EndCall("0:0,0,0,0");
                     }
+                }
+                catch (Exception lineError)
+                {
+                    // A line that cannot be handled is reported alone; the lines after it in the
+                    // same read are still handled.
+                    Log.Instance.WriteLog("EXCEPTION IN MODEM AT HANDLER! " + status);
+                    Log.Instance.logException(lineError);
+                    Error(new PhoneEventErrorArgs() { ErrorMessage = lineError.Message.ToString() });
                 }
             }
             catch (Exception ex)

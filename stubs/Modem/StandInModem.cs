@@ -1,9 +1,9 @@
 // Stand-in for a Huawei-style 3G USB modem with its SIM and network: a command port and a PCM
 // voice port on pseudo-terminals. It answers the AT commands that GSMPhone and the UI send from the
 // state it holds (SIM and PIN, calls, SMS store, signal, call waiting and forwarding), and writes
-// each answer whole. Tests call Ring, RemoteAnswer, RemoteHangUp, ReceiveSms, SetSignal and
-// SetMode as the network would; Program.cs runs it on its own. Voice written to the data port is
-// discarded.
+// each answer whole. Tests call Ring, RemoteAnswer, RemoteHangUp, ReceiveSms, SetSignal, SetMode
+// and Unsolicited as the network would; Program.cs runs it on its own. Voice written to the data
+// port is discarded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -165,6 +165,14 @@ namespace Modem
         {
             lock (sync)
                 Send(String.Format("^MODE: {0},{1}", systemMode, subMode));
+        }
+
+        /// <summary>Lines the modem sends on its own, in one write and as they are given, such as a
+        /// line cut short by noise on the line.</summary>
+        public void Unsolicited(params String[] lines)
+        {
+            lock (sync)
+                commandPort.Write(String.Concat(lines.Select(x => "\r\n" + x + "\r\n")));
         }
 
         #endregion
