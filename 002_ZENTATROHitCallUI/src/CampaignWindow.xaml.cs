@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using ZENTATRO.HitCall.Net;
-using ZENTATRO.HitCall.UI.Controls;
 using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.UI.ViewModels;
 using ZENTATRO.HitCall.Data;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ZENTATRO.HitCall.Mvvm;
 using System.Windows;
 
@@ -16,12 +17,12 @@ namespace ZENTATRO.HitCall.UI
         }
         
         /// <summary>
-        /// Each index is applied to the list as it stands after the earlier removals, so later
-        /// indexes refer to shifted positions; an index past the end is skipped.
+        /// The indexes are applied from the highest down, so each removal leaves the lower
+        /// indexes in place; an index past the end is skipped.
         /// </summary>
         public static List<KeyValuePair<ViewModelBase, Window>> ClosePopupsByIndexes(this List<KeyValuePair<ViewModelBase, Window>> popups, List<int> removedIndexes)
         {
-            foreach (int removedIndex in removedIndexes)
+            foreach (int removedIndex in removedIndexes.OrderByDescending(i => i))
             {               
                 if (popups.Count > removedIndex)
                 {

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 
 using ZENTATRO.HitCall.UI.ViewModels;
-using ZENTATRO.HitCall.Net.Models;
 
 namespace ZENTATRO.HitCall.UI
 {

@@ -1,6 +1,5 @@
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Mvvm;
-using ZENTATRO.HitCall.UI.Controls;
 using ZENTATRO.HitCall.UI.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

@@ -533,9 +533,9 @@ namespace ZENTATRO.HitCall.UI
                     fetchCampFailedDialog.Topmost = true;
                     return fetchCampFailedDialog;
                 case ZENTATROWindow.BlacklistNotificationDialog:
-                    // A null parameters array falls back to an empty BlocklistInfo. Otherwise
-                    // parameters[0] must be a BlocklistInfo.
-                    BlocklistInfo blInfo = (parameters != null)? (BlocklistInfo) parameters[0] : new BlocklistInfo();
+                    // No parameter falls back to an empty BlocklistInfo. Otherwise parameters[0]
+                    // must be a BlocklistInfo.
+                    BlocklistInfo blInfo = (parameters.Length > 0)? (BlocklistInfo) parameters[0] : new BlocklistInfo();
                     BlacklistNotificationWindow blacklistNotificationDialog = new BlacklistNotificationWindow(ZENTATROWindow.BlacklistNotificationDialog);
                     BlacklistNotificationWindowViewModel blVm = blacklistNotificationDialog.DataContext as BlacklistNotificationWindowViewModel;
                     blVm.TopicText = Lang("lng_phoneisinblacklist");
@@ -550,7 +550,7 @@ namespace ZENTATRO.HitCall.UI
                     blacklistNotificationDialog.Topmost = true;
                     return blacklistNotificationDialog;
                 case ZENTATROWindow.BlacklistHangupNotificationDialog:
-                    BlocklistInfo blInfoHangup = (parameters != null) ? (BlocklistInfo)parameters[0] : new BlocklistInfo();
+                    BlocklistInfo blInfoHangup = (parameters.Length > 0) ? (BlocklistInfo)parameters[0] : new BlocklistInfo();
                     BlacklistNotificationWindow blacklistNotificationDialog_Hangup = new BlacklistNotificationWindow(ZENTATROWindow.BlacklistHangupNotificationDialog);
                     BlacklistNotificationWindowViewModel blVmhu = blacklistNotificationDialog_Hangup.DataContext as BlacklistNotificationWindowViewModel;
                     blVmhu.TopicText = Lang("lng_phoneisinblacklist");
@@ -564,7 +564,7 @@ namespace ZENTATRO.HitCall.UI
                     return blacklistNotificationDialog_Hangup;
                 case ZENTATROWindow.BlacklistErrorNotificationDialog:
                     // The error text is shown exactly as passed, without translation.
-                    string errorMessage = (parameters != null) ? parameters[0].ToString() : String.Empty;
+                    string errorMessage = (parameters.Length > 0) ? parameters[0].ToString() : String.Empty;
                     BlacklistNotificationWindow blacklistErrorNotificationDialog = new BlacklistNotificationWindow(ZENTATROWindow.BlacklistErrorNotificationDialog);
                     BlacklistNotificationWindowViewModel blVmerr = blacklistErrorNotificationDialog.DataContext as BlacklistNotificationWindowViewModel;
                     blVmerr.TopicText = Lang("lng_blacklisterrortopic");
@@ -633,6 +633,8 @@ namespace ZENTATRO.HitCall.UI
                 Window wnd = Window.GetWindow(_views[zentatroWindow]);
                 wnd.Closing += new System.ComponentModel.CancelEventHandler(this.window_Closing);
                 LoadResources(zentatroWindow);
+                // A result left by a window opened with OpenAsWindow must not answer this dialog.
+                _dlgResult = null;
                 wnd.ShowDialog();
             }
             // The result is read and cleared, so the next dialog starts from null.

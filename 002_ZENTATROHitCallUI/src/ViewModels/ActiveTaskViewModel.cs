@@ -7,7 +7,6 @@ using ZENTATRO.HitCall.Mvvm;
 using System.Windows.Input;
 using System.Windows;
 using ZENTATRO.HitCall.Telephony;
-using ZENTATRO.HitCall.UI.Utilities;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
 

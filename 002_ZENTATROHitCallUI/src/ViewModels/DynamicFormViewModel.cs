@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Mvvm;
-using ZENTATRO.HitCall.UI.Dialogs;
 namespace ZENTATRO.HitCall.UI.ViewModels
 {
     /// <summary>

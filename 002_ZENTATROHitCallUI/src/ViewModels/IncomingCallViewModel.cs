@@ -3,7 +3,6 @@ using ZENTATRO.HitCall.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
-using ZENTATRO.HitCall.UI.Dialogs;
 using System.Windows.Threading;
 
 namespace ZENTATRO.HitCall.UI.ViewModels

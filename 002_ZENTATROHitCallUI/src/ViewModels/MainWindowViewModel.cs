@@ -305,7 +305,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 		private void Initalize()
 		{
-			if(App.CurrentPhoneType != App.PhoneType.None)
+			if(App.CurrentPhoneType == App.PhoneType.None)
 			{
 				App.Phone = new Telephony.GSMPhone();
 				App.CurrentPhoneType = App.PhoneType.GSM;

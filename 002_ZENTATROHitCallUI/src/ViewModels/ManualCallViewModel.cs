@@ -1,6 +1,5 @@
 using System.Windows;
 using ZENTATRO.HitCall.Data;
-using ZENTATRO.HitCall.UI.ViewModels.Management;
 
 namespace ZENTATRO.HitCall.UI.ViewModels
 {

@@ -9,7 +9,6 @@ using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.Net;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Telephony;
-using ZENTATRO.HitCall.UI.Utils;
 using Data = ZENTATRO.HitCall.Data;
 using System.Security.Cryptography;
 using System.IO;
@@ -18,7 +17,6 @@ using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
 
-using ZENTATRO.HitCall.Mvvm.Messaging;
 
 namespace ZENTATRO.HitCall.UI.ViewModels
 {

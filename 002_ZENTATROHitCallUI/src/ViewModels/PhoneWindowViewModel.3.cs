@@ -6,7 +6,6 @@ using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.Net;
 using ZENTATRO.HitCall.Telephony;
 using ZENTATRO.HitCall.UI.Classes;
-using ZENTATRO.HitCall.UI.Models;
 using ZENTATRO.HitCall.UI.Services;
 using ZENTATRO.HitCall.UI.Views;
 using System;

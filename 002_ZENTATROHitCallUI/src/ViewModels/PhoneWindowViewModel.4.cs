@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.UI.Classes;
-using ZENTATRO.HitCall.UI.Converters;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Telephony;
 using ZENTATRO.HitCall.Database;

@@ -1,5 +1,4 @@
 using ZENTATRO.HitCall.Data;
-using ZENTATRO.HitCall.UI.TelephonyHandlers;
 using ZENTATRO.HitCall.UI.ViewModels;
 using System;
 using System.Collections.Generic;

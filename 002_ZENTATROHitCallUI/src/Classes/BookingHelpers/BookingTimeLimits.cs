@@ -1,4 +1,3 @@
-using ZENTATRO.HitCall.Data.Database;
 using ZENTATRO.HitCall.UI.Properties;
 
 namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
