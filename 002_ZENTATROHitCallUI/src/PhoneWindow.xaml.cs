@@ -44,6 +44,48 @@ namespace ZENTATRO.HitCall.UI
         }
 
         /// <summary>
+        /// A campaign the agent picks reaches the view model only after it is told that the change
+        /// comes from the selector; changes made by the view model itself pass by.
+        /// </summary>
+        private void campaigns_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (campaigns.IsDropDownOpen || campaigns.IsKeyboardFocusWithin)
+            {
+                _viewModel.SelectedCampaignChangedByUser.Execute(null);
+                campaigns.GetBindingExpression(ComboBox.SelectedItemProperty).UpdateSource();
+            }
+        }
+
+        private void volume_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            _viewModel.VolumeMouseEnter.Execute(null);
+        }
+
+        private void volume_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            _viewModel.VolumeMouseLeave.Execute(null);
+        }
+
+        /// <summary>
+        /// Tells the view model when the contact card is shown and when it is left.
+        /// </summary>
+        private void tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_viewModel == null || e.Source != tabs)
+            {
+                return;
+            }
+            if (e.AddedItems.Contains(contactCardTab))
+            {
+                _viewModel.ContactCardTabGotFocus.Execute(null);
+            }
+            else if (e.RemovedItems.Contains(contactCardTab))
+            {
+                _viewModel.ContactCardTabLostFocus.Execute(false);
+            }
+        }
+
+        /// <summary>
         /// The separator beside the call duration is hidden while the duration text is empty and
         /// shown again once text appears.
         /// </summary>
