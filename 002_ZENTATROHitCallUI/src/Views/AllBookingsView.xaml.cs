@@ -108,7 +108,7 @@ namespace ZENTATRO.HitCall.UI.Views
 
             if (viewModel.IsReserveListEnabled)
             {
-                if (viewModel.CalendarType == AllBookingsViewModel.CalendarDisplayType.ClassicCalendar)
+                if (viewModel.CalendarType == BookingCalendarType.Normal)
                 {
                     CalendarSelections(viewModel, isDayView);
                 }

@@ -120,9 +120,8 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                     if(DateTime.Compare(start.Date,singleDay.Value.Date) == 0)
                     {
                         // The start day runs from the clamped start to the day's end hour; 09:30
-                        // to 16:00 gives 13 half hours.
-                        end = new DateTime(singleDay.Value.Year, singleDay.Value.Month, singleDay.Value.Day,
-                            timeLimits.GetEndHour(), 0, 0);
+                        // to 16:00 gives 13 half hours. An end hour of 24 is midnight.
+                        end = singleDay.Value.Date.AddHours(timeLimits.GetEndHour());
                         value = (int)(end - start).TotalMinutes/30;
                     }
 
