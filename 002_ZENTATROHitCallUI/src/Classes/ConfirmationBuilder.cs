@@ -237,7 +237,7 @@ namespace ZENTATRO.HitCall.UI.Classes
 
             // Duplicate matches are dropped so each tag is replaced once and cannot cause a
             // duplicate Add later.
-            var matches = System.Text.RegularExpressions.Regex.Matches(source, @"[##](.+?)+[##]");
+            var matches = System.Text.RegularExpressions.Regex.Matches(source, @"##[^#\r\n]+?##");
 
             foreach (var match in matches)
             {
