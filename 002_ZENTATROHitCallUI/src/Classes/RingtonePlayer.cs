@@ -130,7 +130,7 @@ namespace ZENTATRO.HitCall.UI.Classes
             if (_audio != null)
             {
                 // NONE - don't play
-                if (_audio.Key != AudioKey.None)
+                if (_audio.Key != AudioKey.Mute)
                 {
                     if (InitPlayer(false))
                     {
@@ -158,7 +158,7 @@ namespace ZENTATRO.HitCall.UI.Classes
             if (_audio != null)
             {
                 // NONE - don't play
-                if (_audio.Key != AudioKey.None)
+                if (_audio.Key != AudioKey.Mute)
                 {
                     if (InitPlayer())
                     {
