@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 
 using ZENTATRO.HitCall.UI.ViewModels;
-using ZENTATRO.HitCall.Net.Models;
 
 namespace ZENTATRO.HitCall.UI
 {
@@ -42,6 +41,48 @@ namespace ZENTATRO.HitCall.UI
             }
 
             this.Activate();
+        }
+
+        /// <summary>
+        /// A campaign the agent picks reaches the view model only after it is told that the change
+        /// comes from the selector; changes made by the view model itself pass by.
+        /// </summary>
+        private void campaigns_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (campaigns.IsDropDownOpen || campaigns.IsKeyboardFocusWithin)
+            {
+                _viewModel.SelectedCampaignChangedByUser.Execute(null);
+                campaigns.GetBindingExpression(ComboBox.SelectedItemProperty).UpdateSource();
+            }
+        }
+
+        private void volume_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            _viewModel.VolumeMouseEnter.Execute(null);
+        }
+
+        private void volume_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            _viewModel.VolumeMouseLeave.Execute(null);
+        }
+
+        /// <summary>
+        /// Tells the view model when the contact card is shown and when it is left.
+        /// </summary>
+        private void tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_viewModel == null || e.Source != tabs)
+            {
+                return;
+            }
+            if (e.AddedItems.Contains(contactCardTab))
+            {
+                _viewModel.ContactCardTabGotFocus.Execute(null);
+            }
+            else if (e.RemovedItems.Contains(contactCardTab))
+            {
+                _viewModel.ContactCardTabLostFocus.Execute(false);
+            }
         }
 
         /// <summary>

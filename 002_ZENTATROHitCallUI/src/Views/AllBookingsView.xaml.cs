@@ -1,5 +1,4 @@
 using ZENTATRO.HitCall.Data;
-using ZENTATRO.HitCall.UI.TelephonyHandlers;
 using ZENTATRO.HitCall.UI.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -108,7 +107,7 @@ namespace ZENTATRO.HitCall.UI.Views
 
             if (viewModel.IsReserveListEnabled)
             {
-                if (viewModel.CalendarType == AllBookingsViewModel.CalendarDisplayType.ClassicCalendar)
+                if (viewModel.CalendarType == BookingCalendarType.Normal)
                 {
                     CalendarSelections(viewModel, isDayView);
                 }
