@@ -1842,7 +1842,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             VerifyResults result = VerifyResults.Timeout;
             if (state)
             {
-                result = IsDatesValid ? VerifyResults.Valid : VerifyResults.Invalid;
+                result = IsDatesValid ? VerifyResults.Success : VerifyResults.Error;
             }
             OnVerifyEnded(result);
         }

@@ -5,13 +5,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 {
     public delegate void VerifyEndedEventHandler(object sender, VerifyResults e);
     /// <summary>
-    /// Timeout is value zero, so an unset result reads as Timeout rather than Valid or Invalid.
+    /// Timeout is value zero, so an unset result reads as Timeout rather than Success or Error.
     /// </summary>
-    public enum VerifyResults { Timeout, Valid, Invalid }
+    public enum VerifyResults { Timeout, Success, Error }
 
-
-    public enum BookingCalendarType { Normal, Resource }
-    public enum ListViewType { Day, Weekdays, Week }
 
     /// <summary>
     /// None is zero, so a default TaskErrorType means no error.

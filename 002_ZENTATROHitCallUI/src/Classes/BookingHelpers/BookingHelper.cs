@@ -385,7 +385,7 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 string value = (hour % 24).ToString("00");
                 if (!items.Any(x => x.Value == value))
                 {
-                    items.Add(new TimeItem(value));
+                    items.Add(new TimeItem { Value = value, Name = value });
                 }
             }
 
@@ -394,7 +394,13 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
 
         public List<TimeItem> GetMinuteTimeSource()
         {
-            return new List<TimeItem> { new TimeItem("00"), new TimeItem("15"), new TimeItem("30"), new TimeItem("45") };
+            var items = new List<TimeItem>();
+            foreach (string value in new[] { "00", "15", "30", "45" })
+            {
+                items.Add(new TimeItem { Value = value, Name = value });
+            }
+
+            return items;
         }
 
         /// <summary>
