@@ -242,6 +242,16 @@ namespace ZENTATRO.HitCall.Net
                 TimetrackRequestQueue.Insert("insert_user_activity/", request.ToString(Formatting.None), false, false, null, null, null));
         }
 
+        /// <summary>
+        /// The signed-in user's statistics in the campaign (for the user summary window); null when
+        /// they could not be fetched.
+        /// </summary>
+        public async void GetUserSummary(int campaignId, Action<UserSummary> callback)
+        {
+            JObject response = await Post("get_user_summary/", WithKey(new JObject { { "campaign_id", campaignId } }));
+            callback(ErrorOf(response) == null ? response["summary"].ToObject<UserSummary>() : null);
+        }
+
         /// <summary>Sends a problem report with the log and, when asked, the database file.</summary>
         public void SendApplicationLog(string description, bool includeDatabase, string clientVersion, string modemModel, string settings, string imei, bool fromStartupPopup, SendApplicationLogCallback callback)
         {

@@ -28,6 +28,7 @@ namespace HitCallServer
             _handlers["send_message/"] = SendMessage;
             _handlers["insert_user_activity/"] = InsertUserActivity;
             _handlers["update_user_activity/"] = UpdateUserActivity;
+            _handlers["get_user_summary/"] = GetUserSummary;
             _handlers["send_application_log/"] = SendApplicationLog;
             _handlers["get_resource_times/"] = GetResourceTimes;
             _handlers["get_resources"] = c => { User(c); return Ok(new JObject { { "resources", Table("resources") } }); };
