@@ -35,7 +35,7 @@ namespace ZENTATRO.HitCall.Data
         }
 
         [JsonProperty("worktime")]
-        public int Worktime;
+        public int Worktime { get; set; }
 
         /// <summary>
         /// Seconds; the string properties below format and parse this value.
