@@ -284,6 +284,12 @@ namespace ZENTATRO.HitCall.Net
             callback?.Invoke();
         }
 
+        /// <summary>Tells the server the session is still in use; the answer is not needed.</summary>
+        public async void Ping()
+        {
+            await Post("ping/", WithKey(new JObject()));
+        }
+
         #endregion
 
         #region Campaigns
