@@ -26,6 +26,8 @@ namespace ZENTATRO.HitCall.Mvvm
 
         void ClosePopUp(Type popupType);
 
+        void CloseOpenWindows(ZENTATROWindow keepThisWindowOpened);
+
         void CloseSelectivePopUps();
 
         void CloseUnansweredCallPopUp(String phone);

@@ -1240,13 +1240,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             if (ActiveTask != null && ActiveTask.TaskHasUnsavedChanges)
             {
                 var result = _service.OpenAsDialog(ZENTATROWindow.CloseDialog);
-                // A null dialog result means cancel. The task is kept and closing stops.
-                if (result == null)
+                // A null or false dialog result means cancel. The task is kept and closing stops.
+                if (result == null || !(bool)result)
                 {
                     return false;
                 }
 
-                // Any non-null answer discards the unsaved changes before closing goes ahead.
+                // A confirmed answer discards the unsaved changes before closing goes ahead.
                 UndoCurrentTask();
 
                 return (bool)result;

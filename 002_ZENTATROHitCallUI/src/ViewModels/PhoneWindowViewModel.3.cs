@@ -80,6 +80,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             _service = srv;
 
+            _autoCallEndTimer = new PhoneWindowTimer(_service, PhoneWindowTimer.TimerType.AutoCallEndTimer, 30);
+            _autoCallEndTimer.Elapsed += AutoCallEndTimer_Elapsed;
+            _forceCallTimer = new PhoneWindowTimer(_service, PhoneWindowTimer.TimerType.ForceCallTimer, 5);
+            _forceCallTimer.Elapsed += ForceCallTimer_Elapsed;
+
             SystemEvents.SessionEnding += SystemEvents_SessionEnding;
 
             _namedPipeData = new NamedPipe(NamedPipe.NameTypes.EnsureNoMultiClients);
@@ -141,7 +146,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     App.Phone.SignalLevelChanged += new PhoneEventHandler(phone_SignalLevelChanged);
                     App.Phone.StatusChanged += new PhoneEventHandler(phone_StatusChanged);
                     App.Phone.CallEnded += new PhoneCallEndedEventHandler(phone_CallEnded);
-                    App.Phone.IncomingCall += new PhoneIncomingCallEventHandler(phone_IncomingCall);
+                    App.Phone.IncomingCall += new PhoneIncomingCallEventHandler(IncomingCall);
                     App.Phone.PinChanged += new PinChangedHandler(Phone_PinChanged);
                     App.Phone.VolumeChanged += Phone_VolumeChanged;
                     App.Phone.WaitingCallPending += new PhoneWaitingCallPendingEventHandler(Phone_WaitingCallPending);
@@ -581,8 +586,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             ringtonePlayer = new RingtonePlayer(deviceId);
             try
             {
-                float ringtoneVolume = RingtonePlayer.DEFAULT_VOLUME;
-                float.TryParse(App.Settings.Get("ringtone_volume"), out ringtoneVolume);
+                float ringtoneVolume;
+                if (!float.TryParse(App.Settings.Get("ringtone_volume"), out ringtoneVolume))
+                {
+                    ringtoneVolume = RingtonePlayer.DEFAULT_VOLUME;
+                }
                 // If the ringtone setting is missing or not a number, this throws and is logged
                 // below, leaving the player without audio.
                 int ringtoneType = int.Parse(App.Settings.Get("ringtone"));
@@ -590,12 +598,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                 // A custom ringtone with no stored path warns the user, and the setting is reset
                 // to no ringtone for later runs.
-                if (ringtoneType == (int)AudioKey.CustomRingtone && string.IsNullOrEmpty(audio.StringPath))
+                if (ringtoneType == (int)AudioKey.Custom && string.IsNullOrEmpty(audio.StringPath))
                 {
                     ShowAndResetRingtoneMissing();
                 }
 
-                if (audio != null && audio.Key != AudioKey.Empty)
+                if (audio != null && audio.Key != AudioKey.Mute)
                 {
                     audio.Volume = ringtoneVolume;
                     ringtonePlayer.SetAudio(audio);
@@ -614,8 +622,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 try
                 {
-                    // User might have hung up while dialog window was not yet initialized.
-                    if (ringtonePlayer != null && App.Phone.Status == Phone.PhoneStatus.Incoming)
+                    // User might have hung up while dialog window was not yet initialized. The phones
+                    // report a ringing incoming call as Connecting.
+                    if (ringtonePlayer != null && App.Phone.Status == Phone.PhoneStatus.Connecting)
                     {
                         ringtonePlayer.Play();
                     }
@@ -639,7 +648,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
                 _service.OpenAsDialog(ZENTATROWindow.RingtoneMissing);
-                App.Settings.Set("ringtone", ((int)AudioKey.Empty).ToString());
+                App.Settings.Set("ringtone", ((int)AudioKey.Mute).ToString());
                 App.Settings.Set("custom_ringtone_path", "");
                 App.Settings.AddToCache(App.Database, App.API.Key);
             }));
@@ -748,9 +757,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         private float GetNotificationVolume()
         {
-            float volume = SingleSoundPlayer.DEFAULT_VOLUME;
+            float volume;
             // The default volume applies unless the setting parses as a float.
-            float.TryParse(App.Settings.Get("notification_volume"), out volume);
+            if (!float.TryParse(App.Settings.Get("notification_volume"), out volume))
+            {
+                volume = SingleSoundPlayer.DEFAULT_VOLUME;
+            }
             return volume;
         }
 

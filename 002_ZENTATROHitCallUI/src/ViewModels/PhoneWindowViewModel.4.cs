@@ -858,7 +858,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         HandlePhoneStatusChangedToConnected();
                         break;
                     }
-                case Phone.PhoneStatus.HangUp:
+                case Phone.PhoneStatus.Hangup:
                     {
                         HandlePhoneStatusChangedToHangup();
                         break;

@@ -53,6 +53,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			return contact;
 		}
 
+#if INCOMING_CALL_A
 		private void CheckAndWakeComputer()
 		{
 			try
@@ -189,6 +190,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 				}
 			}));
 		}
+#endif
 
 		private void phone_CallEnded(object sender, PhoneCallEndedEventArgs e)
 		{
@@ -603,7 +605,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 					AllTasks.TaskReserve.RemoveTaskByPhoneNumber(phoneNumber);
 					_service.CloseUnansweredCallPopUp(phoneNumber);
 				}));
-				phone_IncomingCall(null, new PhoneIncomingCallEventArgs { PhoneNumber = phoneNumber });
+				IncomingCall(null, new PhoneIncomingCallEventArgs { PhoneNumber = phoneNumber });
 			}
 		}
 

@@ -36,7 +36,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
             // A call that arrives while the phone is already in a call takes the else branch and
             // is logged as missed. Only a call that arrives outside a call opens the viewer and
             // becomes the incoming item.
-            if (App.Phone.Status != PhoneStatus.Call)
+            if (App.Phone.Status != PhoneStatus.Connected)
             {
                 if(App.IsGSMPhone())
                 {
@@ -60,12 +60,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
 
                 CallStatus = string.Format("{0}: {1}", _service.Lang("lng_incomingcall"), call.PhoneNumber);
 
-                _incomingCallItem = new CallHistoryItem(0, 0, new Contact { Phone = call.PhoneNumber }, null, call);
+                _incomingCallItem = new CallHistoryItem(0, 0, new Contact { Phone = call.PhoneNumber }, null, call, null);
 
                 // Save temporary history item
                 cacheControl.Add(_incomingCallItem);
 
-                _service.OpenAsWindow(ZENTATROWindow.PhoneCallViewer, _incomingCallItem);
+                // The phone raises the event on its own thread; the window is made on the UI thread.
+                Application.Current.Dispatcher.Invoke(new Action(() => _service.OpenAsWindow(ZENTATROWindow.PhoneCallViewer, _incomingCallItem)));
 
                 // Suoritetaan pyyntö palvelimelle välitetyn puhelinnumeron perusteella
                 App.API.QueryContactAndCampaign(
@@ -82,7 +83,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
                         // The status text is replaced only while the phone is still ringing or in
                         // a call. A callback that returns after hang-up leaves the final status
                         // alone.
-                        if (App.Phone.Status == PhoneStatus.Ringing || App.Phone.Status == PhoneStatus.Call)
+                        if (App.Phone.Status == PhoneStatus.Connecting || App.Phone.Status == PhoneStatus.Connected)
                         {
                             /* Vain silloin kun saatiin kontakti palvelimelta */
                             if (App.Phone.IsIncomingCall && contact != null && !String.IsNullOrEmpty(contact.ToString()))
@@ -183,14 +184,15 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
 
                     NotifyUnansweredCallPopUpViewModel vm = new NotifyUnansweredCallPopUpViewModel(_service,
                                                                                                     _service.Lang("lng_unanswered_call"),
-                                                                                                    e.PhoneNumber);
+                                                                                                    e.PhoneNumber,
+                                                                                                    null);
 
                     _service.OpenAsPopUp(vm);
 
                     call.Answered = false;
                     call.CallEndTime = Utils.DateTimeToMySQL(DateTime.Now);
 
-                    CallHistoryItem tempItem = new CallHistoryItem(0, 0, new Contact { Phone = e.PhoneNumber }, null, call);
+                    CallHistoryItem tempItem = new CallHistoryItem(0, 0, new Contact { Phone = e.PhoneNumber }, null, call, null);
 
                     // Save temporary history item
                     cacheControl.Add(tempItem);

@@ -38,7 +38,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 		public event EventHandler OnBringToFront;
 
-		private ClosureStatus closureStatus = ClosureStatus.Unregistered;
+		private ClosureStatus closureStatus = ClosureStatus.Idle;
 		private DateTime closureStartPosition;
 		private DateTime closureEndPosition;
 
@@ -100,8 +100,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             App.Phone.GetSignalLevel();
         }
 
-        private PhoneWindowTimer _autoCallEndTimer = new PhoneWindowTimer();
-        private PhoneWindowTimer _forceCallTimer = new PhoneWindowTimer();
+        private PhoneWindowTimer _autoCallEndTimer;
+        private PhoneWindowTimer _forceCallTimer;
 
         public bool OpenWorktimeWindowAfterTaskCompletes
         {
@@ -435,8 +435,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 bool a = false;
                 // While the phone is ringing the agent is not asked; the task always follows the
-                // new campaign. Otherwise a confirmation dialog decides, and its result is cast
-                // straight to bool.
+                // new campaign. Otherwise a confirmation dialog decides, and closing it without an
+                // answer counts as no.
                 if (App.Phone.Status == Telephony.Phone.PhoneStatus.Ringing ||
                     App.Phone.Status == Telephony.Phone.PhoneStatus.RingingSilently)
                 {
@@ -448,7 +448,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     Log.Instance.WriteLog("SHOW TRANSFER TASK TO OTHER CAMPAIGN QUERY");
                     object result = _service.OpenAsDialog(ZENTATROWindow.tasktransferconfirmationwindow);
 
-                    a = (bool)result;
+                    a = result is bool && (bool)result;
                 }
                 if (a)
                 {
