@@ -719,17 +719,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
-                    try
+                    if (IsAlive)
                     {
-                        App.Phone.Disconnect();
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Instance.logException(ex);
+                        CleanUp();
                     }
 
-                    // The login window opens first, so closing the phone window does not end the
-                    // application.
+                    // The login window makes and connects a new phone, as at start. It opens before
+                    // the phone window closes, so the application does not end.
+                    App.CurrentPhoneType = App.PhoneType.None;
                     _service.OpenAsWindow(ZENTATROWindow.MainWindow);
                     _service.CloseOpenWindows(ZENTATROWindow.MainWindow);
                 }));
@@ -773,8 +770,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         }
 
         /// <summary>
-        /// Stops what the window keeps running and lets go of the phone, server and system events.
-        /// A clean stop also removes the run marker that HasCrashOccurred looks for.
+        /// Stops what the window keeps running, lets go of the phone, server and system events and
+        /// disconnects the phone. A clean stop also removes the run marker that HasCrashOccurred
+        /// looks for.
         /// </summary>
         public override void CleanUp()
         {
@@ -804,6 +802,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             else if (App.Phone is VoIPPhone)
             {
                 ((VoIPPhone)App.Phone).VoipErrorReceived -= voip_ErrorReceived;
+            }
+            try
+            {
+                App.Phone.Disconnect();
+            }
+            catch (Exception ex)
+            {
+                Log.Instance.logException(ex);
             }
 
             foreach (Timer t in new Timer[] { timer, pingTimer, HangUpTimer, timerIdle, statusMessageTimer, _timerUnreadSms })
