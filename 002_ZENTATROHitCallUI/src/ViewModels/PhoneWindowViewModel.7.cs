@@ -38,6 +38,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 return;
             }
 
+            // Nothing to hang up while the phone is offline or already ending the call.
+            if (App.Phone.Status == Phone.PhoneStatus.Offline || App.Phone.Status == Phone.PhoneStatus.Unknown || App.Phone.Status == Phone.PhoneStatus.Hangup)
+            {
+                return;
+            }
+
             Log.Instance.WriteLog("CALL ENDED BY USER");
             _callEndedByUser = true;
             dialAgainWhenPhoneAvailable = false;
