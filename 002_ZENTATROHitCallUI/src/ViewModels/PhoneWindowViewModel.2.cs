@@ -9,7 +9,6 @@ using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.Net;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Telephony;
-using ZENTATRO.HitCall.UI.Utils;
 using Data = ZENTATRO.HitCall.Data;
 using System.Security.Cryptography;
 using System.IO;
@@ -18,7 +17,6 @@ using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
 
-using ZENTATRO.HitCall.Mvvm.Messaging;
 
 namespace ZENTATRO.HitCall.UI.ViewModels
 {
@@ -1242,13 +1240,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             if (ActiveTask != null && ActiveTask.TaskHasUnsavedChanges)
             {
                 var result = _service.OpenAsDialog(ZENTATROWindow.CloseDialog);
-                // A null dialog result means cancel. The task is kept and closing stops.
-                if (result == null)
+                // A null or false dialog result means cancel. The task is kept and closing stops.
+                if (result == null || !(bool)result)
                 {
                     return false;
                 }
 
-                // Any non-null answer discards the unsaved changes before closing goes ahead.
+                // A confirmed answer discards the unsaved changes before closing goes ahead.
                 UndoCurrentTask();
 
                 return (bool)result;

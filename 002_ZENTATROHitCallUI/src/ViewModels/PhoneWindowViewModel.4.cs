@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.UI.Classes;
-using ZENTATRO.HitCall.UI.Converters;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Telephony;
 using ZENTATRO.HitCall.Database;
@@ -859,7 +858,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         HandlePhoneStatusChangedToConnected();
                         break;
                     }
-                case Phone.PhoneStatus.HangUp:
+                case Phone.PhoneStatus.Hangup:
                     {
                         HandlePhoneStatusChangedToHangup();
                         break;
