@@ -144,7 +144,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 						{
 							// Over GSM, with no other incoming calls queued, the modem is asked
 							// for its current call list, because no contact could be matched.
-							((GSMPhone)App.Phone).Command("AT+CLCC", true);
+							App.Phone.Command("AT+CLCC", true);
 						}
 					}
 				}
