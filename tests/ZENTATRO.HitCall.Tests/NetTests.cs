@@ -360,6 +360,38 @@ namespace ZENTATRO.HitCall.Tests
             Assert.Equal(secondClosure, Assert.Single(files.Cast<System.Data.DataRow>())["filename"]);
         }
 
+        [Fact]
+        public void TheSummaryCountsTheAgentsOwnSavedCallsInTheCampaignAndAnUnknownCampaignGivesNull()
+        {
+            api.Key = Wait<User>(cb => api.Login("agent", "agent123", "1.0.0", "test-pc", "", cb)).ApiKey;
+            string today = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            lock (server.Lock)
+            {
+                // an order (status 11) that reached the contact, an unanswered call (13), and a
+                // call of another agent that must not count
+                server.State["calls"] = JArray.Parse("[" +
+                    "{id: 1, user_id: 1, campaign_id: 1, task_id: 5001, status: 11, answered: 'Yes', duration: '65', online_duration: '60', dialed: '" + today + "'," +
+                    " order_products: {'0': {quantity: 2, total: '20.00'}}}," +
+                    "{id: 2, user_id: 1, campaign_id: 1, task_id: 5002, status: 13, answered: 'No', duration: '10', online_duration: '0', dialed: '2024-05-02 10:00:00'}," +
+                    "{id: 3, user_id: 2, campaign_id: 1, task_id: 5001, status: 11, answered: 'Yes', duration: '30', online_duration: '25'}]");
+            }
+
+            UserSummary summary = Wait<UserSummary>(cb => api.GetUserSummary(1, cb));
+            var rows = summary.ListDetails();
+            Assert.Equal(2, rows["lng_calls"]);
+            Assert.Equal(1, rows["lng_contacts"]);
+            Assert.Equal("1", rows["lng_sales"]);
+            Assert.Equal("20.00", rows["lng_totalsalesvalue"]);
+            Assert.Equal("100.00 %", rows["lng_pullpercent"]);
+            Assert.Equal("00:01:15", rows["lng_totalcallduration"]);
+            Assert.Equal("00:01:00", rows["lng_callonlineduration"]);
+            Assert.Equal("00:01:00", rows["lng_dailytalktime"]);
+            Assert.Equal("00:01:05", rows["lng_averagesuccessfulcallduration"]);
+            Assert.Equal("00:00:10", rows["lng_averageunsuccessfulcall"]);
+
+            Assert.Null(Wait<UserSummary>(cb => api.GetUserSummary(99, cb)));
+        }
+
         /// <summary>Waits until the server has answered a request to url (for calls that do not call back).</summary>
         void AfterRequest(string url, Action send)
         {
