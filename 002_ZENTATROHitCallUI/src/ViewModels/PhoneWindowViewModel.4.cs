@@ -626,7 +626,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             base.Mediator.Register("Käyttäjällä on soittopyyntöjä, joiden soittoaika on lähiaikoina", 
                 (Action<List<ListTaskViewModel>>)delegate(List<ListTaskViewModel> list) {
                     NotifyCallRequestPopUpViewModel vm = new NotifyCallRequestPopUpViewModel(this._service, list);
-                    vm.TotalCount = "Sinulla on tulossa lähiakoina " + list.Count.ToString() + " soittopyyntöä";
+                    vm.TotalCount = string.Format(_service.Lang("lng_upcomingcallrequests"), list.Count);
                     // ActiveCampaign is dereferenced here, so this notification expects a campaign
                     // to be active.
                     vm.ActiveCampaignName = ActiveCampaign.Name;
