@@ -27,6 +27,10 @@ namespace ZENTATRO.HitCall.UI.Classes
 
         public event Request OnRequest;
 
+        // The instance that gets each pipe's requests: the last one started, as a new phone window
+        // (after a new sign-in) starts its own while the pipe's thread keeps running.
+        private static readonly Dictionary<string, NamedPipe> _receivers = new Dictionary<string, NamedPipe>();
+
         private string _pipeName;
 
         public NamedPipe(NameTypes nameType)
@@ -35,10 +39,17 @@ namespace ZENTATRO.HitCall.UI.Classes
         }
 
         /// <summary>
-        /// Serves one client at a time, for the life of the application.
+        /// Serves one client at a time, for the life of the application; started again, the pipe's
+        /// requests go to this instance instead.
         /// </summary>
         public void Start()
         {
+            lock (_receivers)
+            {
+                bool listening = _receivers.ContainsKey(_pipeName);
+                _receivers[_pipeName] = this;
+                if (listening) return;
+            }
             Thread listener = new Thread(Listen);
             listener.Name = "NamedPipe " + _pipeName;
             listener.IsBackground = true;
@@ -60,9 +71,14 @@ namespace ZENTATRO.HitCall.UI.Classes
                             line = reader.ReadLine();
                         }
                         List<KeyValuePair<string, string>> urlData = ParseQuery(line);
-                        if (urlData.Count > 0 && OnRequest != null)
+                        Request receiver;
+                        lock (_receivers)
                         {
-                            OnRequest(urlData);
+                            receiver = _receivers[_pipeName].OnRequest;
+                        }
+                        if (urlData.Count > 0 && receiver != null)
+                        {
+                            receiver(urlData);
                         }
                     }
                 }
@@ -70,7 +86,7 @@ namespace ZENTATRO.HitCall.UI.Classes
                 {
                     Log.Instance.WriteLog("Named pipe " + _pipeName + " failed");
                     Log.Instance.logException(ex);
-                    // A pipe that cannot be created (another instance holds it) is not retried at
+                    // A pipe that cannot be created (another program holds it) is not retried at
                     // full speed.
                     Thread.Sleep(5000);
                 }
