@@ -91,11 +91,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             get
             {
+                // Only the template being edited can be reset.
                 return _resetTemplate ?? (_resetTemplate = new RelayCommand(param =>
                 {
                     ResetTemplateActivated = true;
                     CommandManager.InvalidateRequerySuggested();
-                }));
+                }, param => ModifyEnabled));
             }
         }
 
