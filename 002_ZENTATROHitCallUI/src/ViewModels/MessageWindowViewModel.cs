@@ -211,6 +211,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             App.API.HasNewMessages((newMessages, unread_message_count) =>
             {
+                Mediator.NotifyColleagues<int>("Hae lukemattomat viestit palvelimelta", unread_message_count);
             });
         }
 
