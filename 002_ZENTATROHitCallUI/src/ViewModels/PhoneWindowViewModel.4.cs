@@ -942,6 +942,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 CallConnected = true;
                 PlayConnectedSound();
+                // The call's recording replaces lastCall.wav, so the player lets go of it until
+                // "Uusi äänitiedosto on luotu." tells that the new one is ready.
+                Mediator.NotifyColleagues<string>("Lopeta äänitiedoston toisto ja vapauta käyttämäsi resurssit.", null);
             }
             ClosureButtonEnabled = true;
             Log.Instance.WriteLog("CALL CONNECTED.");
