@@ -9,8 +9,8 @@ namespace ZENTATRO.HitCall.Mvvm
     /// <summary>
     /// Passes messages between view models: callbacks are registered under a message text and
     /// NotifyColleagues calls each of them, synchronously on the caller's thread. A callback whose
-    /// target is a view model holds it weakly, so a view model that is gone stops receiving; a
-    /// lambda's closure is held strongly, as nothing else holds it.
+    /// target is a view model holds it weakly, so a view model that is gone or cleaned up stops
+    /// receiving; a lambda's closure is held strongly, as nothing else holds it.
     /// </summary>
     public class Mediator
     {
@@ -74,13 +74,17 @@ namespace ZENTATRO.HitCall.Mvvm
 
             public bool IsAlive
             {
-                get { return _weakTarget == null || _weakTarget.IsAlive; }
+                get
+                {
+                    ViewModelBase viewModel = _weakTarget == null ? null : _weakTarget.Target as ViewModelBase;
+                    return _weakTarget == null || (_weakTarget.IsAlive && (viewModel == null || viewModel.IsAlive));
+                }
             }
 
             public void Invoke(object args)
             {
                 object target = _weakTarget != null ? _weakTarget.Target : _target;
-                if (_weakTarget != null && target == null)
+                if (_weakTarget != null && (target == null || !IsAlive))
                 {
                     return;
                 }
