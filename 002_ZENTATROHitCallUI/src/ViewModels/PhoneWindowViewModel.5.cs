@@ -743,7 +743,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 		private void phone_Exception(object sender, PhoneATExceptionArgs e)
 		{
 			App.Log.WriteLog(e.exception.ToString());
-			_service.OpenAsDialog(ZENTATROWindow.ModemLost);
+			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+			{
+				_service.OpenAsDialog(ZENTATROWindow.ModemLost);
+			}));
 		}
 
 		private void ChangeCurrentStatus(Status status)
