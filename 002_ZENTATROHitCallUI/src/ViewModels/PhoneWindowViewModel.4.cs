@@ -547,7 +547,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                    ActivePhonenumber = activeTask.AvailablePhoneNumbers.FirstOrDefault(p => p.Phone == item.Phonenumber);
                    if (ActivePhonenumber == null)
                    {
-                       ActivePhonenumber = new ContactPhone(item.Phonenumber, "phone", _service.Lang("Puhelin"));
+                       ActivePhonenumber = new ContactPhone(item.Phonenumber, "phone", _service.Lang("lng_phone"));
                    }
                    ShowContactCardTab = true;
                    _taskPhoneCall = item.Call;
@@ -959,9 +959,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 }
                 else
                 {
-                    // This branch is also reached when _incomingCallItem is null, and it then
-                    // dereferences that null item.
-                    incomingcallStr = incomingcallStr + ": " + _incomingCallItem.Call.PhoneNumber;
+                    incomingcallStr = incomingcallStr + ": " + (_incomingCallItem != null ? _incomingCallItem.Call.PhoneNumber : null);
                 }
                 CallStatus = incomingcallStr;
             }

@@ -437,8 +437,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 // While the phone is ringing the agent is not asked; the task always follows the
                 // new campaign. Otherwise a confirmation dialog decides, and closing it without an
                 // answer counts as no.
-                if (App.Phone.Status == Telephony.Phone.PhoneStatus.Ringing ||
-                    App.Phone.Status == Telephony.Phone.PhoneStatus.RingingSilently)
+                if (App.Phone.Status == Telephony.Phone.PhoneStatus.Connecting && App.Phone.IsIncomingCall)
                 {
                     Log.Instance.WriteLog("CAMPAIGN CHANGED WHILE CALL ONGOING, CHANGE CAMPAIGN FOR TASK");
                     a = true; //Always change campaign if there is a ongoing call
@@ -714,8 +713,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 
                 // Calling cannot be disabled while the phone is ringing, so an incoming call can
                 // always be answered.
-                if (value == false && (App.Phone.Status == Telephony.Phone.PhoneStatus.Ringing ||
-                    App.Phone.Status == Telephony.Phone.PhoneStatus.RingingSilently))
+                if (value == false && App.Phone.Status == Telephony.Phone.PhoneStatus.Connecting && App.Phone.IsIncomingCall)
                 {
                         return;
                 }
@@ -726,8 +724,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 // is not.
                 if (value == true && (activePhoneNumberStr == null || !Regex.IsMatch(activePhoneNumberStr, "^[0-9-/+# ]+$") ))
                 {
-                    if (App.Phone.Status != Telephony.Phone.PhoneStatus.Ringing &&
-                        App.Phone.Status != Telephony.Phone.PhoneStatus.RingingSilently)
+                    if (App.Phone.Status != Telephony.Phone.PhoneStatus.Connecting || !App.Phone.IsIncomingCall)
                     {
                         return;
                     }
