@@ -1736,9 +1736,11 @@ namespace ZENTATRO.HitCall.Telephony
             SmsDeliverPdu deliverPdu = (SmsDeliverPdu)(object)pdu;
             bool isMultipart = pdu.UserDataHeaderPresent;
 
-            // For multipart messages the first 7 characters of the decoded text are dropped as
-            // header text. A body shorter than 7 characters throws.
-            String sanitizedMessage = isMultipart ? pdu.UserDataText.Substring(7, pdu.UserDataText.Length-7) : pdu.UserDataText;
+            // For multipart messages the header text is dropped: its 6 octets read as the first 7
+            // characters in GSM 7-bit, and as the first 3 in UCS2 (data coding 0x08, or the 0xE0
+            // group). A shorter body throws.
+            int headerLength = (pdu.DataCodingScheme & 0xCC) == 0x08 || (pdu.DataCodingScheme & 0xF0) == 0xE0 ? 3 : 7;
+            String sanitizedMessage = isMultipart ? pdu.UserDataText.Substring(headerLength, pdu.UserDataText.Length-headerLength) : pdu.UserDataText;
             
             SmsMessage message = new SmsMessage()
             {

@@ -21,6 +21,8 @@ namespace GsmComm.PduConverter
 
         public bool UserDataHeaderPresent { get; private set; }
 
+        public byte DataCodingScheme { get; private set; }
+
         /// <summary>
         /// The whole user data as text in the message's alphabet. A user data header is not
         /// removed: in GSM 7-bit, a concatenation header of 6 octets and its fill bit read as the
@@ -54,7 +56,8 @@ namespace GsmComm.PduConverter
             pos += (digits + 1) / 2;
 
             pos++; // protocol identifier
-            int alphabet = Alphabet(data[pos++]);
+            deliver.DataCodingScheme = data[pos++];
+            int alphabet = Alphabet(deliver.DataCodingScheme);
             deliver.timestamp = new SmsTimestamp(data, pos);
             pos += 7;
 

@@ -112,6 +112,8 @@ namespace ZENTATRO.HitCall.Tests
             "+79161234567", "Привет, мир", false, false)]
         [InlineData("0791534850020200400C91534810325476000042305141035080160500032A02018AEE79BADDDEA7DD6537E83D0F03",
             "+358401234567", "Ensimmäinen osa", true, true)]
+        [InlineData("0791534850020200400B919761214365F70008423051410350801C0500032A0201041F04400438043204350442002C0020043C04380440",
+            "+79161234567", "Привет, мир", true, true)]
         public void AnSmsPduGivesItsSenderTimeAndText(string pdu, string sender, string text, bool multipart, bool more)
         {
             var message = Receive(pdu);
