@@ -121,7 +121,7 @@ namespace ZENTATRO.HitCall.Tests
             WaitUntil(() => phone.Imei != null && modem.Commands.Contains("AT+CMGF=0"));
             Assert.Equal(StandInModem.Imei, phone.Imei);
             Assert.Equal(StandInModem.Model, phone.ModemModel);
-            foreach (var command in new[] { "AT+CSSN=1,0", "AT+CLIP=1", "AT+CLVL=5", "AT+CPMS=\"SM\"", "AT+CNMI=2,1,0,0,0" })
+            foreach (var command in new[] { "AT+CSSN=1,0", "AT+CLIP=1", "AT+CLVL=5", "AT+CCWA=0,1", "AT+CPMS=\"SM\"", "AT+CNMI=2,1,0,0,0" })
                 Assert.Contains(command, modem.Commands);
         }
 
