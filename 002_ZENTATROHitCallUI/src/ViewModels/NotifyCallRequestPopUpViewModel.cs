@@ -73,7 +73,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// </summary>
         private void UpdateCallRequests(List<ListTaskViewModel> list)
         {
-            if (!IsAlive || Application.Current == null) return;
+            if (Application.Current == null) return;
 
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {

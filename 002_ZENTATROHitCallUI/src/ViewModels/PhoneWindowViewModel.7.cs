@@ -18,12 +18,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
     /// </summary>
     internal partial class PhoneWindowViewModel : ViewModelBase
     {
-        /// <summary>
-        /// Set once the window is on its way out, so a second close request during shutdown does
-        /// not log out again.
-        /// </summary>
-        private bool _closing;
-
         #region Calls
 
         /// <summary>
@@ -717,7 +711,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             }
 
             Log.Instance.WriteLog("USER LOGGING OUT");
-            _closing = true;
             App.API.LogoutInitiated = true;
             base.Mediator.NotifyColleagues<bool>("Käyttäjä kirjautui ulos", true);
 
@@ -744,12 +737,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// </summary>
         private void LogoutAndDestroy()
         {
-            if (_closing)
-            {
-                return;
-            }
-            _closing = true;
-
             StopAndDisposeNoSignalTimer();
             App.API.Logout(() =>
             {
@@ -763,7 +750,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// </summary>
         private void DisposeAndClose()
         {
-            _closing = true;
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 if (IsAlive)
