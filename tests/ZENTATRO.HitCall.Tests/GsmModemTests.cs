@@ -85,9 +85,9 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         /// <summary>Dials; the modem reports ^ORIG and ^CONF (the phone turns the voice on).</summary>
-        void Dial(string number)
+        void Dial(string number, bool hideNumber = false)
         {
-            phone.Call(number);
+            phone.Call(number, hideNumber);
             WaitUntil(() => modem.Commands.Contains("AT^DDSETEX=2"));
             Assert.Equal(Status.Connecting, phone.Status);
         }
@@ -147,10 +147,12 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
-        public void ABusyLineEndsTheCallWithTheNetworkCause()
+        public void AWithheldCallToABusyLineEndsWithTheNetworkCause()
         {
             Start();
-            Dial("0401234567");
+            // the phone window hides the number when the enable_number_hiding setting says so
+            Dial("0401234567", true);
+            Assert.Contains("ATD0401234567I;", modem.Commands);
 
             modem.RemoteHangUp(100, 17);
             var end = Take(ended);
