@@ -203,11 +203,7 @@ namespace HitCallServer
 
         private object InsertUserActivity(Call call)
         {
-            JObject activity = (JObject)call.Body.DeepClone();
-            activity.Remove("apikey");
-            activity["id"] = NextId("activities");
-            activity["user_id"] = User(call)["id"];
-            Table("activities").Add(activity);
+            JObject activity = StoreBody(call, "activities");
             return Ok(new JObject { { "id", activity["id"] } });
         }
 
@@ -225,13 +221,20 @@ namespace HitCallServer
 
         private object SendApplicationLog(Call call)
         {
-            JObject log = (JObject)call.Body.DeepClone();
-            log.Remove("apikey");
-            log["id"] = NextId("logs");
-            log["user_id"] = User(call)["id"];
+            JObject log = StoreBody(call, "logs");
             log["database_size"] = call.Files.ContainsKey("file") ? call.Files["file"].Length : 0;
-            Table("logs").Add(log);
             return Ok();
+        }
+
+        /// <summary>Stores the request's body, without the api key, as a new row of the user's.</summary>
+        private JObject StoreBody(Call call, string table)
+        {
+            JObject row = (JObject)call.Body.DeepClone();
+            row.Remove("apikey");
+            row["id"] = NextId(table);
+            row["user_id"] = User(call)["id"];
+            Table(table).Add(row);
+            return row;
         }
 
         /// <summary>Bookings of the resources that overlap start..end.</summary>
