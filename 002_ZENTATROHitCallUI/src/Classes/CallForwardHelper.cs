@@ -96,7 +96,8 @@ namespace ZENTATRO.HitCall.UI.Classes
 
         /// <summary>
         /// Sends one command and waits for its final reply. Returns the "+CCFC" lines, or null on
-        /// ERROR, on a timeout, or when there is no GSM phone.
+        /// ERROR, on a timeout, or when there is no GSM phone. A query's OK counts only after its
+        /// "+CCFC" lines: an OK before them ends another command, such as the call-list poll.
         /// </summary>
         private static List<string> Send(string command)
         {
@@ -104,6 +105,7 @@ namespace ZENTATRO.HitCall.UI.Classes
             if (phone == null) return null;
 
             List<string> lines = new List<string>();
+            bool query = command.EndsWith(",2");
             bool ok = false;
             ManualResetEvent done = new ManualResetEvent(false);
             PhoneEventHandler handler = (sender, e) =>
@@ -115,7 +117,7 @@ namespace ZENTATRO.HitCall.UI.Classes
                     {
                         lines.Add(line);
                     }
-                    else if (line == "OK")
+                    else if (line == "OK" && (!query || lines.Count > 0))
                     {
                         ok = true;
                         done.Set();
