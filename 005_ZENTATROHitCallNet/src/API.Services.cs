@@ -260,7 +260,8 @@ namespace ZENTATRO.HitCall.Net
                 {
                     callback(response == null ? null : response["data"].Select(r => JObject.FromObject(new
                     {
-                        resource_id = r["resource_id"], booking_id = r["id"], name = r["name"], start_time = r["time_start"], end_time = r["time_end"],
+                        resource_id = r["resource_id"], booking_id = r["id"], name = r["name"],
+                        start_time = ((DateTime)r["time_start"]).ToLocalTime().DateTimeToMySQL(), end_time = ((DateTime)r["time_end"]).ToLocalTime().DateTimeToMySQL(),
                         description = r["description"], title = r["title"], contact_name = ResourceTime.ParseContactName(r["contacts"])
                     }).ToObject<ResourceTime>()).ToList());
                 }, parameters);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -601,6 +602,7 @@ namespace ZENTATRO.HitCall.Tests
 
             ResourceTime reservation = Wait<List<ResourceTime>>(cb => api.GetResourceTimes(new List<int> { 51 }, "2024-05-06 00:00:00", "2024-05-07 00:00:00", cb, true)).Single();
             Assert.Equal("Olli Oksanen, Nordic Bakery Ltd", reservation.ContactName);
+            Assert.Equal(new DateTime(2024, 5, 6, 7, 0, 0, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), reservation.StartTimeStr);
 
             api.UpdateVektoriCall(JObject.FromObject(new { contactdata = new { id = 7 }, contactpersons = new object[0], sales = new object[0] }));
             api.AddNoteForVektoriClient(7, "Called about the service visit");
