@@ -338,7 +338,7 @@ namespace HitCallServer
             return new JObject
             {
                 { "data", new JArray(CrmTable("reservations").Children<JObject>().Where(r => ids.Contains((int)r["resource_id"])
-                    && DateTime.Parse((string)r["time_start"]).ToUniversalTime() < end && DateTime.Parse((string)r["time_end"]).ToUniversalTime() > start)) }
+                    && ((DateTime)r["time_start"]).ToUniversalTime() < end && ((DateTime)r["time_end"]).ToUniversalTime() > start)) }
             };
         }
 

@@ -65,11 +65,12 @@ namespace HitCallServer
             return Ok(new JObject { { "summary", summary } });
         }
 
-        /// <summary>A number the client sent as a number or as text ("65", "20.00"); 0 when absent.</summary>
+        /// <summary>A number the client sent as a number or as text ("65", "20.00", or "20,00" under a
+        /// culture with a decimal comma); 0 when absent.</summary>
         private static double Number(JToken token)
         {
             double number;
-            return token != null && double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? number : 0;
+            return token != null && double.TryParse(token.ToString().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? number : 0;
         }
     }
 }

@@ -2,6 +2,7 @@
 // Every answer is worked out from the server's state and the request.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -80,7 +81,7 @@ namespace HitCallServer
             {
                 reply["Domain"] = Url;
             }
-            reply["LoginExpires"] = DateTime.Now.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss");
+            reply["LoginExpires"] = DateTime.Now.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             return Ok(new JObject { { "user", reply } });
         }
 

@@ -3,6 +3,7 @@
 // is one handler in Handlers.cs, registered in Register().
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -282,7 +283,7 @@ namespace HitCallServer
 
         private static string Now()
         {
-            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
 }
