@@ -1,7 +1,9 @@
-// Stand-in modem's SMS store format: builds the SMS-DELIVER PDUs (3GPP 23.040, GSM 7-bit text)
-// that a modem hands out in PDU mode (+CMGR, +CMGL), with the service centre address in front.
+// Stand-in modem's SMS store format: builds the SMS-DELIVER PDUs (3GPP 23.040, GSM 7-bit text, or
+// UCS2 when a character is outside the GSM alphabet) that a modem hands out in PDU mode (+CMGR,
+// +CMGL), with the service centre address in front.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace Modem
@@ -14,24 +16,26 @@ namespace Modem
         private static int reference;
 
         /// <summary>
-        /// The PDUs of one message: a single one up to 160 characters, else parts of 153 characters
-        /// with a concatenation header (reference, count, number). Every part but the last has
-        /// TP-MMS clear: more messages are waiting.
+        /// The PDUs of one message: a single one up to 160 characters (70 in UCS2), else parts of
+        /// 153 characters (67 in UCS2) with a concatenation header (reference, count, number). Every
+        /// part but the last has TP-MMS clear: more messages are waiting.
         /// </summary>
         public static List<String> Encode(String sender, String text, DateTime sent)
         {
             List<String> pdus = new List<String>();
-            if (text.Length <= 160)
+            bool ucs2 = text.Any(c => Gsm7.IndexOf(c) < 0);
+            if (text.Length <= (ucs2 ? 70 : 160))
             {
-                pdus.Add(Encode(sender, text, sent, null));
+                pdus.Add(Encode(sender, text, sent, null, false, ucs2));
                 return pdus;
             }
-            int parts = (text.Length + 152) / 153;
+            int size = ucs2 ? 67 : 153;
+            int parts = (text.Length + size - 1) / size;
             byte messageReference = (byte)(++reference);
             for (int i = 0; i < parts; i++)
             {
                 byte[] header = { 5, 0, 3, messageReference, (byte)parts, (byte)(i + 1) };
-                pdus.Add(Encode(sender, text.Substring(i * 153, Math.Min(153, text.Length - i * 153)), sent, header, i < parts - 1));
+                pdus.Add(Encode(sender, text.Substring(i * size, Math.Min(size, text.Length - i * size)), sent, header, i < parts - 1, ucs2));
             }
             return pdus;
         }
@@ -42,7 +46,7 @@ namespace Modem
             return pdu.Length / 2 - 1 - Convert.ToInt32(pdu.Substring(0, 2), 16);
         }
 
-        private static String Encode(String sender, String text, DateTime sent, byte[] header, bool more = false)
+        private static String Encode(String sender, String text, DateTime sent, byte[] header, bool more = false, bool ucs2 = false)
         {
             StringBuilder pdu = new StringBuilder();
             String centre = Address(ServiceCentre);
@@ -50,12 +54,19 @@ namespace Modem
             // TP-MTI 00 (deliver); bit 2 TP-MMS set = no more messages; bit 6 = user data header.
             pdu.AppendFormat("{0:X2}", (more ? 0 : 0x04) | (header != null ? 0x40 : 0));
             pdu.AppendFormat("{0:X2}", sender.TrimStart('+').Length).Append(Address(sender));
-            pdu.Append("0000"); // TP-PID, TP-DCS (GSM 7-bit)
+            pdu.Append(ucs2 ? "0008" : "0000"); // TP-PID, TP-DCS (UCS2 or GSM 7-bit)
             TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(sent);
             int quarters = (int)Math.Abs(offset.TotalMinutes) / 15;
             foreach (int field in new[] { sent.Year % 100, sent.Month, sent.Day, sent.Hour, sent.Minute, sent.Second })
                 pdu.Append(field % 10).Append(field / 10);
             pdu.AppendFormat("{0}{1:X}", quarters % 10, (quarters / 10) | (offset < TimeSpan.Zero ? 8 : 0));
+
+            // UCS2: the header's octets, then two octets a character; the length counts octets.
+            if (ucs2)
+            {
+                byte[] data = (header ?? new byte[0]).Concat(Encoding.BigEndianUnicode.GetBytes(text)).ToArray();
+                return pdu.AppendFormat("{0:X2}", data.Length).Append(BitConverter.ToString(data).Replace("-", "")).ToString();
+            }
 
             // The header takes the first septets (6 octets and a fill bit: 7 septets).
             List<int> septets = new List<int>();
