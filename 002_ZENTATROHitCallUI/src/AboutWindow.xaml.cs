@@ -1,6 +1,7 @@
 using System.Windows;
 using ZENTATRO.HitCall.Mvvm;
 using ZENTATRO.HitCall.Net;
+using ZENTATRO.HitCall.UI.ViewModels;
 
 namespace ZENTATRO.HitCall.UI
 {
@@ -11,6 +12,7 @@ namespace ZENTATRO.HitCall.UI
     {
         public AboutWindow(API api)
         {
+            DataContext = new DialogBaseViewModel(App.DialogService, ZENTATROWindow.AboutWindow);
             InitializeComponent();
             version.Content = App.GetVersion(true);
             server.Content = api.APIServer != null ? api.APIServer.Url : string.Empty;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using ZENTATRO.HitCall.Data;
 using ZENTATRO.HitCall.Mvvm;
+using ZENTATRO.HitCall.UI.ViewModels;
 
 namespace ZENTATRO.HitCall.UI
 {
@@ -23,6 +24,7 @@ namespace ZENTATRO.HitCall.UI
         /// </summary>
         public CallRequestPopupWindow(RedialTime redial, bool fetchPublic)
         {
+            DataContext = new DialogBaseViewModel(App.DialogService, ZENTATROWindow.CallRequestPopUp);
             InitializeComponent();
             hours.ItemsSource = Enumerable.Range(0, 24).Select(i => i.ToString("00")).ToList();
             mins.ItemsSource = Enumerable.Range(0, 60).Select(i => i.ToString("00")).ToList();

@@ -525,7 +525,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 {
                     LoginError = true;
                     StatusMessageIcon = "Error";
-                    StatusMessageText = App.API.ErrorMessage;
+                    StatusMessageText = _service.Lang(App.API.ErrorMessage);
 
 					//Hide error message after 4 seconds
 					Timer loginErrorDisplay = new Timer(4000);
