@@ -574,11 +574,14 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
-        public void ACampaignAttachmentIsDownloadedAndOneOfAnotherCampaignIsRefused()
+        public void ACampaignAttachmentIsDownloadedIntoTheCampaignsFolderAndOneOfAnotherCampaignIsRefused()
         {
             SignIn(api);
+            // the folder the campaign window's "open downloads" link opens
+            string target = FolderManager.Instance.DownLoadDirectory + String.Format("{0}\\", 1) + "price-list.txt";
+            if (File.Exists(target)) File.Delete(target);
             Assert.True(Wait<bool>(cb => api.DownloadCampaignAttachment(1, 1, "price-list.txt", cb)));
-            Assert.StartsWith("Spring offers", File.ReadAllText(FolderManager.Instance.DownLoadDirectory + "price-list.txt"));
+            Assert.StartsWith("Spring offers", File.ReadAllText(target));
             Assert.False(Wait<bool>(cb => api.DownloadCampaignAttachment(1, 2, "price-list.txt", cb)));
         }
 
