@@ -1216,6 +1216,22 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 CleanUp();
             }
 
+            WaitForUploads();
+
+            App.API.LogoutInitiated = true;
+
+            base.Mediator.NotifyColleagues<bool>("Sovellus on sulkeutumassa!", true);
+            LogoutAndDestroy();
+
+            return false;
+        }
+
+        /// <summary>
+        /// Before the logout: the upload dialogs stay open while rows wait in the queues, whose
+        /// rows the server takes only with the session's api key.
+        /// </summary>
+        private void WaitForUploads()
+        {
             if (App.API.RequestQueue.getTasksWaitingForUpload() > 0)
             {
                 _service.OpenAsDialog(ZENTATROWindow.UploadTasks);
@@ -1225,13 +1241,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 _service.OpenAsDialog(ZENTATROWindow.UploadTimeTrack);
             }
-
-            App.API.LogoutInitiated = true;
-
-            base.Mediator.NotifyColleagues<bool>("Sovellus on sulkeutumassa!", true);
-            LogoutAndDestroy();
-
-            return false;
         }
 
         public bool ConfirmCloseWindow()

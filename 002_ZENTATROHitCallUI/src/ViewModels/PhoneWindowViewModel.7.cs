@@ -701,7 +701,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         #region Session
 
         /// <summary>
-        /// Logs the user out and returns to the login window; unsaved changes are confirmed first.
+        /// Logs the user out and returns to the login window; unsaved changes are confirmed first
+        /// and queued uploads are waited for, as at closing.
         /// </summary>
         private void DoLogout()
         {
@@ -709,6 +710,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 return;
             }
+
+            WaitForUploads();
 
             Log.Instance.WriteLog("USER LOGGING OUT");
             App.API.LogoutInitiated = true;
