@@ -579,7 +579,7 @@ namespace ZENTATRO.HitCall.Tests
         {
             SignIn(api);
             // the folder the campaign window's "open downloads" link opens
-            string target = FolderManager.Instance.DownLoadDirectory + String.Format("{0}\\", 1) + "price-list.txt";
+            string target = FolderManager.Instance.DownLoadDirectory + "1\\price-list.txt";
             if (File.Exists(target)) File.Delete(target);
             Assert.True(Wait<bool>(cb => api.DownloadCampaignAttachment(1, 1, "price-list.txt", cb)));
             Assert.StartsWith("Spring offers", File.ReadAllText(target));
