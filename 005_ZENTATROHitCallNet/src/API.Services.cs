@@ -311,8 +311,8 @@ namespace ZENTATRO.HitCall.Net
         /// <summary>Downloads a campaign's attachment into the campaign's folder in the download folder, the one the campaign window opens; false when the server does not allow it.</summary>
         public async void DownloadCampaignAttachment(int attachmentId, int campaignId, string fileName, Action<bool> callback)
         {
-            string targetDir = FolderManager.Instance.DownLoadDirectory + String.Format("{0}\\", campaignId.ToString());
-            if (!System.IO.Directory.Exists(targetDir)) System.IO.Directory.CreateDirectory(targetDir);
+            string targetDir = FolderManager.Instance.DownLoadDirectory + campaignId + "\\";
+            System.IO.Directory.CreateDirectory(targetDir);
             callback(await Download(APIServer.Url + "download_campaign_attachment/", WithKey(new JObject { { "attachment_id", attachmentId }, { "campaign_id", campaignId } }),
                 targetDir + System.IO.Path.GetFileName(fileName)));
         }
