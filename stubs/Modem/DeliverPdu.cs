@@ -73,7 +73,7 @@ namespace Modem
             if (header != null)
                 septets.AddRange(new int[7]);
             foreach (char c in text)
-                septets.Add(Gsm7.IndexOf(c) >= 0 ? Gsm7.IndexOf(c) : '?');
+                septets.Add(Gsm7.IndexOf(c));
             byte[] packed = new byte[(septets.Count * 7 + 7) / 8];
             for (int i = 0; i < septets.Count; i++)
             {
