@@ -59,6 +59,7 @@ namespace ZENTATRO.HitCall.Updater
             }
             catch (Exception)
             {
+                StartMainApp(mainApp_startup_path);
             }
         }
 

@@ -55,6 +55,19 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
+        public void AnInstallerThatCannotStartStillStartsTheAppAgain()
+        {
+            File.Delete(Installer);
+            using (var running = Process.Start("sleep", "60"))
+            {
+                RunUpdater(running.Id);
+
+                Assert.True(running.WaitForExit(5000));
+                Assert.True(File.Exists(Path.Combine(dir, "app-started")));
+            }
+        }
+
+        [Fact]
         public void AProcessIdThatNoLongerExistsDeletesTheInstallerAndStartsTheApp()
         {
             int gone;
