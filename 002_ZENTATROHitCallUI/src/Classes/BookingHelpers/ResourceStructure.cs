@@ -158,7 +158,7 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 int timeLimitsStart = timeLimits.StartHour*60;
 
                 // compute how many columns starting day booking occupies
-                int endColumns = (int)Math.Abs(timeLimitsEnd- startSum)/30;
+                int endColumns = Math.Max(0, timeLimitsEnd - startSum)/30;
 
                 // compute how many columns ending day booking occupies
                 int startColumns = 0;
@@ -197,11 +197,13 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
             // because then the day opens at hh:30.
             if (start.Hour < startHour || (!timeLimits.StartHourIsFull && start.Hour == startHour && start.Minute < 30))
             {
-                // Moves only the hour; the minutes stay, and a zero minute is then raised to :30
-                // for a half-hour start.
+                // Moves the hour to the start hour; a full start hour drops the minutes, and a
+                // zero minute is raised to :30 for a half-hour start.
                 start = start.AddHours(startHour - start.Hour);
 
-                if (!timeLimits.StartHourIsFull && start.Minute == 0)
+                if (timeLimits.StartHourIsFull)
+                    start = start.AddMinutes(-start.Minute);
+                else if (start.Minute == 0)
                     start = start.AddMinutes(30);
             }
             return start;
@@ -575,11 +577,11 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// <returns>Column index</returns>
         private int GetWeekStartColumnWithinDay(DateTime starttime, BookingTimeLimits timeLimits, int columnWidth)
         {
-            // Rounded up like the duration start; times before or at the start hour add no offset.
+            // Rounded up like the duration start; times before the start hour add no offset.
             DateTime start = _bookingHelper.RoundTimes(starttime, true);
             int startsFromColumns = 0;
 
-            if (start.Hour > timeLimits.StartHour)
+            if (start.Hour >= timeLimits.StartHour)
             {
                 // A minute above zero after rounding means a :30 start, one extra half-hour
                 // column.
