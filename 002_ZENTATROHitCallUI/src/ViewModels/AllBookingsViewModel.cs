@@ -1170,7 +1170,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     if (CalendarType == BookingCalendarType.Normal)
                     {
                         StartDate.DateValue = startDate;
-                        StartDate.DateTimeHourValue = _timeHelper.GetEndHourString();
+                        StartDate.DateTimeHourValue = _timeHelper.GetStartHourString();
 
                         EndDate.DateValue = endDate;
                         int endHour = _timeHelper.EndHour;
@@ -1834,9 +1834,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 verifyActive = true;
                 UpdateTimesAndBlackOuts();
             });
+            // verifyEvent is a ManualResetEvent, so it is reset before each verification starts.
+            verifyEvent.Reset();
             verifyThread.Start();
-            // verifyEvent is a ManualResetEvent and is never reset here, so once it has been set,
-            // later calls return immediately without waiting.
             bool state = verifyEvent.WaitOne(5000);
             verifyActive = false;
             VerifyResults result = VerifyResults.Timeout;
