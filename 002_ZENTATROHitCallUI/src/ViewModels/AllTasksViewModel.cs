@@ -1454,11 +1454,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             RedialTasksView.CurrentChanged += new EventHandler(RedialTasksView_CurrentChanged);
             RedialTasksView.Filter = FilterRedialsByCampaignAndType;
 
-            int callRequestInterval = 5;
-            int.TryParse(App.Settings.Get("call_request_interval"), out callRequestInterval);
+            int callRequestInterval;
+            if (!int.TryParse(App.Settings.Get("call_request_interval"), out callRequestInterval))
+            {
+                callRequestInterval = 5;
+            }
             // The setting is read in minutes and converted to milliseconds; 5 gives 5*1000*60 =
-            // 300000. If parsing fails, TryParse writes 0, and a Timer with interval 0 throws, so
-            // the setting must hold a positive number.
+            // 300000. If parsing fails, the default of 5 is kept. A Timer with interval 0 throws,
+            // so the setting must hold a positive number.
             _checkIncomingCallRequestsTimer = new Timer(callRequestInterval * 1000 * 60);
             _checkIncomingCallRequestsTimer.Elapsed += new ElapsedEventHandler(CheckIncomingCallRequestsTimer_Elapsed);
             _checkIncomingCallRequestsTimer.Start();
@@ -1971,7 +1974,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         
         private void CheckIncomingCallRequestsTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            ShowPopupIfUpcomingRedials(true, true);
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                ShowPopupIfUpcomingRedials(true, true);
+            }));
         }
 
         public void ShowPopupIfUpcomingRedials(bool checkSetting = true, bool updateIfOpen = false)
@@ -2179,10 +2185,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 SetContactListText(ListTextType.Loading);
                 SetRedialListText(ListTextType.Loading);
 
+                TaskList loadedTasks = null;
                 Thread cacheThread = new Thread(() =>
                 {
-                    _cachedTasks.Clear();
-                    _cachedTasks = (TaskList)cacheControl.LoadList(_cachedTasks, new object[] { _campaign.Id, App.API.Key });
+                    loadedTasks = (TaskList)cacheControl.LoadList(new TaskList(), new object[] { _campaign.Id, App.API.Key });
                 });
                 cacheThread.Start();
 
@@ -2215,9 +2221,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     App.API.GetTasks(_campaign.Id, "all", fromAllCampaigns, showPublic, includePublic, (activeTasks, redialTasks, error) =>
                     {
-                        // Waits at most 2 seconds for the cache load. On timeout _cachedTasks may
-                        // still be partly filled when it is used as the fallback below.
-                        cacheThread.Join(2000);
+                        // Waits at most 2 seconds for the cache load. On timeout the cached list
+                        // is left empty, so it is not used as the fallback below.
+                        _cachedTasks = cacheThread.Join(2000) ? loadedTasks : new TaskList();
                         SetContactListText(ListTextType.Empty);
                         SetRedialListText(ListTextType.Empty);
 
@@ -2417,10 +2423,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 Log.Instance.WriteLog("LOAD ACTIVE TASKS");
                 SetContactListText(ListTextType.Loading);
 
+                TaskList loadedTasks = null;
                 Thread cacheThread = new Thread(() =>
                 {
-                    _cachedTasks.Clear();
-                    _cachedTasks = (TaskList)cacheControl.LoadList(_cachedTasks, new object[] { _campaign.Id, App.API.Key });
+                    loadedTasks = (TaskList)cacheControl.LoadList(new TaskList(), new object[] { _campaign.Id, App.API.Key });
                 });
                 cacheThread.Start();
 
@@ -2441,7 +2447,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     App.API.GetTasks(_campaign.Id, "active", fromAllCampaigns, showPublic, includePublic, (activeTasks, redialTasks, error) =>
                     {
-                        cacheThread.Join(2000);
+                        // As in getAllTasks, a cache load that takes over 2 seconds is left out.
+                        _cachedTasks = cacheThread.Join(2000) ? loadedTasks : new TaskList();
                         SetContactListText(ListTextType.Empty);
 
                         if (error == null)
