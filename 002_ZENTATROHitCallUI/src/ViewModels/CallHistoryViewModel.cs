@@ -318,8 +318,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// <summary>
         /// Runs on whichever thread the request queue raises the event on. Only "save_task/"
         /// results with a non-negative inserted id are handled. Work on _calls is sent
-        /// synchronously to the UI dispatcher. The update of related items then moves to a new
-        /// background thread, so the dispatcher is not held while those cache writes run.
+        /// synchronously to the UI dispatcher. The update of related items is then queued on the
+        /// dispatcher, so it runs after this work and touches _calls only on the UI thread.
         /// </summary>
         private void RequestQueue_RequestProcessed(object sender, RequestQueueItemProcessedEventArgs e)
         {
@@ -357,13 +357,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     if (updatedItem != null)
                     {
-                        new Thread(() =>
-                        {
-                            // Marked as background so it does not keep the process alive on exit.
-                            Thread.CurrentThread.IsBackground = true;
-                            UpdateRelativeItems(updatedItem, newItem);
-                        })
-                        .Start();
+                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => UpdateRelativeItems(updatedItem, newItem)));
                     }
 
                     Log.Instance.WriteLog("Call history updated");
