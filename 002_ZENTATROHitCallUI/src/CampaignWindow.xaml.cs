@@ -24,9 +24,22 @@ namespace ZENTATRO.HitCall.UI
             _fileDownloading = false;
             this.DataContext = _vm;
             InitializeComponent();
+            AddAttachmentLinks();
 
-            
+            // A change of the active campaign while the window is open replaces the links; the
+            // description stays first.
+            _vm.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "CampaignAttachments")
+                {
+                    infoContainer.Children.RemoveRange(1, infoContainer.Children.Count - 1);
+                    AddAttachmentLinks();
+                }
+            };
+        }
 
+        private void AddAttachmentLinks()
+        {
             // Attachment links are built in code after InitializeComponent, because infoContainer
             // only exists once the XAML is loaded.
             CampaignAttachment[] attachments = _vm.CampaignAttachments;

@@ -62,8 +62,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             this._service = service;
             this._campaign = cmpg;
 
-            // The message key must match the sender's string exactly; only description and name
-            // are re-raised, so bindings to the id or attachments keep showing the first campaign.
+            // The message key must match the sender's string exactly; the window rebuilds its
+            // attachment links when CampaignAttachments is raised.
             this.Mediator.Register("Aktiivinen kampanja vaihdettiin.", new Action<List<object>>(parameters =>
             {
                 // A payload that is not a Campaign leaves the field null, and the getters above
@@ -71,6 +71,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 this._campaign = parameters[0] as Campaign;
                 this.OnPropertyChanged("CampaignDescription");
                 this.OnPropertyChanged("CampaignName");
+                this.OnPropertyChanged("CampaignAttachments");
             }));
         }
         public void Close()
