@@ -402,9 +402,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             if (Type == FieldType.DATETIME)
             {
-                // Date-time fields are compared only by hour and minute; a changed date with the
-                // same time counts as unchanged.
-                return (_datetimehourOriginal != DateTimeHourValue) || (_datetimeminuteOriginal != DateTimeMinuteValue);
+                // Date-time fields are compared by date, hour and minute.
+                return (this._valueOriginal != this.Value) || (_datetimehourOriginal != DateTimeHourValue) || (_datetimeminuteOriginal != DateTimeMinuteValue);
             }
 
             if (this._valueOriginal != this.Value)
@@ -792,9 +791,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     this.DateTimeHourValue = datetimesplit[1].Split(':')[0];
                     // Minutes are rounded to the nearest 5 to match the minute picker: 12 gives 10
-                    // and 13 gives 15; 58 rounds to 60 and becomes "00" without moving the hour.
+                    // and 13 gives 15; 58 rounds to 60 and is kept at "55" within the same hour.
                     int value = (int)Math.Round(int.Parse(datetimesplit[1].Split(':')[1]) / 5.0) * 5;
-                    this.DateTimeMinuteValue = value < 60 ? value.ToString().PadLeft(2, '0') : "00";
+                    this.DateTimeMinuteValue = value < 60 ? value.ToString().PadLeft(2, '0') : "55";
 
                 }
                 else
