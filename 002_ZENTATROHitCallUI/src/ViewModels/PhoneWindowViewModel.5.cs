@@ -81,10 +81,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			{
 				int timesFetched = 40;
 				Contact contact = null;
-				// In offline mode the counter is ignored, so the loop ends only once the local
-				// database returns a contact. Online it tries at most 40 times, and each try
-				// starts a contact search.
-				while ((timesFetched > 0 || offlineMode) && contact == null)
+				// The loop tries at most 40 times. Online each try starts a contact search.
+				while (timesFetched > 0 && contact == null)
 				{
 					timesFetched--;
 					if (e.PhoneNumber != null)
@@ -161,9 +159,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 					contact = SetIncomingCallPhoneNumber(e.PhoneNumber, contact);
 				}
 
-				// Reuses the history row for this request id if one exists. DateAdded and
-				// PhoneNumber are overwritten either way.
-				_incomingCallItem = App.Database.LoadFirstByField<CallHistoryItem>("request_id", e.RequestID.ToString());
+				// Reuses the history row for this request id if the call carries one and the row
+				// exists. DateAdded and PhoneNumber are overwritten either way.
+				_incomingCallItem = object.Equals(e.RequestID, new PhoneIncomingCallEventArgs().RequestID) ? null : App.Database.LoadFirstByField<CallHistoryItem>("request_id", e.RequestID.ToString());
 				if (_incomingCallItem == null)
 				{
 					_incomingCallItem = new CallHistoryItem();
@@ -395,8 +393,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			try
 			{
 				// GetAnsweredStatus also stores the audio file and its creation time on
-				// _taskPhoneCall as a side effect. Here that happens after AudioFileCreated has
-				// already been read for DateTime.
+				// _taskPhoneCall as a side effect. It is called before AudioFileCreated is read
+				// for DateTime.
+				var answered = GetAnsweredStatus(e);
 				var b = new
 				{
 					ApiKey = App.API.Key,
@@ -407,7 +406,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 					CallEndTime = _taskPhoneCall.CallEndTime,
 					CallDuration = _taskPhoneCall.CallDuration,
 					OnlineDuration = _taskPhoneCall.OnlineDuration,
-					Answered = GetAnsweredStatus(e).ToString(),
+					Answered = answered.ToString(),
 					IsIncoming = _taskPhoneCall.IsIncoming ? 1 : 0
 				};
 				JObject metadata = JObject.FromObject(b);
