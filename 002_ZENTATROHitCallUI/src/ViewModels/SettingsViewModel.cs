@@ -39,9 +39,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             get
             {
                 int ret = 5; // Default value to return if "call_request_interval" setting not found -- 5 seconds
-                // TryParse writes 0 when it fails, so a missing or bad value gives 0, not 5. The 5
-                // stays only when _settings is null.
-                if (_settings != null) Int32.TryParse(_settings.Get("call_request_interval"), out ret);
+                if (_settings != null && !Int32.TryParse(_settings.Get("call_request_interval"), out ret)) ret = 5;
 
                 return ret;
             }
@@ -1526,15 +1524,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         }
 
         /// <summary>
-        /// TryParse sets the output to 0 on failure, so a missing or invalid value gives 0
-        /// (silent), not DEFAULT_VOLUME. Only values outside 0..1 are reset to the default.
+        /// A missing or invalid value, or a value outside 0..1, gives DEFAULT_VOLUME.
         /// </summary>
         private float GetNotificationVolume()
         {
             string volume = _settings.Get("notification_volume");
             float volumeLevel = RingtonePlayer.DEFAULT_VOLUME;
-            float.TryParse(volume, out volumeLevel);
-            if (volumeLevel > 1.0F || volumeLevel < 0.0F)
+            if (!float.TryParse(volume, out volumeLevel) || volumeLevel > 1.0F || volumeLevel < 0.0F)
             {
                 volumeLevel = RingtonePlayer.DEFAULT_VOLUME; // Default volume
             }
@@ -1542,15 +1538,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         }
 
         /// <summary>
-        /// Same rules as GetNotificationVolume: unparsable text gives 0, and values out of range
-        /// give DEFAULT_VOLUME.
+        /// Same rules as GetNotificationVolume: unparsable text and values out of range give
+        /// DEFAULT_VOLUME.
         /// </summary>
         private float GetRingtoneVolume()
         {
             string volume = _settings.Get("ringtone_volume");
             float volumeLevel = RingtonePlayer.DEFAULT_VOLUME;
-            float.TryParse(volume, out volumeLevel);
-            if (volumeLevel > 1.0F || volumeLevel < 0.0F)
+            if (!float.TryParse(volume, out volumeLevel) || volumeLevel > 1.0F || volumeLevel < 0.0F)
             {
                 volumeLevel = RingtonePlayer.DEFAULT_VOLUME; // Default volume
             }
