@@ -2537,7 +2537,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 // Notes are shown when the campaign does not hide them, or when the caller passes
                 // ignoreHideNotes.
-                if (ignoreHideNotes || !Campaign.HideContactNotes)
+                if (ignoreHideNotes || Campaign == null || !Campaign.HideContactNotes)
                 {
                     foreach (var note in _task.Notes)
                     {
