@@ -393,6 +393,7 @@ namespace ZENTATRO.HitCall.UI.Views
                     if (_selectedTimes.Contains(sender))
                     {
                         _selectedTimes.Remove(_last);
+                        ((ListBoxItem)_last).IsSelected = false;
                     }
                     else
                     {
