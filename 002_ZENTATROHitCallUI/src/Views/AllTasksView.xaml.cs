@@ -126,7 +126,7 @@ namespace ZENTATRO.HitCall.UI.Views
                     if (foundColumn != null)
                     {
                         DataGridColumn foundDataGridColumn = dataGridTasks.Columns.FirstOrDefault(x =>
-                            x.SortMemberPath.ToLower().Equals(foundColumn.RealName.ToLower()));
+                            GetColumnRealName(x).Equals(foundColumn.RealName.ToLower()));
                         if (foundDataGridColumn != null)
                         {
                             SetColumnIndexIfNecessary(foundDataGridColumn, foundColumn, startColumns);
@@ -214,7 +214,7 @@ namespace ZENTATRO.HitCall.UI.Views
                     if (foundColumn != null)
                     {
                         DataGridColumn foundDataGridColumn = dataGridCallRequests.Columns.FirstOrDefault(x =>
-                            x.SortMemberPath.ToLower().Equals(foundColumn.RealName.ToLower()));
+                            GetColumnRealName(x).Equals(foundColumn.RealName.ToLower()));
                         if (foundDataGridColumn != null)
                         {
                             SetColumnIndexIfNecessary(foundDataGridColumn, foundColumn, startColumns);
@@ -264,11 +264,20 @@ namespace ZENTATRO.HitCall.UI.Views
             var displayIndex = 1;
             foreach (var res in item)
             {
-                dic.Add(displayIndex, res.SortMemberPath.ToLower());
+                dic.Add(displayIndex, GetColumnRealName(res));
                 displayIndex++;
             }
 
             _vm.SaveCurrentListColumns(type, dic);
+        }
+
+        private static string GetColumnRealName(DataGridColumn column)
+        {
+            var boundColumn = column as DataGridBoundColumn;
+            var binding = boundColumn != null ? boundColumn.Binding as Binding : null;
+            if (binding != null && binding.Path != null && !string.IsNullOrEmpty(binding.Path.Path))
+                return binding.Path.Path.ToLower();
+            return column.SortMemberPath.ToLower();
         }
 
         private DataGridTemplateColumn CreateDialAfterColumn(DataGridColumn oldColumn)
@@ -339,6 +348,8 @@ namespace ZENTATRO.HitCall.UI.Views
         {
             try
             {
+                if (e.Uri.Scheme != Uri.UriSchemeHttp && e.Uri.Scheme != Uri.UriSchemeHttps)
+                    return;
                 Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
                 e.Handled = true;
             }
