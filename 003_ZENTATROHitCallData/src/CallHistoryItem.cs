@@ -708,7 +708,8 @@ namespace ZENTATRO.HitCall.Data
 
             if (btok != null && btok.HasValues)
             {
-                JObject breq = btok[bookingfieldType].Value<JObject>();
+                JToken ftok = btok[bookingfieldType];
+                JObject breq = (ftok != null ? ftok.Value<JObject>() : null);
 
                 if (breq != null && breq.HasValues)
                 {
