@@ -318,7 +318,7 @@ namespace ZENTATRO.HitCall.Database {
                 catch
                 {
                     try { this.EndTransaction(); }
-                    catch { }
+                    catch { sqliteConnection.Close(); }
                     return;
                 }
             }
