@@ -25,7 +25,7 @@ namespace ZENTATRO.HitCall.Tests
 
         void RunUpdater(int processId)
         {
-            var updater = Path.Combine(TestEnvironment.RepositoryRoot, "001_ZENTATROHitCallUpdater", "bin",
+            var updater = Path.Combine(TestEnvironment.RepositoryRoot, "ZENTATRO.HitCall.Updater", "bin",
                 TestEnvironment.Configuration, "net10.0", "ZENTATRO.HitCall.Updater.dll");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true };
             foreach (var arg in new[] { updater, processId.ToString(), App, Installer })
