@@ -64,7 +64,7 @@ namespace ZENTATRO.HitCall.Data
             activities = new List<Activity>();
         }
 
-        public static ApplicationActivity InitalizeApplicationActivity(IApplicationActivity worker)
+        public static ApplicationActivity InitializeApplicationActivity(IApplicationActivity worker)
         {
             // Each call replaces the previous instance and drops its tracked activities.
             instance = new ApplicationActivity(worker);
@@ -75,7 +75,7 @@ namespace ZENTATRO.HitCall.Data
 		{
 			get
 			{		
-				// Instance must not be read before InitalizeApplicationActivity has run.
+				// Instance must not be read before InitializeApplicationActivity has run.
 				if (instance == null) throw new Exception("Not initalized!");
 				
 				return instance;

@@ -66,7 +66,7 @@ namespace ZENTATRO.HitCall.Data
 
             // Only public instance properties are found; a public field or an unmatched name gives
             // null. A null obj throws.
-            PropertyInfo propInfo = obj.GetType().GetProperty(ToCamelCase(field));
+            PropertyInfo propInfo = obj.GetType().GetProperty(ToPascalCase(field));
             if (propInfo != null)
             {
                 value = propInfo.GetValue(obj, null);
@@ -76,7 +76,7 @@ namespace ZENTATRO.HitCall.Data
 
         public static object SetFieldValue(string field, object value, object obj)
         {
-            PropertyInfo propInfo = obj.GetType().GetProperty(ToCamelCase(field));
+            PropertyInfo propInfo = obj.GetType().GetProperty(ToPascalCase(field));
             if (propInfo != null)
             {
                 // The value must be assignable to the property type or SetValue throws; an
@@ -137,7 +137,7 @@ namespace ZENTATRO.HitCall.Data
         /// </summary>
         /// <param name="mText">String to be converted</param>
         /// <returns>Converted string</returns>
-        public static string ToCamelCase(string mText)
+        public static string ToPascalCase(string mText)
         {
             string mResult = "";
             try

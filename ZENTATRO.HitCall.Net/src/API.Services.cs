@@ -240,7 +240,7 @@ namespace ZENTATRO.HitCall.Net
                 { "apikey", Key }, { "description", description }, { "client_version", clientVersion }, { "modem_model", modemModel },
                 { "settings", settings }, { "imei", imei }, { "from_startup_popup", fromStartupPopup ? "1" : "0" }, { "log", Log.Instance.ReadLog() }
             };
-            callback(ErrorOf(SendFile("send_application_log/", fields, includeDatabase ? SQLiteDatabase.GetDatabaseDirectory() : null)) == null);
+            callback(ErrorOf(SendFile("send_application_log/", fields, includeDatabase ? SQLiteDatabase.GetDatabasePath() : null)) == null);
         }
 
         /// <summary>

@@ -204,7 +204,7 @@ namespace ZENTATRO.HitCall.Net
         /// Downloads the installer into the download folder and calls back with its local path,
         /// or null when it could not be had.
         /// </summary>
-        public async void DownloadNewestVersio(string installerPath, string newVersionNumber, Action<string> callback)
+        public async void DownloadNewestVersion(string installerPath, string newVersionNumber, Action<string> callback)
         {
             string localPath = null;
             try
@@ -413,7 +413,7 @@ namespace ZENTATRO.HitCall.Net
         }
 
         /// <summary>Always calls back: with the updated task, or null when it was not updated.</summary>
-        public async void UpdataContactAndTask(JObject data, Action<Task> callback)
+        public async void UpdateContactAndTask(JObject data, Action<Task> callback)
         {
             JObject response = await Post("update_contact_and_task/", data);
             callback(ErrorOf(response) == null ? JsonConvert.DeserializeObject<Task>(response["task"].ToString()) : null);

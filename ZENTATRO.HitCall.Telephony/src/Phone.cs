@@ -400,7 +400,7 @@ namespace ZENTATRO.HitCall.Telephony
         /// <summary>
         /// Toggles the mute of the phone's output; false when it cannot.
         /// </summary>
-        public bool setMute()
+        public bool ToggleMute()
         {
             try
             {

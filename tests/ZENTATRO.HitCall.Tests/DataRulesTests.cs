@@ -49,7 +49,7 @@ namespace ZENTATRO.HitCall.Tests
                 new Field { Name = "town", Value = "contact:town" }
             };
 
-            Assert.Equal("Contact1Phone", Utils.ToCamelCase("contact_1_phone"));
+            Assert.Equal("Contact1Phone", Utils.ToPascalCase("contact_1_phone"));
             Assert.Equal("040 1", Utils.GetFieldValue(contact, "contact_1_phone"));
             Utils.SetFieldValue("extra_varchar_1", "x", contact);
             Assert.Equal("x", contact.ExtraVarchar1);

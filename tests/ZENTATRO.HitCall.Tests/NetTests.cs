@@ -81,7 +81,7 @@ namespace ZENTATRO.HitCall.Tests
             Assert.Equal("2.1.0", check.version);
             Assert.True(check.validDate);
 
-            string local = Wait<string>(cb => api.DownloadNewestVersio(check.path, check.version, cb));
+            string local = Wait<string>(cb => api.DownloadNewestVersion(check.path, check.version, cb));
             Assert.StartsWith(FolderManager.Instance.DownLoadDirectory, local);
             Assert.Equal("HitCall installer 1.0.0 (stand-in)", File.ReadAllText(local));
 
@@ -315,12 +315,12 @@ namespace ZENTATRO.HitCall.Tests
                 apikey = api.Key, task_id = 5002, campaign_id = 1,
                 contact = new { town = "Vantaa" }, redial = new { dial_after = "2024-05-07 09:00:00", comment = "After lunch", is_personal = 1 }
             });
-            DataTask updated = Wait<DataTask>(cb => api.UpdataContactAndTask(data, cb));
+            DataTask updated = Wait<DataTask>(cb => api.UpdateContactAndTask(data, cb));
             Assert.Equal("Vantaa", updated.Contact.Town);
             Assert.Equal(new DateTime(2024, 5, 7, 9, 0, 0), updated.DialAfter);
 
             data["task_id"] = 9999;
-            Assert.Null(Wait<DataTask>(cb => api.UpdataContactAndTask(data, cb)));
+            Assert.Null(Wait<DataTask>(cb => api.UpdateContactAndTask(data, cb)));
         }
 
         [Fact]
@@ -508,7 +508,7 @@ namespace ZENTATRO.HitCall.Tests
             api.Key = user.ApiKey;
             api.createQueues();
             api.TimetrackRequestQueue.RetryInterval = 100;
-            ApplicationActivity.InitalizeApplicationActivity(user);
+            ApplicationActivity.InitializeApplicationActivity(user);
 
             Activity call = user.OutgoingCall();
             ApplicationActivity.Instance.Start(call);

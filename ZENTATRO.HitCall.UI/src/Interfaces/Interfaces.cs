@@ -38,7 +38,7 @@ namespace ZENTATRO.HitCall.UI.Interfaces
         /// The returned Campaign is the result; callers should use it rather than assume the
         /// argument was changed in place.
         /// </summary>
-        Campaign SetCampaingExternalData(Campaign campaign);
+        Campaign SetCampaignExternalData(Campaign campaign);
 
         Campaign SetCampaignExternalProducts(Campaign campaign);
 

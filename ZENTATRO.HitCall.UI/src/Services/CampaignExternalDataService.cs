@@ -209,7 +209,7 @@ namespace ZENTATRO.HitCall.UI.Services
         /// Without an access token or storage the campaign comes back unchanged, keeping its own
         /// statuses, users, products and resources.
         /// </summary>
-        public Campaign SetCampaingExternalData(Campaign campaign)
+        public Campaign SetCampaignExternalData(Campaign campaign)
         {
             if (!string.IsNullOrEmpty(_user.AccessToken))
             {

@@ -376,7 +376,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 				if (has_new_version)
 				{
-					App.API.DownloadNewestVersio(installer_path, new_version_number, (data) =>
+					App.API.DownloadNewestVersion(installer_path, new_version_number, (data) =>
 					{
                         _pathToUpdater = data;
                         IsUpdateAvailable = true;
@@ -495,7 +495,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			Application.Current.Dispatcher.Invoke(
 			(Action)(() =>
 			{
-				ApplicationActivity.InitalizeApplicationActivity(u);
+				ApplicationActivity.InitializeApplicationActivity(u);
                 
                 if (status)
                 {

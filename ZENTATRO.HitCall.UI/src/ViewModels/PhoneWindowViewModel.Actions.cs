@@ -462,7 +462,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             if (_externalDataService != null && campaign != null)
             {
-                _externalDataService.SetCampaingExternalData(campaign);
+                _externalDataService.SetCampaignExternalData(campaign);
             }
         }
 

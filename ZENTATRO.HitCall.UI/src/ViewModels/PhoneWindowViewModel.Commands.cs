@@ -928,7 +928,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             // A false return means mute could not be applied, and the audio-device dialog is
             // opened.
-            bool isMuted = App.Phone.setMute();
+            bool isMuted = App.Phone.ToggleMute();
 
             if (!isMuted)
             {

@@ -1608,7 +1608,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             }
 
             // callback must not be null. It is invoked without a null check.
-            App.API.UpdataContactAndTask(data, (updatedTask) =>
+            App.API.UpdateContactAndTask(data, (updatedTask) =>
             {
                 callback.Invoke(updatedTask);
             });

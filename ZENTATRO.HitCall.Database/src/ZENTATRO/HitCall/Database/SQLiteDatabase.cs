@@ -38,7 +38,7 @@ namespace ZENTATRO.HitCall.Database {
         /// <summary>
         /// Returns the database file path.
         /// </summary>
-        public static string GetDatabaseDirectory()
+        public static string GetDatabasePath()
         {
             string d = FolderManager.Instance.ApplicationDataFolder + DATABASE_NAME;
 
@@ -52,7 +52,7 @@ namespace ZENTATRO.HitCall.Database {
         public SQLiteDatabase()
         {
             this.lockThis = new Object();
-            Connect(GetDatabaseDirectory());
+            Connect(GetDatabasePath());
         }
 
         /// <summary>
