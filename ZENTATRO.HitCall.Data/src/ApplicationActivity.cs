@@ -30,11 +30,11 @@ namespace ZENTATRO.HitCall.Data
         /// Takes the start time from the stored activity of the same state and closes this one now;
         /// with a different state nothing changes.
         /// </summary>
-        public Activity Ready(Activity task)
+        public Activity Ready(Activity started)
         {
-            if (task.State == this.State)
+            if (started.State == this.State)
             {
-                StartTime = task.StartTime;
+                StartTime = started.StartTime;
                 EndTime = DateTime.Now;
                 Duration = (int)EndTime.Subtract(StartTime).TotalSeconds;
             }

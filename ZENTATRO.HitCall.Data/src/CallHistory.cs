@@ -29,7 +29,7 @@ namespace ZENTATRO.HitCall.Data
         {
             // Rows are ordered newest first, so equal SavedCallIds on adjacent rows mark
             // duplicates; every later copy is marked unsaved.
-            int lastIndex = -1;
+            int lastSavedCallId = -1;
             // parameters[0] must be the API key; an empty parameter list throws.
             var apiKey = parameters[0];
             DataTable data = db.All("SELECT * FROM call_history WHERE api_key = ? and datetime_start >= ? ORDER BY datetime_start DESC", apiKey, previousDayStr);
@@ -50,10 +50,10 @@ namespace ZENTATRO.HitCall.Data
                                 historyItem.Saved = false;
                             }
                         }
-                        if (historyItem.Call.SavedCallId == lastIndex){
+                        if (historyItem.Call.SavedCallId == lastSavedCallId){
                             historyItem.Saved = false;
                         }
-                        lastIndex = historyItem.Call.SavedCallId;
+                        lastSavedCallId = historyItem.Call.SavedCallId;
                         this.Add(historyItem);
                     }
                 }
@@ -75,13 +75,13 @@ namespace ZENTATRO.HitCall.Data
         {
             try
             {
-                foreach (var x in this.GroupBy(h => new Tuple<int, int>(h.Contact != null ? h.Contact.Id : 0, h.CampaignId)).Select(g => new { Key = g.Key, History = g.ToList() }))
+                foreach (var group in this.GroupBy(h => new Tuple<int, int>(h.Contact != null ? h.Contact.Id : 0, h.CampaignId)).Select(g => new { Key = g.Key, History = g.ToList() }))
                 {
                     int skipCount = 0;
-                    int lastIndex = -1;
-                    foreach (var h in x.History)
+                    int lastSavedCallId = -1;
+                    foreach (var h in group.History)
                     {
-                               if (h.Call.SavedCallId == lastIndex)
+                               if (h.Call.SavedCallId == lastSavedCallId)
                                {
                                    skipCount--;
                                    h.Saved = false;
@@ -90,7 +90,7 @@ namespace ZENTATRO.HitCall.Data
                                {
                                    h.Saved = false;
                                }
-                        lastIndex = h.Call.SavedCallId;
+                        lastSavedCallId = h.Call.SavedCallId;
                         skipCount++;
                     }
                 }

@@ -533,9 +533,9 @@ namespace ZENTATRO.HitCall.Data
                 return;
             }
 
-            object dat = row["outcome_json"];
+            object outcomeJson = row["outcome_json"];
 
-            if (dat == null || dat.ToString().Equals(String.Empty))
+            if (outcomeJson == null || outcomeJson.ToString().Equals(String.Empty))
             {
                 return;
             }
@@ -544,7 +544,7 @@ namespace ZENTATRO.HitCall.Data
 
             try
             {
-                request = JObject.Parse(dat.ToString());
+                request = JObject.Parse(outcomeJson.ToString());
             }
             catch (Exception e)
             {
@@ -770,13 +770,13 @@ namespace ZENTATRO.HitCall.Data
         {
             if (model.Status != null && !String.IsNullOrEmpty(model.Status.Name))
             {
-                JObject tmp;
+                JObject noteJson;
                 // The call-request/offer shape, with datetime and msg keys, needs a non-empty
                 // Call.CallRequestDateTime; otherwise the status/comment shape is used.
                 bool isCallRequestOrOffer = (!String.IsNullOrEmpty(Call.CallRequestDateTime) && Status.IsCallRequestOrOffer(model.Status));
                 if (isCallRequestOrOffer)
                 {
-                    tmp = JObject.FromObject(new
+                    noteJson = JObject.FromObject(new
                     {
                         datetime = Call.CallRequestDateTime,
                         status = model.Status.Name,
@@ -785,7 +785,7 @@ namespace ZENTATRO.HitCall.Data
                 }
                 else
                 {
-                    tmp = JObject.FromObject(new
+                    noteJson = JObject.FromObject(new
                     {
                         status = model.Status.Name,
                         comment = model.Comment
@@ -795,26 +795,26 @@ namespace ZENTATRO.HitCall.Data
                 // Flags the note with "update" when the call was already saved (SavedCallId > 0).
                 if (model.SavedCallId > 0)
                 {
-                    tmp.Add("update", true);
+                    noteJson.Add("update", true);
                 }
 
-                string JsonStr = JsonConvert.SerializeObject(tmp);
-                JsonStr.Trim();
+                string noteText = JsonConvert.SerializeObject(noteJson);
+                noteText.Trim();
 
                 Note _note = null;
                 // RedialCallNote for Add_Call_Request, OfferCallNote for Add_Offer, CallNote for
                 // everything else, including those actions without a request time.
                 if (isCallRequestOrOffer && model.Status.Action == Status.ActionType.Add_Call_Request)
                 {
-                    _note = new Note(JsonStr, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.RedialCallNote);
+                    _note = new Note(noteText, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.RedialCallNote);
                 }
                 else if (isCallRequestOrOffer && model.Status.Action == Status.ActionType.Add_Offer)
                 {
-                    _note = new Note(JsonStr, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.OfferCallNote);
+                    _note = new Note(noteText, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.OfferCallNote);
                 }
                 else
                 {
-                    _note = new Note(JsonStr, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.CallNote);
+                    _note = new Note(noteText, System.DateTime.Now, (ApplicationActivity.Instance.Worker as User).Name, NoteType.CallNote);
                 }
 
                 if (Notes == null)

@@ -276,7 +276,7 @@ namespace ZENTATRO.HitCall.Data
                 if (row != null && row["json"] != null)
                 {
                     string json = row["json"].ToString();
-                    JObject jsonObject = JObject.Parse(row["json"].ToString());
+                    JObject jsonObject = JObject.Parse(json);
                     if (jsonObject["sorted_column"] != null)
                     {
                         return JsonConvert.DeserializeObject<SortColumn>(jsonObject["sorted_column"].ToString());
@@ -304,7 +304,7 @@ namespace ZENTATRO.HitCall.Data
                 if (row != null && row["json"] != null)
                 {
                     string json = row["json"].ToString();
-                    JObject jsonObject = JObject.Parse(row["json"].ToString());
+                    JObject jsonObject = JObject.Parse(json);
                     if (jsonObject[listName] != null)
                     {
                         return JsonConvert.DeserializeObject<Dictionary<int, string>>(jsonObject[listName].ToString());

@@ -10,10 +10,10 @@ namespace ZENTATRO.HitCall.Data
         public ResourceTime Reserve { get; set; }
 
         public OverlappedReserveItem() { }
-        public OverlappedReserveItem(int staringCell, int startingCellSpan, ResourceTime reserve)
+        public OverlappedReserveItem(int startingCell, int cellSpan, ResourceTime reserve)
         {
-            StartingCell = staringCell;
-            CellSpan = startingCellSpan;
+            StartingCell = startingCell;
+            CellSpan = cellSpan;
             Reserve = reserve;
         }
     }

@@ -151,7 +151,7 @@ namespace ZENTATRO.HitCall.Data
         {
             get
             {
-                int discount = Discount;
+                int discount;
                 return !int.TryParse(_saleDiscount, out discount) ? 0 : discount;
             }
             set

@@ -46,11 +46,11 @@ namespace ZENTATRO.HitCall.Data {
             return _settings[key];
         }
 
-        public bool UsingSetting(string setting, string excepted_value)
+        public bool UsingSetting(string setting, string expectedValue)
         {
             // Throws if the key is missing, and NullReferenceException if its stored value is
             // null.
-            return _settings[setting].Equals(excepted_value);
+            return _settings[setting].Equals(expectedValue);
         }
 
         /// <summary>

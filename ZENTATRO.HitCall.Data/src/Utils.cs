@@ -117,19 +117,19 @@ namespace ZENTATRO.HitCall.Data
 
         public static Field GetFieldByName(string name, Field[] search)
         {
-            Field theField = null;
+            Field found = null;
 
             // The loop does not stop on a match, so with repeated names the last one wins; null
             // when none match.
-            foreach (Field tmp in search)
+            foreach (Field field in search)
             {
-                if (name == tmp.Name)
+                if (name == field.Name)
                 {
-                    theField = tmp;
+                    found = field;
                 }
             }
 
-            return theField;
+            return found;
         }
 
         /// <summary>
@@ -474,25 +474,25 @@ namespace ZENTATRO.HitCall.Data
         /// <summary>
         /// Return calculated byte size.
         /// </summary>
-        /// <param name="a">Integer</param>
-        /// <param name="b">Byte formatting, KB or MB.</param>
+        /// <param name="size">Integer</param>
+        /// <param name="unit">Byte formatting, KB or MB.</param>
         /// <returns></returns>
-        public static int ByteFormatSize(int a, string b)
+        public static int ByteFormatSize(int size, string unit)
         {
-            b = b.ToLower();
+            unit = unit.ToLower();
             int rv = 0;
-            switch (b)
+            switch (unit)
             {
                 case ("mb"):
                     {
                         // Unchecked int arithmetic: 2048 MB or more leaves the int range and
                         // wraps. An unknown unit gives 0; the unit is matched case-insensitively.
-                        rv = a * 1024 * 1024;
+                        rv = size * 1024 * 1024;
                         break;
                     }
                 case ("kb"):
                     {
-                        rv = a * 1024;
+                        rv = size * 1024;
                         break;
                     }
             }

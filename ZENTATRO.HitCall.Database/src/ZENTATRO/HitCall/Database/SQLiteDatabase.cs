@@ -343,7 +343,7 @@ namespace ZENTATRO.HitCall.Database {
         {
             lock (lockThis)
             {
-                int out_lastResult = 0;
+                int result = 0;
 
                 while (sqliteConnection.State != ConnectionState.Closed) { Thread.Sleep(100); }
                 sqliteConnection.Open();
@@ -359,12 +359,12 @@ namespace ZENTATRO.HitCall.Database {
 
                 try
                 {
-                    out_lastResult = cmd.ExecuteNonQuery();
+                    result = cmd.ExecuteNonQuery();
                     if (sql.StartsWith("INSERT", StringComparison.CurrentCultureIgnoreCase))
                     {
                         // This must run before Close, because last_insert_rowid is tracked per
                         // open connection.
-                        out_lastResult = this.LastInsertId();
+                        result = this.LastInsertId();
                     }
                     cmd.Dispose();
                     sqliteConnection.Close();
@@ -375,7 +375,7 @@ namespace ZENTATRO.HitCall.Database {
                     sqliteConnection.Close();
                     throw sqle;
                 }
-                return out_lastResult;
+                return result;
             }
         }
 
