@@ -400,11 +400,11 @@ namespace ZENTATRO.HitCall.Telephony
         {
             Log.Instance.WriteLog(String.Format("INSERTING SILENCE - missing {0} byte", audioSync.MissingBytes));
 
-            int silenceToWrite = 0;
-            int maxSilenceToInsert = 24000; // 3seconds
+            int silenceToWrite;
+            int maxSilenceToInsert = 24000; // 1.5 seconds
             if (audioSync.MissingBytes > maxSilenceToInsert)
             {
-                Log.Instance.WriteLog(("SILENCE LIMIT: " + maxSilenceToInsert + " byte").ToString());
+                Log.Instance.WriteLog("SILENCE LIMIT: " + maxSilenceToInsert + " byte");
 
                 silenceToWrite = maxSilenceToInsert;
             }
@@ -484,7 +484,6 @@ namespace ZENTATRO.HitCall.Telephony
 
         public override Boolean CheckAudioDevice()
         {
-            Boolean MicOk = true;
             _isCheckingAudio = true;
             try
             {
@@ -510,7 +509,7 @@ namespace ZENTATRO.HitCall.Telephony
             CheckRecording();
             Log.Instance.WriteLog("Default audio device ok");
             _isCheckingAudio = false;
-            return MicOk;
+            return true;
         }
 
         /// <summary>
@@ -984,47 +983,47 @@ namespace ZENTATRO.HitCall.Telephony
                 // below reports it.
                 String[] statuses = inData.Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (String status in statuses)
+                foreach (String line in statuses)
                 try
                 {
-                    OnDataReceived(new PhoneEventArgs() { Data = status });
+                    OnDataReceived(new PhoneEventArgs() { Data = line });
 
-                    if (status.IndexOf("+CMTI") == 0)
+                    if (line.IndexOf("+CMTI") == 0)
                     {
                         String index = null;
-                        if (status.Contains(',') && ShowSmsMessages)
+                        if (line.Contains(',') && ShowSmsMessages)
                         {
                             // For "+CMTI: mem,index" the second field is the storage index, read
                             // back at once in PDU mode. With SMS display off, the detection event
                             // fires with a null index.
-                            index = status.Split(',')[1].Trim();
+                            index = line.Split(',')[1].Trim();
                             Command("AT+CMGR=" + index);
                         }
                         OnSmsDetected(new PhoneEventArgs() { Data = index });
                     }
-                    if (status.Contains("SMMEMFULL"))
+                    if (line.Contains("SMMEMFULL"))
                     {
-                        Log.Instance.WriteLog(String.Format("SIM MEMORY FULL ({0})", status));
+                        Log.Instance.WriteLog(String.Format("SIM MEMORY FULL ({0})", line));
                     }
 
-                    if (status.IndexOf("+CLCC") == 0)
+                    if (line.IndexOf("+CLCC") == 0)
                     {
                         // While a call is active, any other listed id not yet known is treated as
                         // a new waiting call and announced once; ids are removed again on ^CEND.
                         if (this.activeCallId >= 0)
                         {
-                            int callId = int.Parse(parseCallStatusCommand(status, CallStatusParam.CallID));
+                            int callId = int.Parse(parseCallStatusCommand(line, CallStatusParam.CallID));
                             if (callId != this.activeCallId && !_waitingCalls.ContainsKey(callId))
                             {
-                                Log.Instance.WriteLog("New call with command: " + status);
-                                String phoneNumber = parseCallStatusCommand(status, CallStatusParam.Phonenumber);
+                                Log.Instance.WriteLog("New call with command: " + line);
+                                String phoneNumber = parseCallStatusCommand(line, CallStatusParam.Phonenumber);
                                 _waitingCalls.Add(callId, phoneNumber);
                                 OnIncomingCall(new PhoneIncomingCallEventArgs() { PhoneNumber = phoneNumber });
                             }
                         }
                         else if (this.status != PhoneStatus.Connected)
                         {
-                            String type = parseCallStatusCommand(status, CallStatusParam.CallType);
+                            String type = parseCallStatusCommand(line, CallStatusParam.CallType);
                             if (type == "0") // call active
                             {
                                 if (this.status == PhoneStatus.Idle)
@@ -1041,9 +1040,9 @@ namespace ZENTATRO.HitCall.Telephony
                             }
                             else if (type == "4" && !this.incomingCall) // incoming call
                             {
-                                Log.Instance.WriteLog("Incoming call in CLCC: " + status);
+                                Log.Instance.WriteLog("Incoming call in CLCC: " + line);
                                 this.incomingCall = true;
-                                String phoneNumber = parseCallStatusCommand(status, CallStatusParam.Phonenumber);
+                                String phoneNumber = parseCallStatusCommand(line, CallStatusParam.Phonenumber);
                                 lastPhoneNumber = phoneNumber;
                                 SetStatus(PhoneStatus.Connecting);
                                 OnIncomingCall(new PhoneIncomingCallEventArgs() { PhoneNumber = phoneNumber });
@@ -1051,43 +1050,43 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                     }
 
-                    if (status.IndexOf("Model") == 0)
+                    if (line.IndexOf("Model") == 0)
                     {
                         try
                         {
-                            ModemModel = status.Split(':')[1].Trim();
+                            ModemModel = line.Split(':')[1].Trim();
                         }
                         catch
                         {
-                            Log.Instance.WriteLog(String.Format("Failed to parse modem model ({0})", status));
+                            Log.Instance.WriteLog(String.Format("Failed to parse modem model ({0})", line));
                         }
                     }
 
-                    if(status.IndexOf("^RSSI:") == 0 || status.IndexOf("+CSQ:") == 0)
+                    if(line.IndexOf("^RSSI:") == 0 || line.IndexOf("+CSQ:") == 0)
                     {
                         try
                         {
                             // Both formats carry the signal value as the first field after the
                             // colon. The change event fires on every report; only the log line is
                             // limited to real changes.
-                            Int32 signalLevel = Convert.ToInt32(status.Split(':')[1].Split(',')[0].Trim());
+                            Int32 signalLevel = Convert.ToInt32(line.Split(':')[1].Split(',')[0].Trim());
                             OnSignalLevelChanged(new PhoneEventArgs() { SignalLevel = signalLevel });
                             if (LastSignalLevel != signalLevel)
                             {
                                 LastSignalLevel = signalLevel;
-                                Log.Instance.WriteLog("GSM Signal level changed: " + status);
+                                Log.Instance.WriteLog("GSM Signal level changed: " + line);
                             }
                         }
                         catch
                         {
-                            Log.Instance.WriteLog(String.Format("Failed to parse signal ({0})", status));
+                            Log.Instance.WriteLog(String.Format("Failed to parse signal ({0})", line));
                         }
                     }
 
-                    if (status.IndexOf("^ORIG:") == 0)
+                    if (line.IndexOf("^ORIG:") == 0)
                     {
                         int call_id = 0;
-                        if (int.TryParse(status.Split(':')[1].Split(',')[0].Trim(), out call_id))
+                        if (int.TryParse(line.Split(':')[1].Split(',')[0].Trim(), out call_id))
                         {
                             // An originated call is expected to get id 1; any other id means this
                             // was not the main call, so it is hung up and ended as failed with no
@@ -1103,7 +1102,7 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                     }
 
-                    if (status.IndexOf("RING") == 0)
+                    if (line.IndexOf("RING") == 0)
                     {
                         // RING alone carries no number, so the call list is polled and the +CLCC
                         // handler announces the call.
@@ -1116,41 +1115,41 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                     }
 
-                    if (status.IndexOf("+CSSI:") == 0)
+                    if (line.IndexOf("+CSSI:") == 0)
                     {
-                        String requestedPIN = status.Split(':')[1].Trim();
+                        String ssNotificationCode = line.Split(':')[1].Trim();
                         // Code 3 from the supplementary service notification is taken as a waiting
                         // call.
-                        if (!String.IsNullOrEmpty(requestedPIN) && requestedPIN.Equals("3"))
+                        if (!String.IsNullOrEmpty(ssNotificationCode) && ssNotificationCode.Equals("3"))
                             OnWaitingCallPending();
                     }
 
-                    if (status.IndexOf("^CONF:") == 0)
+                    if (line.IndexOf("^CONF:") == 0)
                     {
                         commandPort.EnableAudio();
-                        Log.Instance.WriteLog(String.Format("{0} Enabling audio", status));
+                        Log.Instance.WriteLog(String.Format("{0} Enabling audio", line));
                     }
 
-                    if (status.IndexOf("^CONN:") == 0)
+                    if (line.IndexOf("^CONN:") == 0)
                     {
-                        Log.Instance.WriteLog(String.Format("CONN received ({0})", status));
+                        Log.Instance.WriteLog(String.Format("CONN received ({0})", line));
 
-                        String data = status.Split(':')[1].Split(',')[0].Trim();
+                        String data = line.Split(':')[1].Split(',')[0].Trim();
                         // Sets the id used for DTMF and for matching ^CEND. A non-numeric field
                         // throws into the handler's catch, before the status changes.
                         activeCallId = int.Parse(data);
                         SetStatus(PhoneStatus.Connected);
                     }
                 
-                    if (status.IndexOf("^CEND:") == 0)
+                    if (line.IndexOf("^CEND:") == 0)
                     {
-                        Log.Instance.WriteLog("Call ended with command: " + status);
-                        int callId = int.Parse(status.Split(':')[1].Split(',')[0].Trim(' ', '"'));
+                        Log.Instance.WriteLog("Call ended with command: " + line);
+                        int callId = int.Parse(line.Split(':')[1].Split(',')[0].Trim(' ', '"'));
                         // Id 1 or the active id ends the main call. Another id is a waiting call
                         // ending, so modem audio is re-enabled for the still-active call.
                         if (callId == 1 || callId == this.activeCallId)
                         {
-                            EndCall(status);
+                            EndCall(line);
                         }
                         else
                         {
@@ -1160,11 +1159,11 @@ namespace ZENTATRO.HitCall.Telephony
                         _waitingCalls.Remove(callId);
                     }
 
-                    if (status.IndexOf("^SYSCFG:") == 0)
+                    if (line.IndexOf("^SYSCFG:") == 0)
                     {
                         try
                         {
-                            int uiMode = int.Parse(status.Split(':')[1].Split(',')[0].Trim(' ', '"'));
+                            int uiMode = int.Parse(line.Split(':')[1].Split(',')[0].Trim(' ', '"'));
                             SystemResponseMode responseMode = SystemResponseMode.NO_SERVICE;
                             // The first SYSCFG field maps 13 to G2 and 14 to G3. Any other value
                             // keeps NO_SERVICE and no event is raised, assuming NO_SERVICE is not
@@ -1184,17 +1183,17 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                         catch
                         {
-                            Log.Instance.WriteLog(String.Format("Failed to parse system info ({0})", status));
+                            Log.Instance.WriteLog(String.Format("Failed to parse system info ({0})", line));
                         }
                     }
 
-                    if (status.IndexOf("^MODE:") == 0)
+                    if (line.IndexOf("^MODE:") == 0)
                     {
                         try
                         {
-                            String[] tmp = status.Split(':')[1].Split(',');
-                            int mode = int.Parse(tmp[0].Trim(' ', '"'));
-                            int submode = int.Parse(tmp[1].Trim(' ', '"'));
+                            String[] modeFields = line.Split(':')[1].Split(',');
+                            int mode = int.Parse(modeFields[0].Trim(' ', '"'));
+                            int submode = int.Parse(modeFields[1].Trim(' ', '"'));
                             String submodeName = GetSubModeName(submode);
 
                             OnModeChanged(new PhoneModeEventArgs()
@@ -1205,22 +1204,22 @@ namespace ZENTATRO.HitCall.Telephony
                         }
                         catch
                         {
-                            Log.Instance.WriteLog(String.Format("Failed to parse mode ({0})", status));
+                            Log.Instance.WriteLog(String.Format("Failed to parse mode ({0})", line));
                         }
                     }
 
                     // Any line containing "IMEI" sets Imei from its second colon field; lines
                     // without a colon are ignored.
-                    if (status.Contains("IMEI"))
+                    if (line.Contains("IMEI"))
                     {
-                        String[] splittedStatus = status.Split(':');
+                        String[] splittedStatus = line.Split(':');
                         if (splittedStatus.Count() > 1)
                             Imei = splittedStatus[1].Trim();
                     }
 
                     // NO CARRIER has no end report, so the synthetic "0:0,0,0,0" produces call id
                     // 0, duration 0 and end status 0.
-                    if (status.IndexOf("NO CARRIER") == 0)
+                    if (line.IndexOf("NO CARRIER") == 0)
                     {
                         EndCall("0:0,0,0,0");
                     }
@@ -1229,16 +1228,16 @@ namespace ZENTATRO.HitCall.Telephony
                 {
                     // A line that cannot be handled is reported alone; the lines after it in the
                     // same read are still handled.
-                    Log.Instance.WriteLog("EXCEPTION IN MODEM AT HANDLER! " + status);
+                    Log.Instance.WriteLog("EXCEPTION IN MODEM AT HANDLER! " + line);
                     Log.Instance.logException(lineError);
-                    Error(new PhoneEventErrorArgs() { ErrorMessage = lineError.Message.ToString() });
+                    Error(new PhoneEventErrorArgs() { ErrorMessage = lineError.Message });
                 }
             }
             catch (Exception ex)
             {
                 Log.Instance.WriteLog("EXCEPTION IN MODEM AT HANDLER!");
                 Log.Instance.logException(ex);
-                Error(new PhoneEventErrorArgs() { ErrorMessage = ex.Message.ToString() });
+                Error(new PhoneEventErrorArgs() { ErrorMessage = ex.Message });
             }
         }
 
@@ -1283,9 +1282,9 @@ namespace ZENTATRO.HitCall.Telephony
                         for (int i = 0; i < WaveOut.DeviceCount; i++)
                         {
                             WaveOutCapabilities caps = WaveOut.GetCapabilities(i);
-                            string temp = caps.ProductName.Trim();
+                            string productName = caps.ProductName.Trim();
 
-                            if (mmdevice.FriendlyName.Contains(temp))
+                            if (mmdevice.FriendlyName.Contains(productName))
                                 return i;
                         }
                         
@@ -1313,9 +1312,9 @@ namespace ZENTATRO.HitCall.Telephony
                         for (int i = 0; i < WaveIn.DeviceCount; i++)
                         {
                             WaveInCapabilities caps = WaveIn.GetCapabilities(i);
-                            string temp = caps.ProductName.Trim();
+                            string productName = caps.ProductName.Trim();
 
-                            if (mmdevice.FriendlyName.Contains(temp))
+                            if (mmdevice.FriendlyName.Contains(productName))
                                 return i;
                         }
                         
@@ -1409,7 +1408,7 @@ namespace ZENTATRO.HitCall.Telephony
             activeCallId = -1;
 
             String[] parameters = null;
-            int endStatus = -175;
+            int endStatus = (int)PhoneCallEndedEventArgs.CallEndStatus.OTHER_CAUSE;
             Boolean callFailed = false;
 
             if (!String.IsNullOrEmpty(command))
@@ -1423,7 +1422,7 @@ namespace ZENTATRO.HitCall.Telephony
                 // Status 100 with a fourth field is reported as the negated cause, for example
                 // "x:1,30,100,17" gives end status -17, so causes sit in the negative range of the
                 // end status enum.
-                if (endStatus == 100 && parameters.Length > 3)
+                if (endStatus == (int)PhoneCallEndedEventArgs.CallEndStatus.CM_CALL_END_LL_CAUSE && parameters.Length > 3)
                     endStatus = (0 - Convert.ToInt32(parameters[3]));
             }
             else
@@ -1562,9 +1561,9 @@ namespace ZENTATRO.HitCall.Telephony
         /// </summary>
         /// <param name="inPath"></param>
         /// <param name="outPath"></param>
-        /// <param name="cutFromStart"></param>
-        /// <param name="cutFromEnd"></param>
-        public void TrimWavFile(string inPath, string outPath, TimeSpan cutFromStart, TimeSpan cutFromEnd)
+        /// <param name="start"></param>
+        /// <param name="end"></param>
+        public void TrimWavFile(string inPath, string outPath, TimeSpan start, TimeSpan end)
         {
             using (WaveFileReader reader = new WaveFileReader(inPath))
             {
@@ -1574,16 +1573,16 @@ namespace ZENTATRO.HitCall.Telephony
                     // under 1000 bytes per second give 0, and nothing is written.
                     int bytesPerMillisecond = reader.WaveFormat.AverageBytesPerSecond / 1000;
 
-                    int startPos = (int)cutFromStart.TotalMilliseconds * bytesPerMillisecond;
+                    int startPos = (int)start.TotalMilliseconds * bytesPerMillisecond;
                     // Rounds down to a whole block, so a cut never splits a sample.
                     startPos = startPos - startPos % reader.WaveFormat.BlockAlign;
 
-                    // endBytes is passed to Trim as an absolute end position, not as an amount cut
+                    // endPos is passed to Trim as an absolute end position, not as an amount cut
                     // from the end.
-                    int endBytes = (int)cutFromEnd.TotalMilliseconds * bytesPerMillisecond;
-                    endBytes = endBytes - endBytes % reader.WaveFormat.BlockAlign;
+                    int endPos = (int)end.TotalMilliseconds * bytesPerMillisecond;
+                    endPos = endPos - endPos % reader.WaveFormat.BlockAlign;
 
-                    Trim(reader, writer, startPos, endBytes);
+                    Trim(reader, writer, startPos, endPos);
                 }
             }
         }
@@ -1733,7 +1732,7 @@ namespace ZENTATRO.HitCall.Telephony
         private SmsMessage ConvertPduToSmsMessage(String pduString, bool includesSmscData = true)
         {
             IncomingSmsPdu pdu = IncomingSmsPdu.Decode(pduString, includesSmscData);
-            SmsDeliverPdu deliverPdu = (SmsDeliverPdu)(object)pdu;
+            SmsDeliverPdu deliverPdu = (SmsDeliverPdu)pdu;
             bool isMultipart = pdu.UserDataHeaderPresent;
 
             // For multipart messages the header text is dropped: its 6 octets read as the first 7

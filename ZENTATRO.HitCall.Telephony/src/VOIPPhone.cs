@@ -36,7 +36,7 @@ namespace ZENTATRO.HitCall.Telephony
         /// Holds the line whose incoming call has already been reported to the rest of the program.
         /// While it is set, later incoming calls raise no event and do not overwrite phoneNumber.
         /// </summary>
-        private int? _isProcessingIncomingCallLine = null;
+        private int? _incomingCallLineId = null;
 
         private Stopwatch callTimer;
         private string voipDomain;
@@ -71,11 +71,11 @@ namespace ZENTATRO.HitCall.Telephony
          */
         private void tryResetIncomingCallLine(int lineId)
         {
-            if (_isProcessingIncomingCallLine != null)
+            if (_incomingCallLineId != null)
             {
-                if (_isProcessingIncomingCallLine == lineId)
+                if (_incomingCallLineId == lineId)
                 {
-                    _isProcessingIncomingCallLine = null;
+                    _incomingCallLineId = null;
                 }
             }
         }
@@ -449,7 +449,6 @@ namespace ZENTATRO.HitCall.Telephony
         /// </summary>
         public override bool CheckAudioDevice()
         {
-            bool result = true;
             _isCheckingAudio = true;
             try
             {
@@ -476,7 +475,7 @@ namespace ZENTATRO.HitCall.Telephony
             Log.Instance.WriteLog("Default audio device ok");
             _isCheckingAudio = false;
 
-            return result;
+            return true;
         }
 
         /// <summary>
@@ -685,7 +684,7 @@ namespace ZENTATRO.HitCall.Telephony
             }
             else
             {
-                string address = "";
+                string address;
                 line = GetLine(lineId);
                 // The calling flag set by Call or CallEchoTest marks the call as outgoing, so the
                 // remote address is addressTo.
@@ -701,7 +700,7 @@ namespace ZENTATRO.HitCall.Telephony
                 }
 
                 // If we're already processing an incoming call, skip resetting the active phoneNumber.
-                if (_isProcessingIncomingCallLine == null)
+                if (_incomingCallLineId == null)
                 {
                     phoneNumber = parseSipAddressToPhoneNumber(address);
                 }
@@ -713,16 +712,15 @@ namespace ZENTATRO.HitCall.Telephony
 
         private void AbtoPhone_OnIncomingCall(string addressFrom, int lineId)
         {
-            LineInfo line = GetLine(lineId);
             if (lineId == 1)
             {
                 // Only line 1 drives the Connecting status; incoming calls on other lines do not.
                 SetStatus(PhoneStatus.Connecting);
             }
 
-            if (_isProcessingIncomingCallLine == null)
+            if (_incomingCallLineId == null)
             {
-                _isProcessingIncomingCallLine = lineId;
+                _incomingCallLineId = lineId;
                 OnIncomingCall(new PhoneIncomingCallEventArgs() { PhoneNumber = parseSipAddressToPhoneNumber(addressFrom) });
             }
             
@@ -776,7 +774,7 @@ namespace ZENTATRO.HitCall.Telephony
 
             // Finishes the call when this line was established, or when no call is established or
             // pending at all (for example an outgoing call that failed before answer).
-            if (line.callEstablished || (!ActiveLineId.HasValue && _isProcessingIncomingCallLine == null))
+            if (line.callEstablished || (!ActiveLineId.HasValue && _incomingCallLineId == null))
             {
                 AbtoPhone.StopRecording();
 
@@ -798,7 +796,7 @@ namespace ZENTATRO.HitCall.Telephony
                 // Echo tests raise no call-ended event; the flag is cleared instead.
                 if (!callingEchoTest)
                 {
-                    OnCallEnded(new PhoneCallEndedEventArgs() { PhoneNumber = phoneNumber, Filename = line.callEstablished ? Utils.AppRecordingsDir() + "lastCall.wav" : null, CallID = lineId, Duration = (int)duration, EndStatus = PhoneCallEndedEventArgs.CallEndStatus.CM_CALL_END_OFFLINE, WasIncomingCall = this.IsIncomingCall, CallFailed = failedCall });
+                    OnCallEnded(new PhoneCallEndedEventArgs() { PhoneNumber = phoneNumber, Filename = line.callEstablished ? Utils.AppRecordingsDir() + "lastCall.wav" : null, CallID = lineId, Duration = duration, EndStatus = PhoneCallEndedEventArgs.CallEndStatus.CM_CALL_END_OFFLINE, WasIncomingCall = this.IsIncomingCall, CallFailed = failedCall });
                 }
                 else
                 {

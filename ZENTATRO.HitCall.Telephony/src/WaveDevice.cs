@@ -25,10 +25,9 @@ namespace ZENTATRO.HitCall.Telephony
     /// </summary>
     public MMDevice getWaveMMDevice()
     {
-        MMDeviceEnumerator audioDevices = new MMDeviceEnumerator();
-        var audioDevice = new MMDeviceEnumerator();
+        var deviceEnumerator = new MMDeviceEnumerator();
 
-        var devices = audioDevice.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
+        var devices = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
         if (!string.IsNullOrEmpty(OutDeviceId))
         {
             foreach (var dev in devices)
@@ -36,7 +35,7 @@ namespace ZENTATRO.HitCall.Telephony
                 if (dev.ID.Equals(OutDeviceId)) return dev;
             }
         }
-        return audioDevice.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        return deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
     }
   }
 }
