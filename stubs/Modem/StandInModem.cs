@@ -216,48 +216,48 @@ namespace Modem
         /// follow the answer unsolicited go to then.</summary>
         private String[] Answer(String command, List<String> then)
         {
-            String c = command.ToUpperInvariant();
-            String[] a = c.IndexOf('=') < 0 ? new String[0] : command.Substring(c.IndexOf('=') + 1).Split(',');
-            if (c == "AT" || c == "ATE" || c == "ATE0" || c == "AT^DDSETEX=2" || c.StartsWith("AT+CSSN=")
-                || c.StartsWith("AT+CLVL=") || c.StartsWith("AT+CFUN=") || c.StartsWith("AT+CMGF="))
+            String upper = command.ToUpperInvariant();
+            String[] args = upper.IndexOf('=') < 0 ? new String[0] : command.Substring(upper.IndexOf('=') + 1).Split(',');
+            if (upper == "AT" || upper == "ATE" || upper == "ATE0" || upper == "AT^DDSETEX=2" || upper.StartsWith("AT+CSSN=")
+                || upper.StartsWith("AT+CLVL=") || upper.StartsWith("AT+CFUN=") || upper.StartsWith("AT+CMGF="))
                 return Ok();
-            if (c == "ATI")
+            if (upper == "ATI")
                 return Ok("Manufacturer: huawei", "Model: " + Model, "Revision: 11.126.85.00.209", "IMEI: " + Imei, "+GCAP: +CGSM,+DS,+ES");
-            if (c == "AT^U2DIAG?")
+            if (upper == "AT^U2DIAG?")
                 return Ok("^U2DIAG: 0");
-            if (c == "AT+CSQ")
+            if (upper == "AT+CSQ")
                 return Ok(String.Format("+CSQ: {0},99", signal));
-            if (c == "AT^SYSCFG?")
+            if (upper == "AT^SYSCFG?")
                 return Ok(String.Format("^SYSCFG:{0},{1},3FFFFFFF,1,2", AccessMode, AcquisitionOrder));
-            if (c.StartsWith("AT^SYSCFG="))
+            if (upper.StartsWith("AT^SYSCFG="))
             {
-                AccessMode = int.Parse(a[0]);
-                AcquisitionOrder = int.Parse(a[1]);
+                AccessMode = int.Parse(args[0]);
+                AcquisitionOrder = int.Parse(args[1]);
                 return Ok();
             }
-            if (c.StartsWith("AT+CLIP="))
+            if (upper.StartsWith("AT+CLIP="))
             {
-                callerId = a[0] == "1";
+                callerId = args[0] == "1";
                 return Ok();
             }
-            if (c.StartsWith("AT+CNMI="))
+            if (upper.StartsWith("AT+CNMI="))
             {
-                messageIndications = a[1] != "0";
+                messageIndications = args[1] != "0";
                 return Ok();
             }
 
             if (!SimInserted)
                 return new String[] { "+CME ERROR: SIM failure" };
             String simState = simReady ? "READY" : PinAttempts > 0 ? "SIM PIN" : "SIM PUK";
-            if (c == "AT+CPIN?")
+            if (upper == "AT+CPIN?")
                 return Ok("+CPIN: " + simState);
-            if (c == "AT^CPIN?")
+            if (upper == "AT^CPIN?")
                 return Ok(String.Format("^CPIN: {0},{1},10,{2},10,3", simState, simReady ? "" : PinAttempts > 0 ? PinAttempts.ToString() : "10", PinAttempts));
-            if (c.StartsWith("AT+CPIN="))
+            if (upper.StartsWith("AT+CPIN="))
             {
                 if (simReady || PinAttempts == 0)
                     return new String[] { "+CME ERROR: operation not allowed" };
-                if (a[0].Trim('"') == Pin)
+                if (args[0].Trim('"') == Pin)
                 {
                     simReady = true;
                     PinAttempts = 3;
@@ -269,26 +269,26 @@ namespace Modem
             if (!simReady)
                 return new String[] { "+CME ERROR: SIM PIN required" };
 
-            if (c.StartsWith("AT+CCWA="))
+            if (upper.StartsWith("AT+CCWA="))
             {
-                if (a.Length > 1 && a[1] == "2")
+                if (args.Length > 1 && args[1] == "2")
                     return Ok(String.Format("+CCWA: {0},1", callWaiting ? 1 : 0));
-                if (a.Length > 1)
-                    callWaiting = a[1] == "1";
+                if (args.Length > 1)
+                    callWaiting = args[1] == "1";
                 return Ok();
             }
-            if (c.StartsWith("AT+CPMS="))
+            if (upper.StartsWith("AT+CPMS="))
                 return Ok(String.Format("+CPMS: {0},30,{0},30,{0},30", messages.Count));
-            if (c.StartsWith("AT+CMGR="))
+            if (upper.StartsWith("AT+CMGR="))
             {
-                Sms sms = messages[int.Parse(a[0])];
+                Sms sms = messages[int.Parse(args[0])];
                 String[] answer = Ok(String.Format("+CMGR: {0},,{1}", sms.Status, DeliverPdu.Length(sms.Pdu)), sms.Pdu);
                 sms.Status = 1;
                 return answer;
             }
-            if (c.StartsWith("AT+CMGL="))
+            if (upper.StartsWith("AT+CMGL="))
             {
-                int wanted = int.Parse(a[0]);
+                int wanted = int.Parse(args[0]);
                 List<String> lines = new List<String>();
                 foreach (KeyValuePair<int, Sms> sms in messages.Where(x => wanted == 4 || x.Value.Status == wanted))
                 {
@@ -299,18 +299,18 @@ namespace Modem
                 lines.Add("OK");
                 return lines.ToArray();
             }
-            if (c.StartsWith("AT+CMGD="))
+            if (upper.StartsWith("AT+CMGD="))
             {
                 // Delete flag: 0 the index only, 1-3 every read message, 4 all; with a flag the index is ignored.
-                int flag = a.Length > 1 ? int.Parse(a[1]) : 0;
-                int index = flag == 0 ? int.Parse(a[0]) : -1;
+                int flag = args.Length > 1 ? int.Parse(args[1]) : 0;
+                int index = flag == 0 ? int.Parse(args[0]) : -1;
                 foreach (int key in messages.Keys.ToList())
                     if (key == index || flag == 4 || (flag > 0 && messages[key].Status == 1))
                         messages.Remove(key);
                 return Ok();
             }
 
-            if (c.StartsWith("ATD"))
+            if (upper.StartsWith("ATD"))
             {
                 if (Find(0, 3, 4) != null)
                     return new String[] { "ERROR" };
@@ -321,7 +321,7 @@ namespace Modem
                 then.Add(String.Format("^CONF: {0}", call.Id));
                 return Ok();
             }
-            if (c == "ATA")
+            if (upper == "ATA")
             {
                 Call call = Find(4);
                 if (call == null)
@@ -331,39 +331,39 @@ namespace Modem
                 then.Add(String.Format("^CONN: {0},0", call.Id));
                 return Ok();
             }
-            if (c == "AT+CHUP" || c == "ATH" || c == "ATH0")
+            if (upper == "AT+CHUP" || upper == "ATH" || upper == "ATH0")
             {
                 Call call = Find(0, 3, 4);
                 if (call != null)
                     End(call, 29, 16, then);
                 return Ok();
             }
-            if (c.StartsWith("AT^DTMF="))
+            if (upper.StartsWith("AT^DTMF="))
             {
                 Call call = Find(0);
-                if (call == null || call.Id != int.Parse(a[0]))
+                if (call == null || call.Id != int.Parse(args[0]))
                     return new String[] { "ERROR" };
-                tones.Append(a[1]);
+                tones.Append(args[1]);
                 return Ok();
             }
-            if (c == "AT+CLCC")
+            if (upper == "AT+CLCC")
             {
                 List<String> lines = calls.Select(x => String.Format("+CLCC: {0},{1},{2},0,0", x.Id, x.Incoming ? 1 : 0, x.State)
                     + (x.Number == null ? "" : String.Format(",\"{0}\",{1}", x.Number, NumberType(x.Number)))).ToList();
                 lines.Add("OK");
                 return lines.ToArray();
             }
-            if (c.StartsWith("AT+CCFC="))
+            if (upper.StartsWith("AT+CCFC="))
             {
                 // Reason 0 unconditional, 1 busy, 2 no reply, 3 not reachable; mode 0 disable,
                 // 1 enable, 2 query, 3 register, 4 erase.
-                int reason = int.Parse(a[0]);
-                int mode = int.Parse(a[1]);
+                int reason = int.Parse(args[0]);
+                int mode = int.Parse(args[1]);
                 String number = forwardNumber[reason];
                 if (mode == 2)
                     return Ok(forwardActive[reason] ? String.Format("+CCFC: 1,1,\"{0}\",{1}", number, NumberType(number)) : "+CCFC: 0,7");
                 if (mode == 3)
-                    forwardNumber[reason] = a[2].Trim('"');
+                    forwardNumber[reason] = args[2].Trim('"');
                 else if (mode == 4)
                     forwardNumber[reason] = null;
                 else if (mode == 1 && number == null)

@@ -11,7 +11,7 @@ namespace ZENTATRO.HitCall.Tests
     {
         /// <summary>
         /// FolderManager's ACL code throws on Linux when it creates the data folder itself,
-        /// so the tests create it first (shared/PLAN.md).
+        /// so the tests create it first.
         /// </summary>
         public static string DataFolder
         {
