@@ -157,7 +157,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         public ContactPhone GetNextPhone()
         {
-            ContactPhone phone = null;
+            ContactPhone phone;
             // Picks the first number in list order that has not been dialled and is not marked as
             // not in use, so the order of AvailablePhoneNumbers sets the dialling priority.
             phone = AvailablePhoneNumbers.FirstOrDefault(p => p.Phone != null && 
@@ -309,7 +309,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     // Get field name for booking history
                     if (campaignField.Target == TargetType.TEMPLATE)
                     {
-                        string[] values = null;
+                        string[] values;
                         if (campaignField.Type != FieldType.DROPDOWN)
                             values = campaignField.Value.Split(new char[] { ':' });
                         else
@@ -369,8 +369,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                                 if(task.sale != null)
                                 {
                                     ParseSalesData(task.sale);
-                                    Dictionary<string, string> fields = this.Sales;
-                                    InitSaleFields(fields,true);
+                                    InitSaleFields(this.Sales,true);
                                 }
                                 AvailablePhoneNumbers = getAvailablePhoneNumbers();
                                 TaskHasUnsavedChanges = false;

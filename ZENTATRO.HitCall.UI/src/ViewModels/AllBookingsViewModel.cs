@@ -1199,11 +1199,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             }
             else if (SelectedBookingDate.HasValue)
             {
-                // Names are swapped: oldStart holds the end field. A previous full-day pick ending
-                // at 00:00 the next day is kept as a full day on the new date.
-                var oldStart = EndDate.DateValue;
-                var oldEnd = StartDate.DateValue;
-                if (oldStart.Day - oldEnd.Day == 1 && oldStart.Hour == 0 && oldStart.Minute == 0)
+                // A previous full-day pick ending at 00:00 the next day is kept as a full day on
+                // the new date.
+                var oldEnd = EndDate.DateValue;
+                var oldStart = StartDate.DateValue;
+                if (oldEnd.Day - oldStart.Day == 1 && oldEnd.Hour == 0 && oldEnd.Minute == 0)
                 {
                     StartDate.DateValue = SelectedBookingDate.Value.Date;
                     EndDate.DateValue = SelectedBookingDate.Value.Date.AddDays(1);
@@ -1531,7 +1531,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             int cols = ListView == ListViewType.Week ? 7 : 5;
             // The 337-unit grid width is split per day: Week gives 48 units, Weekdays 67.
-            int cellSpan = (int)(337.0 / cols);
+            int cellSpan = (int)((double)BookingConstants.RESERVE_LIST_COLUMNS / cols);
 
             int dayOfWeek = _bookingHelper.GetDayOfWeek(start);
             // GetDayOfWeek yields 0 for Sunday. This remaps to a Monday-first index, so Sunday
@@ -1758,8 +1758,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     StartDate.DateValue = date;
                     string startHour = date.Hour >= 10 ? date.Hour.ToString() : "0" + date.Hour;
                     StartDate.DateTimeHourValue = startHour;
-                    string minuteHour = date.Minute >= 10 ? date.Minute.ToString() : "0" + date.Minute;
-                    StartDate.DateTimeMinuteValue = minuteHour;
+                    string minuteText = date.Minute >= 10 ? date.Minute.ToString() : "0" + date.Minute;
+                    StartDate.DateTimeMinuteValue = minuteText;
                 }
                 catch (Exception)
                 {
@@ -1777,10 +1777,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 try
                 {
                     EndDate.DateValue = date;
-                    string startHour = date.Hour >= 10 ? date.Hour.ToString() : "0" + date.Hour;
-                    EndDate.DateTimeHourValue = startHour;
-                    string minuteHour = date.Minute >= 10 ? date.Minute.ToString() : "0" + date.Minute;
-                    EndDate.DateTimeMinuteValue = minuteHour;
+                    string endHour = date.Hour >= 10 ? date.Hour.ToString() : "0" + date.Hour;
+                    EndDate.DateTimeHourValue = endHour;
+                    string minuteText = date.Minute >= 10 ? date.Minute.ToString() : "0" + date.Minute;
+                    EndDate.DateTimeMinuteValue = minuteText;
                 }
                 catch (Exception)
                 {
@@ -2395,20 +2395,20 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         public int GetCalendarColumns()
         {
-            return 337;
+            return BookingConstants.RESERVE_LIST_COLUMNS;
         }
 
         private void HighlightSelectedDay()
         {
             if (SelectedDay.HasValue && ReservedDates != null)
             {
-                var newReserve = ReservedDates;
+                var items = ReservedDates;
                 ReservedDates = null;
 
-                var previousHighlight = newReserve.FirstOrDefault(x => x.Tag != null && x.Tag.Equals("highlight"));
+                var previousHighlight = items.FirstOrDefault(x => x.Tag != null && x.Tag.Equals("highlight"));
                 if (previousHighlight != null)
                 {
-                    newReserve.Remove(previousHighlight);
+                    items.Remove(previousHighlight);
                 }
 
 
@@ -2425,10 +2425,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         {
                             newHighlight = _resourceHelper.CreateResourceHighLightDay(SelectedDay.Value, ListView, _timeHelper);
                         }
-                        newReserve.Insert(0, newHighlight);
+                        items.Insert(0, newHighlight);
                     }
                 }
-                ReservedDates = newReserve;
+                ReservedDates = items;
             }
         }
 
@@ -2571,15 +2571,15 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             int cols = ListView == ListViewType.Week ? 7 : 5;
             DateTime lastDay = firstDay.AddDays(cols);
 
-            foreach (Resource name in BookingResources.OfType<Resource>())
+            foreach (Resource resource in BookingResources.OfType<Resource>())
             {
                 int parsedRow = i + 2;
 
-                ResourceRows.Add(name.Id, parsedRow);
+                ResourceRows.Add(resource.Id, parsedRow);
                     
-                calendarRows.Add(_resourceHelper.CreateResource(parsedRow, name, ListView));
+                calendarRows.Add(_resourceHelper.CreateResource(parsedRow, resource, ListView));
 
-                ReservedDates.AddRange(_resourceHelper.CreateResourceRow(parsedRow, name, ListView, _timeHelper));
+                ReservedDates.AddRange(_resourceHelper.CreateResourceRow(parsedRow, resource, ListView, _timeHelper));
     
                 i++;
             }
@@ -2598,22 +2598,22 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 }
                 int parsedRowId = resourceIdGroup.Value;
 
-                foreach (ResourceTime note in nameGroup)
+                foreach (ResourceTime reserve in nameGroup)
                 {
                     if (SelectedDay.HasValue)
                     {
                         if (ListView == ListViewType.Day)
                         {
-                            if (_bookingHelper.IsInDayRange(SelectedDay.Value, note.StartTime, note.EndTime, _timeHelper))
+                            if (_bookingHelper.IsInDayRange(SelectedDay.Value, reserve.StartTime, reserve.EndTime, _timeHelper))
                             {
-                                ReservedDates.Add(_resourceHelper.CreateBooking(SelectedDay, note, parsedRowId, _timeHelper, (note.BookingId == HistoryBookingId)));
+                                ReservedDates.Add(_resourceHelper.CreateBooking(SelectedDay, reserve, parsedRowId, _timeHelper, (reserve.BookingId == HistoryBookingId)));
                             }
                         }
                         else
                         {
-                            if (_bookingHelper.IsOverlapping(note.StartTime, note.EndTime, firstDay, lastDay) && _resourceHelper.IsWithinCalendarRange(note, _timeHelper))
+                            if (_bookingHelper.IsOverlapping(reserve.StartTime, reserve.EndTime, firstDay, lastDay) && _resourceHelper.IsWithinCalendarRange(reserve, _timeHelper))
                             {
-                                var weekItem = _resourceHelper.CreateBookingWeek(firstDay, lastDay, note, parsedRowId, _timeHelper, (note.BookingId == HistoryBookingId));
+                                var weekItem = _resourceHelper.CreateBookingWeek(firstDay, lastDay, reserve, parsedRowId, _timeHelper, (reserve.BookingId == HistoryBookingId));
                                 if (weekItem != null)
                                 {
                                     ReservedDates.Add(weekItem);
@@ -2768,24 +2768,24 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// four use two rows' worth, so 6 overlaps give 337 / 3 = 112 units each.
         /// </summary>
         private ListBoxItem GetDayItem(List<ResourceTime> reserves, List<OverlappedReserveItem> previousOverlappedReserves,
-            ResourceTime r, string resourceNames)
+            ResourceTime reserve, string resourceNames)
         {
-            string itemContent = _bookingHelper.GetBookingText(r, resourceNames);
-            int itemRow = GetBookingStartingRow(r.StartTime);
-            int duration = _bookingHelper.GetBookingHalfHourDuration(SelectedDay, r.StartTime, r.EndTime, itemRow);
+            string itemContent = _bookingHelper.GetBookingText(reserve, resourceNames);
+            int itemRow = GetBookingStartingRow(reserve.StartTime);
+            int duration = _bookingHelper.GetBookingHalfHourDuration(SelectedDay, reserve.StartTime, reserve.EndTime, itemRow);
 
             if (duration < 1)
             {
-                Log.Instance.WriteLog(string.Format("Failed to create calendar item: booking id {0}", r.BookingId));
+                Log.Instance.WriteLog(string.Format("Failed to create calendar item: booking id {0}", reserve.BookingId));
                 return null;
             }
 
-            int overlapCount = _bookingHelper.GetOverlapCount(reserves, r);
+            int overlapCount = _bookingHelper.GetOverlapCount(reserves, reserve);
             if (overlapCount == 0)
             {
                 overlapCount++;
             }
-            const int totalCellSpan = 337;
+            const int totalCellSpan = BookingConstants.RESERVE_LIST_COLUMNS;
             int cellSpan = totalCellSpan;
             if (overlapCount > 4)
             {
@@ -2804,7 +2804,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             OverlappedReserveItem currentReserve = new OverlappedReserveItem();
             currentReserve.CellSpan = cellSpan;
-            currentReserve.Reserve = r;
+            currentReserve.Reserve = reserve;
             int itemColumn = _bookingHelper.GetStartingColumn(previousOverlappedReserves, currentReserve, overlapCount, 336);
 
             TextBlock itemBlock = new TextBlock();
@@ -2815,7 +2815,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             int themeSet = 1;
 
             Brush foregroundTime = Brushes.LightGray;
-            if (!string.IsNullOrEmpty(r.BookingDescription))
+            if (!string.IsNullOrEmpty(reserve.BookingDescription))
             {
                 themeSet = 2;
                 foregroundTime = Brushes.DarkOrange;
@@ -2824,7 +2824,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             Brush background = Brushes.Salmon;
             Brush foregroundText = Brushes.White;
             bool grey = false;
-            if (r.BookingId == HistoryBookingId)
+            if (reserve.BookingId == HistoryBookingId)
             {
                 foregroundText = Brushes.Gray;
                 BrushConverter brushConverter = new BrushConverter();
@@ -2847,27 +2847,27 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             itemGrid.SetValue(Grid.ZIndexProperty, itemColumn);
 
             itemGrid.IsEnabled = false;
-            itemGrid.ToolTip = _bookingHelper.GetBookingText(r, null);
+            itemGrid.ToolTip = _bookingHelper.GetBookingText(reserve, null);
             itemGrid.ToolTip += _bookingHelper.GetResourceToolTip(resourceNames, true);
 
             return itemGrid;
         }
 
         private ListBoxItem GetWeekDayItem(List<ResourceTime> reserves, List<OverlappedReserveItem> previousOverlappedReserves,
-            ResourceTime r, string resourceNames, int zIndex)
+            ResourceTime reserve, string resourceNames, int zIndex)
         {
 
-            string itemContent = _bookingHelper.GetBookingText(r, resourceNames);
-            int itemRow = GetBookingStartingRow(r.StartTime, true);
-            int duration = _bookingHelper.GetBookingHalfHourDurationForWeekItem(r.StartTime, r.EndTime, itemRow);
+            string itemContent = _bookingHelper.GetBookingText(reserve, resourceNames);
+            int itemRow = GetBookingStartingRow(reserve.StartTime, true);
+            int duration = _bookingHelper.GetBookingHalfHourDurationForWeekItem(reserve.StartTime, reserve.EndTime, itemRow);
 
             if (duration < 1)
             {
-                Log.Instance.WriteLog(string.Format("Failed to create calendar item: booking id {0}", r.BookingId));
+                Log.Instance.WriteLog(string.Format("Failed to create calendar item: booking id {0}", reserve.BookingId));
                 return null;
             }
 
-            int overlapCount = _bookingHelper.GetOverlapCount(reserves, r);
+            int overlapCount = _bookingHelper.GetOverlapCount(reserves, reserve);
             if (overlapCount == 0)
             {
                 overlapCount++;
@@ -2887,8 +2887,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             OverlappedReserveItem currentReserve = new OverlappedReserveItem();
             currentReserve.CellSpan = cellSpan;
-            currentReserve.Reserve = r;
-            int dayOfWeek = _bookingHelper.GetDayOfWeek(r.StartTime);
+            currentReserve.Reserve = reserve;
+            int dayOfWeek = _bookingHelper.GetDayOfWeek(reserve.StartTime);
             dayOfWeek = dayOfWeek <= 0 ? 6 : dayOfWeek - 1;
             
             int defaultWeekStart = dayOfWeek * totalCellSpan;
@@ -2908,7 +2908,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             int themeSet = 1;
 
             Brush foregroundTime = Brushes.LightGray;
-            if (!string.IsNullOrEmpty(r.BookingDescription))
+            if (!string.IsNullOrEmpty(reserve.BookingDescription))
             {
                 themeSet = 2;
                 foregroundTime = Brushes.DarkOrange;
@@ -2917,7 +2917,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             Brush background = Brushes.Salmon;
             Brush foregroundText = Brushes.White;
             bool grey = false;
-            if (r.BookingId == HistoryBookingId)
+            if (reserve.BookingId == HistoryBookingId)
             {
                 foregroundText = Brushes.Gray;
                 BrushConverter brushConverter = new BrushConverter();
@@ -2939,7 +2939,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             itemGrid.SetValue(Grid.ZIndexProperty, zIndex);
             
             itemGrid.IsEnabled = false;
-            itemGrid.ToolTip = _bookingHelper.GetBookingText(r, null);
+            itemGrid.ToolTip = _bookingHelper.GetBookingText(reserve, null);
             itemGrid.ToolTip += _bookingHelper.GetResourceToolTip(resourceNames, true);
 
             return itemGrid;
@@ -3098,8 +3098,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 try
                 {
-                    DateTime startValue = EndDate.DateValue;
-                    if (StartDate.DateValue > startValue)
+                    DateTime endValue = EndDate.DateValue;
+                    if (StartDate.DateValue > endValue)
                     {
                         EndDate.DateValue = StartDate.DateValue;
                     }

@@ -995,7 +995,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         public void ClearSearchFilters()
         {
-            bool reloadState = AllowSelection;
+            bool prevAllowSelection = AllowSelection;
             AllowSelection = false;
 
             if (!String.IsNullOrEmpty(this.FilterString))
@@ -1012,7 +1012,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 FilterTasks(this.RedialTasksView);
             }
 
-            AllowSelection = reloadState;
+            AllowSelection = prevAllowSelection;
         }
 
         public void ClearSortingColumn()
@@ -1223,10 +1223,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         private void FetchSavedRedialColumns(List<ListColumn> redialColumns)
         {
-            Dictionary<int, string> redialColumnValues = new Dictionary<int, string>();
-
             // Läytetään campaign-classan tallessa olevat  valuet, tai jos niitä ei ole tallessa niin haetaan tietokannasta.
-            redialColumnValues = !Utils.IsEmptyDictionary(_campaign.RedialListColumns) ? _campaign.RedialListColumns : _campaign.LoadListColumns(App.Database, App.API.Key, "RedialListColumns");
+            Dictionary<int, string> redialColumnValues = !Utils.IsEmptyDictionary(_campaign.RedialListColumns) ? _campaign.RedialListColumns : _campaign.LoadListColumns(App.Database, App.API.Key, "RedialListColumns");
             
             if (Utils.IsEmptyDictionary(redialColumnValues))
             {
@@ -1260,9 +1258,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             if (_campaign != null)
             {
-                Dictionary<int, string> taskColumnValues = new Dictionary<int, string>();
-
-                taskColumnValues = !Utils.IsEmptyDictionary(_campaign.TaskListColumns) ? _campaign.TaskListColumns : _campaign.LoadListColumns(App.Database, App.API.Key, "TaskListColumns");
+                Dictionary<int, string> taskColumnValues = !Utils.IsEmptyDictionary(_campaign.TaskListColumns) ? _campaign.TaskListColumns : _campaign.LoadListColumns(App.Database, App.API.Key, "TaskListColumns");
 
                 if (Utils.IsEmptyDictionary(taskColumnValues))
                 {
@@ -3032,20 +3028,20 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             Log.Instance.WriteLog("New task will be fetched");
 
-            bool callStatus = false;
+            bool pendingTaskHandled;
 
             if (selectedRedialTask != null || (contactId > 0 && incomingRedial))
             {
                 Log.Instance.WriteLog("Redial branch entered");
-                callStatus = RemoveActiveRedialBranch(contactId);
+                pendingTaskHandled = RemoveActiveRedialBranch(contactId);
             }
             else
             {
                 Log.Instance.WriteLog("Normal task branch entered");
-                callStatus = RemoveActiveNormalBranch(contactId);
+                pendingTaskHandled = RemoveActiveNormalBranch(contactId);
             }
 
-            if (!callStatus)
+            if (!pendingTaskHandled)
             {
                 _service.CloseSelectivePopUps();
                 _checkIncomingCallRequestsTimer.Enabled = true;
@@ -3247,7 +3243,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             _parentPhoneWindow.hideNotifyMessage();
             SelectedTask = null; //needs to be set null in order for the check in CreateContact to pass.
 
-            ListTaskViewModel temp = CreateContact();
+            ListTaskViewModel newContact = CreateContact();
             _parentPhoneWindow.CanUpdateContant = false;
             if (urlContact != null)
             {
@@ -3264,7 +3260,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             }
             else
             {
-                temp.ViewTask();
+                newContact.ViewTask();
             }
         }
 

@@ -149,11 +149,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             this._service = service;
         }
 
-        public void CloseDlg(bool doclose)
+        public void CloseDlg(bool confirmed)
         {
             // The result is set before the window closes, so code waiting on the close can read
             // it.
-            this._service.DialogResult(doclose);
+            this._service.DialogResult(confirmed);
             this._service.CloseWindow(this._type);
         }
 

@@ -581,8 +581,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
                     {
-                        string f = Utils.RemoveAreaCode(value.ToString());
-                        if (phonenumber.Equals(f))
+                        string storedNumber = Utils.RemoveAreaCode(value.ToString());
+                        if (phonenumber.Equals(storedNumber))
                         {
                             return true;
                         }
@@ -604,20 +604,20 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             List<CallHistoryItemViewModel> historyList = new List<CallHistoryItemViewModel>();
             int prevId = 0;
 
-            ObservableCollection<CallHistoryItemViewModel> t = _calls;
-            t.OrderByDescending(x => x.Item.Id);
-            for (int i = 0, ii = 0; i < t.Count && ii < amount; i++)
+            ObservableCollection<CallHistoryItemViewModel> calls = _calls;
+            calls.OrderByDescending(x => x.Item.Id);
+            for (int i = 0, ii = 0; i < calls.Count && ii < amount; i++)
             {
-                if (t[i] != null && t[i].Item != null && t[i].Item.Campaign != null)
+                if (calls[i] != null && calls[i].Item != null && calls[i].Item.Campaign != null)
                 {
-                    if (t[i].Item.Contact.Id == contactId &&
-                    t[i].Item.Campaign.Id == campaignId &&
-                    t[i].Item.Call.SavedCallId != prevId)
+                    if (calls[i].Item.Contact.Id == contactId &&
+                    calls[i].Item.Campaign.Id == campaignId &&
+                    calls[i].Item.Call.SavedCallId != prevId)
                     {
-                        historyList.Add(t[i]);
+                        historyList.Add(calls[i]);
                         ii++;
                     }
-                    prevId = t[i].Item.Call.SavedCallId;
+                    prevId = calls[i].Item.Call.SavedCallId;
                 }
             }
             return historyList;
@@ -672,7 +672,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 if (historyList != null && historyList.Count > 0)
                 {
                     bool redial = false;
-                    bool r = true;
+                    bool isFirstUpdate = true;
 
                     JObject sourceItemJson = cacheControl.GetOutcomeJson(updatedHistoryItem);
 
@@ -722,14 +722,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                                 targetItemJson["fields"] = sourceItemJson["fields"];
                                 targetItemJson["order_products"] = sourceItemJson["order_products"];
 
-                                cacheControl.UpdateRedial(item.Item, targetItemJson, !r);
+                                cacheControl.UpdateRedial(item.Item, targetItemJson, !isFirstUpdate);
 
                             }
                             else
                             {
-                                cacheControl.Update(item.Item, !r);
+                                cacheControl.Update(item.Item, !isFirstUpdate);
                             }
-                            r = false;
+                            isFirstUpdate = false;
                         }
                         if (saved)
                         {
@@ -776,7 +776,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             if (historyList != null && historyList.Count > 0)
             {
-                bool r = true;
+                bool isFirstUpdate = true;
                 foreach (CallHistoryItemViewModel item in historyList)
                 {
                     item.Item.loadStoredValues(App.Database, App.API.Key);
@@ -799,20 +799,20 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                             itemJson["fields"] = json["fields"];
                             itemJson["order_products"] = json["order_products"];
 
-                            cacheControl.UpdateRedial(item.Item, itemJson, !r);
+                            cacheControl.UpdateRedial(item.Item, itemJson, !isFirstUpdate);
                         }
                         else
                         {
                             item.Item.TaskId = updatedTask.Id;
-                            cacheControl.Update(item.Item, !r);
+                            cacheControl.Update(item.Item, !isFirstUpdate);
                         }
                     }
                     else
                     {
                         item.Item.TaskId = updatedTask.Id;
-                        cacheControl.Update(item.Item, !r);
+                        cacheControl.Update(item.Item, !isFirstUpdate);
                     }
-                    r = false;
+                    isFirstUpdate = false;
                 }
             }
         }

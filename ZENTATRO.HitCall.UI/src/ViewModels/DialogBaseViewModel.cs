@@ -212,9 +212,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// The result is passed to the service before the window is closed, so it is already set
         /// when the close happens.
         /// </summary>
-        public void CloseDlg(bool doclose)
+        public void CloseDlg(bool confirmed)
         {
-            _service.DialogResult(doclose);
+            _service.DialogResult(confirmed);
             _service.CloseWindow(_type);
         }
     }

@@ -827,16 +827,16 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         ValidField = true;
                         return "";
                     }
-                    string something = GetValue();
+                    string fieldValue = GetValue();
 
                     // Collection is filled when initialized
                     // if value is not found from it, the field is effectively empty
-                    if (Type == FieldType.SINGLE && !SelectedValueExists(something))
+                    if (Type == FieldType.SINGLE && !SelectedValueExists(fieldValue))
                     {
-                        something = string.Empty;
+                        fieldValue = string.Empty;
                     }
 
-                    bool empty = string.IsNullOrEmpty(something);
+                    bool empty = string.IsNullOrEmpty(fieldValue);
                     if (empty)
                     {
                         if (Required == RequiredType.ALL)
@@ -858,9 +858,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     }
 
 
-                    if (Type == FieldType.URL && !string.IsNullOrEmpty(something))
+                    if (Type == FieldType.URL && !string.IsNullOrEmpty(fieldValue))
                     {
-                        if (!something.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) && !something.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
+                        if (!fieldValue.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) && !fieldValue.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
                         {
                             result = App.DialogService.Lang("lng_hyperlinkisinvalid");
                         }

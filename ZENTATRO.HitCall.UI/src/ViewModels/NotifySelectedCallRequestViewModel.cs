@@ -4,7 +4,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 {
     using ZENTATRO.HitCall.Data;
     using ZENTATRO.HitCall.Mvvm;
-    using SCheduler = System.Timers;
 
     /// <summary>
     /// Timed notice for a chosen callback reminder; clicking it asks listeners to open the

@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace ZENTATRO.HitCall.UI.ViewModels
 {
-    using SCheduler = System.Timers;
+    using Timers = System.Timers;
     using System.Windows.Input;
     using System.Windows.Media.Imaging;
     using ZENTATRO.HitCall.Mvvm;
@@ -17,7 +17,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
     /// </summary>
     class NotifyWithMessageViewModel : BasePopUpWindowViewModel
     {
-        private SCheduler.Timer closeOnElapsed;
+        private Timers.Timer closeOnElapsed;
         private RelayCommand _closeNotifyMessage;
 
         public enum NotificationType { Notification, Warning }
@@ -59,12 +59,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             if (interval_in_seconds != 0)
             {
-                closeOnElapsed = new SCheduler.Timer();
+                closeOnElapsed = new Timers.Timer();
                 // Seconds are turned into the timer's milliseconds, e.g. 5 becomes 5000.
                 closeOnElapsed.Interval = 1000 * interval_in_seconds;
                 // A System.Timers timer keeps firing every interval until it is disposed in
                 // DialogClosing.
-                closeOnElapsed.Elapsed += new SCheduler.ElapsedEventHandler(TimerTick);
+                closeOnElapsed.Elapsed += new Timers.ElapsedEventHandler(TimerTick);
                 closeOnElapsed.Start();
             }
 
@@ -92,7 +92,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 // Removing a new delegate for the same method and target detaches the handler
                 // added in the constructor.
-                closeOnElapsed.Elapsed -= new SCheduler.ElapsedEventHandler(TimerTick);
+                closeOnElapsed.Elapsed -= new Timers.ElapsedEventHandler(TimerTick);
                 closeOnElapsed.Dispose();
             }
 

@@ -85,7 +85,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         private bool IsKeyValid(string key)
         {
-            int iKey = -1;
+            int iKey;
             if (key.Equals("#") || key.Equals("*"))
             {
                 return true;

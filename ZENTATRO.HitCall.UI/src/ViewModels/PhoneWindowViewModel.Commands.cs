@@ -578,14 +578,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                             // Every entry with the same number string is toggled together, using
                             // the first match's current state. An empty match throws on First().
                             List<ContactPhone> phoneCollection = ActiveTask.AvailablePhoneNumbers.Where(p => p.Phone == activePhoneNumberStr).ToList();
-                            bool inUse = !phoneCollection.First().NumberNotInUse;
+                            bool notInUse = !phoneCollection.First().NumberNotInUse;
 
                             foreach (var p in phoneCollection)
-                                p.NumberNotInUse = inUse;
+                                p.NumberNotInUse = notInUse;
 
-                            IsActiveNumberInvalid = inUse;
+                            IsActiveNumberInvalid = notInUse;
                             
-                            if (inUse)
+                            if (notInUse)
                             {
                                 // A number marked unusable during a busy state triggers
                                 // StartCall(false) right away.
@@ -596,8 +596,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                             // there was no available closing status
                            if (ActiveTask.AvailablePhoneNumbers.Where(p => !p.NumberNotInUse).ToList().Count == 0 && CurrentStatus == null)
                            {
-                               Status s = Statuses.FirstOrDefault(status => status.Action == Status.ActionType.Ending && status.CountAsAnswered == Status.Answered.Yes);
-                               CurrentStatus = s;
+                               CurrentStatus = Statuses.FirstOrDefault(status => status.Action == Status.ActionType.Ending && status.CountAsAnswered == Status.Answered.Yes);
 
                            }
 
@@ -928,9 +927,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             // A false return means mute could not be applied, and the audio-device dialog is
             // opened.
-            bool isMuted = App.Phone.ToggleMute();
+            bool muteToggled = App.Phone.ToggleMute();
 
-            if (!isMuted)
+            if (!muteToggled)
             {
                 _service.OpenAsDialog(ZENTATROWindow.DefaultAudioDevice);
             }
@@ -1077,8 +1076,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 int originalDuration = 0;
 
                 DateTime taskPhoneCallStarttime = Utils.ConvertStringToDateTime(_taskPhoneCall.CallStartTime);
-                DateTime startTicks = closureStartPosition;
-                DateTime endTicks = closureEndPosition;
+                DateTime closureStartTime = closureStartPosition;
+                DateTime closureEndTime = closureEndPosition;
 
                 // Nothing is trimmed or uploaded when the model's duration does not parse. The
                 // method then blocks on syncEvent for the full timeout.
@@ -1087,7 +1086,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     // Offset of the closure mark from call start, shifted back by the gap between
                     // the locally timed duration and the phone's reported one. Example: mark 40 s
                     // after start, model duration 62, e.Duration 60 gives closureStart 38.
-                    int closureStart = (int)(startTicks - taskPhoneCallStarttime).TotalSeconds;
+                    int closureStart = (int)(closureStartTime - taskPhoneCallStarttime).TotalSeconds;
                     closureStart -= originalDuration - e.Duration;
 
                     // With no stop mark the closure runs to the end of the recorded call.
@@ -1095,11 +1094,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                     // A stop mark counts only if it is set and falls after the start mark.
                     // Otherwise the end stays at e.Duration.
-                    if (!endTicks.Equals(DateTime.MinValue) && endTicks > startTicks)
+                    if (!closureEndTime.Equals(DateTime.MinValue) && closureEndTime > closureStartTime)
                     {
                         // The end is worked out relative to the start mark and then moved onto the
                         // same trimmed timeline as closureStart.
-                        closureEnd = (int)(closureEndPosition - startTicks).TotalSeconds;
+                        closureEnd = (int)(closureEndPosition - closureStartTime).TotalSeconds;
                         closureEnd += closureStart;
 
                         // Clamped so the trim window never reaches past the end of the recording.
@@ -1134,10 +1133,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                             new {
                                     v = App.API.Key,
                                     id = activeTask.Task.Id,
-                                    closure_start = Utils.DateTimeToMySQL(startTicks),
+                                    closure_start = Utils.DateTimeToMySQL(closureStartTime),
                                     number = e.PhoneNumber,
-                                    start_time = Utils.DateTimeToMySQL(startTicks),
-                                    end_time = Utils.DateTimeToMySQL(endTicks),
+                                    start_time = Utils.DateTimeToMySQL(closureStartTime),
+                                    end_time = Utils.DateTimeToMySQL(closureEndTime),
                                     duration = closureDuration,
                                     call_duration = closureDuration,
                                     answered = answered.ToString(),
@@ -1194,10 +1193,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             if (!_taskIsSaved && ActiveCallItem != null && _taskPhoneCall != null)
             {
                 // do not call "task has changes" as normal, because original value not saved (that is the whole purpose :) )
-                bool currentSaveBlockValue = ActiveTask.TaskHasUnsavedChanges;
+                bool hadUnsavedChanges = ActiveTask.TaskHasUnsavedChanges;
                 ActiveTask.CacheTask(_taskPhoneCall);
                 cacheControl.Update(ActiveCallItem, false);
-                ActiveTask.TaskHasUnsavedChanges = currentSaveBlockValue;
+                ActiveTask.TaskHasUnsavedChanges = hadUnsavedChanges;
             }
         }
 

@@ -56,30 +56,30 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     CanViewCallLists = true;
                     CanChangePhoneNumber = false;
                     AllTasks.CanNavigateContacts = true;
-                    string noTaskVarName = "";
+                    string noTaskMessage;
 
                     // Any error value without its own message falls back to the "no longer exists"
                     // text, the same text used for NotFound.
                     switch (errorType)
                     {
                         case TaskErrorType.NotFound:
-                            noTaskVarName = _service.Lang("lng_tasknolongerexistserror");
+                            noTaskMessage = _service.Lang("lng_tasknolongerexistserror");
                             break;
                         case TaskErrorType.InvalidCallTime:
-                            noTaskVarName = _service.Lang("lng_invalidtaskcalltimeerror");
+                            noTaskMessage = _service.Lang("lng_invalidtaskcalltimeerror");
                             break;
                         case TaskErrorType.TaskIsLocked:
-                            noTaskVarName = _service.Lang("lng_taskislocked");
+                            noTaskMessage = _service.Lang("lng_taskislocked");
                             break;
                         case TaskErrorType.TaskHasChanged:
-                            noTaskVarName = _service.Lang("lng_taskhavechanged");
+                            noTaskMessage = _service.Lang("lng_taskhavechanged");
                             break;
                         default:
-                            noTaskVarName = _service.Lang("lng_tasknolongerexistserror");
+                            noTaskMessage = _service.Lang("lng_tasknolongerexistserror");
                             break;
                     }
 
-                    SetNotifyMessage(string.Empty, noTaskVarName);
+                    SetNotifyMessage(string.Empty, noTaskMessage);
 
                     if (ActiveCampaign != null && ActiveCampaign.IsOpen)
                     {
@@ -135,9 +135,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     }
                     // DateTime.MinValue means no redial time is set. Any other value makes
                     // SetActiveTask ignore hidden notes for this task.
-                    bool dialAfterDone = !task.Task.DialAfter.Equals(DateTime.MinValue);
+                    bool isRedial = !task.Task.DialAfter.Equals(DateTime.MinValue);
 
-                    SetActiveTask(_service, task, ActiveCampaign, dialAfterDone);
+                    SetActiveTask(_service, task, ActiveCampaign, isRedial);
                     // While a call is already starting, the loaded task must not trigger another
                     // dial or reset the UI.
                     if (ActiveTask != null && CallStarting == false)
@@ -643,17 +643,17 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 CanChangeCampaign = true;
                 CanUpdateContant = true;
                 CanCall = true;
-                string updateVarName = "";
+                string updateMessage;
                 if (task == null)
                 {
-                    updateVarName = _service.Lang("lng_customerupdatefailed");
+                    updateMessage = _service.Lang("lng_customerupdatefailed");
                 }
                 else
                 {
-                    updateVarName = _service.Lang("lng_customerupdated");
+                    updateMessage = _service.Lang("lng_customerupdated");
                     this._callHistory.UpdateHistoryInfo(this.ActiveTask, task, this._taskPhoneCall);
                 }
-                SetNotifyMessage(string.Empty, updateVarName);
+                SetNotifyMessage(string.Empty, updateMessage);
             });
             base.Mediator.Register("Käyttäjä on vaihtanut sovelluksen kielen asetusikkunasta", (Action<string>)delegate(string newlang)
             {
@@ -742,7 +742,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             try
             {
                 // A key of 0 means no connected sound is selected, so nothing is played.
-                if ((int)_selectedNotification.Key != 0)
+                if (_selectedNotification.Key != NotificationKey.Mute)
                 {
                     _soundPlayer.Play();
                 }

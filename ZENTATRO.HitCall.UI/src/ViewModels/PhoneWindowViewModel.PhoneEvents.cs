@@ -45,10 +45,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 		private Contact SetIncomingCallPhoneNumber(string phonenumber, Contact contact)
 		{
-			string pnum = GetPhonenumberFieldKey(contact);
-			if (!string.IsNullOrEmpty(pnum))
+			string phoneFieldKey = GetPhonenumberFieldKey(contact);
+			if (!string.IsNullOrEmpty(phoneFieldKey))
 			{
-				contact = SetContactValue(contact, new KeyValuePair<string, string>(pnum, phonenumber));
+				contact = SetContactValue(contact, new KeyValuePair<string, string>(phoneFieldKey, phonenumber));
 			}
 			return contact;
 		}
@@ -396,7 +396,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 				// _taskPhoneCall as a side effect. It is called before AudioFileCreated is read
 				// for DateTime.
 				var answered = GetAnsweredStatus(e);
-				var b = new
+				var metadataFields = new
 				{
 					ApiKey = App.API.Key,
 					TaskId = activeTask != null ? activeTask.Task.Id : 0,
@@ -409,7 +409,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 					Answered = answered.ToString(),
 					IsIncoming = _taskPhoneCall.IsIncoming ? 1 : 0
 				};
-				JObject metadata = JObject.FromObject(b);
+				JObject metadata = JObject.FromObject(metadataFields);
 				int closureDuration;
 
 				// Closure positions are attached only when a closure was marked and CallDuration
@@ -443,7 +443,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 				{
 					CreateClosureFile(_taskPhoneCall, answered, e);
 				}
-				var time = new
+				var metadataFields = new
 				{
 					ApiKey = App.API.Key,
 					TaskId = activeTask != null ? activeTask.Task.Id : 0,
@@ -456,7 +456,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 					Answered = answered.ToString(),
 					IsIncoming = _taskPhoneCall.IsIncoming ? 1 : 0
 				};
-				JObject metadata = JObject.FromObject(time);
+				JObject metadata = JObject.FromObject(metadataFields);
 				int closureDuration;
 				if (!closureStartPosition.Equals(DateTime.MinValue) && Int32.TryParse(_taskPhoneCall.CallDuration, out closureDuration))
 				{

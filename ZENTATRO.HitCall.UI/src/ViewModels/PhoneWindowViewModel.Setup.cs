@@ -965,7 +965,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             // The configured mode decides whether a reported network mode is accepted. A missing
             // or non-numeric setting throws here.
-            SystemMode phoneType = (SystemMode)int.Parse(App.Settings.Get("system_mode"));
+            SystemMode selectedSystemMode = (SystemMode)int.Parse(App.Settings.Get("system_mode"));
 
             PrintCurrentMode(currentMode);
 
@@ -975,15 +975,15 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 // A 2G report is acted on only when the configured mode is GSM or Dual. Other
                 // reported modes change only the indicator.
                 case 3: // Mode GSM 
-                    if (phoneType == SystemMode.GSM || phoneType == SystemMode.Dual)
+                    if (selectedSystemMode == SystemMode.GSM || selectedSystemMode == SystemMode.Dual)
                     {
-                        ChangeSystemMode(phoneType);
+                        ChangeSystemMode(selectedSystemMode);
                     }
                     break;
                 case 5: // Mode 3G
-                    if (phoneType == SystemMode.WCDMA || phoneType == SystemMode.Auto)
+                    if (selectedSystemMode == SystemMode.WCDMA || selectedSystemMode == SystemMode.Auto)
                     {
-                        ChangeSystemMode(phoneType);
+                        ChangeSystemMode(selectedSystemMode);
                     }
                     break;
                 default:

@@ -124,7 +124,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         public VektoriStorage VektoriData { get; set; }
         
-        private CacheControl cacheControl = (CacheControl)App.Cache;
+        private CacheControl cacheControl = App.Cache;
 
         
         private bool _taskIsSaved;
@@ -433,23 +433,23 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 ((_taskPhoneCall.IsIncoming && !_taskPhoneCall.FromCallHistory) || //This has not been saved yet
                 (ActiveTask.Task.Id == 0 && this.ActiveCallItem != null && this.ActiveCallItem.Call != null))) //This is a new manual task that has not been saved
             {
-                bool a = false;
+                bool transferTask;
                 // While the phone is ringing the agent is not asked; the task always follows the
                 // new campaign. Otherwise a confirmation dialog decides, and closing it without an
                 // answer counts as no.
                 if (App.Phone.Status == Telephony.Phone.PhoneStatus.Connecting && App.Phone.IsIncomingCall)
                 {
                     Log.Instance.WriteLog("CAMPAIGN CHANGED WHILE CALL ONGOING, CHANGE CAMPAIGN FOR TASK");
-                    a = true; //Always change campaign if there is a ongoing call
+                    transferTask = true; //Always change campaign if there is a ongoing call
                 }
                 else
                 {
                     Log.Instance.WriteLog("SHOW TRANSFER TASK TO OTHER CAMPAIGN QUERY");
                     object result = _service.OpenAsDialog(ZENTATROWindow.tasktransferconfirmationwindow);
 
-                    a = result is bool && (bool)result;
+                    transferTask = result is bool && (bool)result;
                 }
-                if (a)
+                if (transferTask)
                 {
                     //Task transfer confirmed, no call. Transfer task to a new campaign
                     
@@ -574,7 +574,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             // Listeners receive the new campaign and the getTasks flag, in that order, as a
             // two-element list.
-            var test = new List<object>
+            var campaignChangedArgs = new List<object>
             {
                 this.ActiveCampaign,
                 getTasks
@@ -583,7 +583,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             AllTasks.CampaignSwitchedFromDropdown = false;
           
 			//Notify campaign changes
-			base.Mediator.NotifyColleagues<List<Object>>("Aktiivinen kampanja vaihdettiin.", test);
+			base.Mediator.NotifyColleagues<List<Object>>("Aktiivinen kampanja vaihdettiin.", campaignChangedArgs);
 
             return true;
         }
@@ -818,9 +818,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         this.OnPropertyChanged("CurrentStatus");
                         return;
                     }
-                    _taskPhoneCall.CallRequestDateTime = _taskPhoneCall.CallRequestDateTime;
-                    DateTime ptry = DateTime.Parse(_taskPhoneCall.CallRequestDateTime);
-                    _currentRedialTime = new RedialTime(ptry, ptry.ToString("HH"), ptry.ToString("mm"), _taskPhoneCall.Comment, _taskPhoneCall.IsPersonalCallRequest);
+                    DateTime callRequestTime = DateTime.Parse(_taskPhoneCall.CallRequestDateTime);
+                    _currentRedialTime = new RedialTime(callRequestTime, callRequestTime.ToString("HH"), callRequestTime.ToString("mm"), _taskPhoneCall.Comment, _taskPhoneCall.IsPersonalCallRequest);
                     this.currentStatus = status;
                     this.OnPropertyChanged("CurrentStatus");
                     SetRedialNotifyMessage(_currentRedialTime);

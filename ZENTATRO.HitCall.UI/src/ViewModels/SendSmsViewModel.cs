@@ -124,13 +124,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
         public bool CheckFields()
         {
-            bool b1 = !string.IsNullOrEmpty(Phone);
+            bool hasPhone = !string.IsNullOrEmpty(Phone);
             // Allows only digits, spaces and - / + # , so "+358 40-123" passes and "040a" fails;
             // an empty number is flagged as not OK.
-            IsPhoneOk = b1 ? Regex.IsMatch(Phone, @"^[0-9-/+#, ]+$") : false;
+            IsPhoneOk = hasPhone ? Regex.IsMatch(Phone, @"^[0-9-/+#, ]+$") : false;
 
-            bool b2 = !string.IsNullOrEmpty(Message);
-            return b1 && b2 && IsPhoneOk;
+            bool hasMessage = !string.IsNullOrEmpty(Message);
+            return hasPhone && hasMessage && IsPhoneOk;
         }
         #endregion
 

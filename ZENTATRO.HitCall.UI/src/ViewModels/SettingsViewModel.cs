@@ -1477,7 +1477,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             InitializeDeviceLists();
             InitializeCallForwardSettings(); // gsm only
 
-            Int32 selectedLanguangeKey = 0;
+            Int32 selectedLanguageIndex = 0;
             this.Languages = new ObservableCollection<SettingKeyPublicName>();
             
             // These should always available even if database is corrupted
@@ -1486,19 +1486,19 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             this.Languages.Add(new SettingKeyPublicName("/de_DE/", "lng_german", _service.Lang("lng_german", "/de_DE/")));
             this.Languages.Add(new SettingKeyPublicName("/ru_RU/", "lng_russian", _service.Lang("lng_russian", "/ru_RU/")));
 
-            int number = 0;
+            int languageIndex = 0;
             // When the stored language matches none of the entries, the index stays 0 and Finnish
             // is selected.
             foreach (SettingKeyPublicName lang in this.Languages)
             {
                 if (lang.Key == settings["lang"])
                 { // This is already selected language
-                    selectedLanguangeKey = number;
+                    selectedLanguageIndex = languageIndex;
                     break;
                 }
-                number++;
+                languageIndex++;
             }
-            _selectedLanguage = this.Languages[selectedLanguangeKey];
+            _selectedLanguage = this.Languages[selectedLanguageIndex];
 
             InitializeRingtone();
             InitializeNotification();
@@ -1529,7 +1529,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         private float GetNotificationVolume()
         {
             string volume = _settings.Get("notification_volume");
-            float volumeLevel = RingtonePlayer.DEFAULT_VOLUME;
+            float volumeLevel;
             if (!float.TryParse(volume, out volumeLevel) || volumeLevel > 1.0F || volumeLevel < 0.0F)
             {
                 volumeLevel = RingtonePlayer.DEFAULT_VOLUME; // Default volume
@@ -1544,7 +1544,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         private float GetRingtoneVolume()
         {
             string volume = _settings.Get("ringtone_volume");
-            float volumeLevel = RingtonePlayer.DEFAULT_VOLUME;
+            float volumeLevel;
             if (!float.TryParse(volume, out volumeLevel) || volumeLevel > 1.0F || volumeLevel < 0.0F)
             {
                 volumeLevel = RingtonePlayer.DEFAULT_VOLUME; // Default volume
@@ -1644,7 +1644,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             AudioKey key = AudioKey.Mute;
 
 
-            int keyAsInt = (int) key;
+            int keyAsInt;
             if(Int32.TryParse(ringtoneKey, out keyAsInt))
             {
                 key = (AudioKey) keyAsInt;

@@ -1010,7 +1010,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     Field field = Utils.GetFieldByName(f.Name, _cmpg.ContactFields);
                     if (field != null && field.Target == TargetType.Contact)
                     {
-                        String[] details = null;
+                        String[] details;
                         if (field.Type != FieldType.Select)
                         {
                             details = field.Value.Split(':');
@@ -1088,8 +1088,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 
 
-            string mystr = contactObject.ToString(Formatting.Indented);
-            return mystr;
+            return contactObject.ToString(Formatting.Indented);
         }
 
         /// <summary>
@@ -1237,7 +1236,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     Field field = Utils.GetFieldByName(f.Name, _cmpg.BookingFields);
                     if (field != null && field.Target == TargetType.Template)
                     {
-                        String[] details = null;
+                        String[] details;
 
                         if (field.Type != FieldType.Select)
                         {
@@ -1983,9 +1982,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             formField.CheckboxDisplayName = _service.Lang("lng_sendordersmsconfirmationto");
 
             // DEFAULT TO GSM field if it has a value
-            string gsm = FindPhonenumberFromContact(Task.Contact);
-
-            field.Value = gsm;
+            field.Value = FindPhonenumberFromContact(Task.Contact);
 
             formField.IgnoreValueChanged = true;
             formField.Enabled = false;
@@ -2043,9 +2040,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             formField.CheckboxDisplayName = _service.Lang("lng_sendbookingsmsconfirmationto");
 
             // DEFAULT TO GSM field if it has a value
-            string gsm = FindPhonenumberFromContact(Task.Contact);
-
-            field.Value = gsm;
+            field.Value = FindPhonenumberFromContact(Task.Contact);
 
             formField.IgnoreValueChanged = true;
             formField.Enabled = false;
@@ -2178,10 +2173,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         }
         private List<DynamicFormViewModel> GetAllFields()
         {
-            List<DynamicFormViewModel> allFields = new List<DynamicFormViewModel>();
             // Union removes duplicate references, so a field present in two lists is handled only
             // once.
-            allFields = contactFields.Union(saleFields).ToList();
+            List<DynamicFormViewModel> allFields = contactFields.Union(saleFields).ToList();
             allFields = allFields.Union(bookingTemplateFields).ToList();
             allFields = allFields.Union(bookingExtraFields).ToList();
 
@@ -2209,8 +2203,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     resourcesJson = GetResourcesForConfirmation();
                 }
 
-                string confirmation = builder.GetConfirmation(allFields, resourcesJson, confirmationField.ModifyEnabled, confirmationField.Content);
-                confirmationField.Content = confirmation;
+                confirmationField.Content = builder.GetConfirmation(allFields, resourcesJson, confirmationField.ModifyEnabled, confirmationField.Content);
             }
             /* Use template editor if it is available */
             else
@@ -2397,7 +2390,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             List<HistoryInfoRow> values = new List<HistoryInfoRow>();
 
-            JToken moreInfo = null;
+            JToken moreInfo;
             int depth = 1;
 
             // Details are read from "more_info" when present, and from "values" otherwise.
@@ -2411,7 +2404,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     {
                         var jProperty = item as JProperty;
 
-                        CheckRow(values, jProperty, depth, false, 1, 1);
+                        CheckRow(values, jProperty, depth, false, (int)RowMargins.BaseVertical, (int)RowMargins.BaseVertical);
                     }
                 }
                 catch (Exception ex)
@@ -2437,8 +2430,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
                 if (prop.Value is JArray)
                 {
-                    rows.Add(new HistoryInfoRow(prop.Name.ToString(), "", isEven, new int[] { 0, (int)RowMargins.BaseVertical, 0, (int)RowMargins.BaseVertical },
-                        new int[] { ((int)RowMargins.BaseLeft) * depth, (int)0, (int)10, (int)0 }));
+                    rows.Add(new HistoryInfoRow(prop.Name, "", isEven, new int[] { 0, (int)RowMargins.BaseVertical, 0, (int)RowMargins.BaseVertical },
+                        new int[] { ((int)RowMargins.BaseLeft) * depth, 0, 10, 0 }));
                     depth++;
                     int maxIndex = -1;
                     int i = 0;
@@ -2495,8 +2488,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 }
                 else
                 {
-                    rows.Add(new HistoryInfoRow(prop.Name.ToString(), prop.Value.ToString(), isEven, new int[] { 0, (int)topMargin, 0, (int)bottomMargin },
-                    new int[] { ((int)RowMargins.BaseLeft) * depth, (int)0, (int)10, (int)0 }));
+                    rows.Add(new HistoryInfoRow(prop.Name, prop.Value.ToString(), isEven, new int[] { 0, topMargin, 0, bottomMargin },
+                    new int[] { ((int)RowMargins.BaseLeft) * depth, 0, 10, 0 }));
                 }
             }
         }
