@@ -61,10 +61,10 @@ namespace ZENTATRO.HitCall.UI
             // later cancels the close.
             if (window.DataContext is ViewModelBase && !(window.DataContext is PhoneWindowViewModel))
             {
-                ViewModelBase localV = window.DataContext as ViewModelBase;
-                if (localV.IsAlive)
+                ViewModelBase viewModel = window.DataContext as ViewModelBase;
+                if (viewModel.IsAlive)
                 {
-                    localV.CleanUp();
+                    viewModel.CleanUp();
                 }
             }
 
@@ -108,9 +108,9 @@ namespace ZENTATRO.HitCall.UI
             {
                 // Already open: no second instance is created. Resources are re-applied, so a
                 // language change shows up, and the existing window is brought forward.
-                Window popup = Window.GetWindow(_views[zentatroWindow]);
+                Window window = Window.GetWindow(_views[zentatroWindow]);
                 LoadResources(zentatroWindow);
-                popup.Activate();
+                window.Activate();
             }
         }
 
@@ -150,10 +150,10 @@ namespace ZENTATRO.HitCall.UI
                 double popUpsHeight = 0;
                 for (int i = 0; i < _popUps.Count; i++)
                 {
-                    KeyValuePair<ViewModelBase, Window> tempKVP = _popUps.ElementAt(i);
-                    popUpsHeight += tempKVP.Value.ActualHeight;
+                    KeyValuePair<ViewModelBase, Window> popUp = _popUps.ElementAt(i);
+                    popUpsHeight += popUp.Value.ActualHeight;
                     var sysParam = SystemParameters.WorkArea;
-                    tempKVP.Value.Top = sysParam.Bottom - popUpsHeight;
+                    popUp.Value.Top = sysParam.Bottom - popUpsHeight;
                 }
             }
         }
@@ -189,12 +189,12 @@ namespace ZENTATRO.HitCall.UI
                         lock (_popUps)
                         {
                             var systemParams = SystemParameters.WorkArea;
-                            double _popUpsHeight = 0;
+                            double popUpsHeight = 0;
                             foreach (KeyValuePair<ViewModelBase, Window> kvp in _popUps)
                             {
-                                _popUpsHeight += kvp.Value.ActualHeight;
+                                popUpsHeight += kvp.Value.ActualHeight;
                             }
-                            double newTopValue = systemParams.Bottom - _popUpsHeight;
+                            double newTopValue = systemParams.Bottom - popUpsHeight;
                             // Setting Top only when it differs avoids needless moves while the
                             // size settles.
                             if(window.Top != newTopValue)
@@ -329,7 +329,7 @@ namespace ZENTATRO.HitCall.UI
                     return new WorktimeWindow(parameters[0] as User) { Topmost = true };
                 case ZENTATROWindow.SendSmsWindow:
                     // Three positions are required, and any of them may be null. A null or
-                    // unparseable campaign or task id stays 0, and a null number becomes an empty
+                    // unparseable campaign or contact id stays 0, and a null number becomes an empty
                     // string.
                     string number = parameters[0] != null ? parameters[0].ToString() : String.Empty;
                     int campaignId = 0;
@@ -337,20 +337,20 @@ namespace ZENTATRO.HitCall.UI
                     {
                         int.TryParse(parameters[1].ToString(), out campaignId);
                     }
-                    int taskId = 0;
+                    int contactId = 0;
                     if (parameters[2] != null)
                     {
-                        int.TryParse(parameters[2].ToString(), out taskId);
+                        int.TryParse(parameters[2].ToString(), out contactId);
                     }
-                    return new SendSmsWindow(number, campaignId, taskId);
+                    return new SendSmsWindow(number, campaignId, contactId);
                 case ZENTATROWindow.MessageSentSucceededFailedDialog:
                     // Unboxing: parameters[0] must be a bool. A null value throws.
-                    Boolean res = (Boolean)parameters[0];
+                    Boolean sent = (Boolean)parameters[0];
                     DialogBase msgSentResult = new DialogBase(ZENTATROWindow.MessageSentSucceededFailedDialog);
                     DialogBaseViewModel vmMs = msgSentResult.DataContext as DialogBaseViewModel;
                     vmMs.TopicText = Lang("lng_smssend");
 
-                    if (res)
+                    if (sent)
                     {
                         vmMs.Message = Lang("lng_messagesent");
                         vmMs.IconResourceName = "information-32x32.png";
@@ -508,12 +508,12 @@ namespace ZENTATRO.HitCall.UI
                     return idleTooLongDialog;
                 case ZENTATROWindow.AppHasCrashedDialog:
                     DialogBase appHasCrashedDialog = new DialogBase(ZENTATROWindow.AppHasCrashedDialog);
-                    DialogBaseViewModel appCrasheVm = appHasCrashedDialog.DataContext as DialogBaseViewModel;
+                    DialogBaseViewModel appCrashedVm = appHasCrashedDialog.DataContext as DialogBaseViewModel;
                     // The translated text takes two line breaks as its {0} and {1} placeholders.
-                    appCrasheVm.Message = String.Format(Lang("lng_apphascrashed"), Environment.NewLine, Environment.NewLine);
-                    appCrasheVm.IconResourceName = "information-32x32.png";
-                    appCrasheVm.OkButtonOnly = false;
-                    appCrasheVm.AutoHeight = true;
+                    appCrashedVm.Message = String.Format(Lang("lng_apphascrashed"), Environment.NewLine, Environment.NewLine);
+                    appCrashedVm.IconResourceName = "information-32x32.png";
+                    appCrashedVm.OkButtonOnly = false;
+                    appCrashedVm.AutoHeight = true;
                     appHasCrashedDialog.Topmost = true;
                     return appHasCrashedDialog;
                 case ZENTATROWindow.RingToneMissingDialog:
@@ -638,9 +638,9 @@ namespace ZENTATRO.HitCall.UI
                 wnd.ShowDialog();
             }
             // The result is read and cleared, so the next dialog starts from null.
-            object temp = _dlgResult;
+            object result = _dlgResult;
             _dlgResult = null;
-            return temp;
+            return result;
         }
 
         /// <summary>

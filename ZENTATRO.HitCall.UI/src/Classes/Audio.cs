@@ -62,7 +62,7 @@ namespace ZENTATRO.HitCall.UI.Classes
         public static NotificationFile GetNotificationFile(this NotificationKey key)
         {
             // Unknown keys fall back to Mute with a null path.
-            NotificationFile notification = null;
+            NotificationFile notification;
 
             switch (key)
             {
@@ -84,7 +84,7 @@ namespace ZENTATRO.HitCall.UI.Classes
 
         public static AudioFile GetAudioFile(this AudioKey key)
         {
-            AudioFile audio = null;
+            AudioFile audio;
 
             switch (key)
             {
@@ -158,7 +158,7 @@ namespace ZENTATRO.HitCall.UI.Classes
         /// <returns>stream of audio file</returns>
         public static UnmanagedMemoryStream GetStream(this NotificationKey key)
         {
-            UnmanagedMemoryStream stream = null;
+            UnmanagedMemoryStream stream;
 
             switch (key)
             {
@@ -189,10 +189,10 @@ namespace ZENTATRO.HitCall.UI.Classes
             // range check, so unknown values pass through.
             NotificationKey key = NotificationKey.Mute;
 
-            int notificationValue = (int)key;
+            int notificationValue;
             if (int.TryParse(rawValue, out notificationValue))
             {
-                key = (NotificationKey)notificationValue;;
+                key = (NotificationKey)notificationValue;
             }
 
             return key;

@@ -192,9 +192,9 @@ namespace ZENTATRO.HitCall.UI.Classes
         {
             // Order templates delimit the list block with ##PRODUCTINFO##; all other types use
             // ##RESOURCEINFO##.
-            string delimeterTag = IsOrderConfirmation ? "##PRODUCTINFO##" : "##RESOURCEINFO##";
+            string delimiterTag = IsOrderConfirmation ? "##PRODUCTINFO##" : "##RESOURCEINFO##";
 
-            string[] delimitedContent = _template.Split(new[] { delimeterTag }, StringSplitOptions.None);
+            string[] delimitedContent = _template.Split(new[] { delimiterTag }, StringSplitOptions.None);
 
             if ((delimitedContent.Count() % 2) != 0 && (delimitedContent.Count() <= 3) ) 
             {
@@ -261,14 +261,14 @@ namespace ZENTATRO.HitCall.UI.Classes
             // its tags stay literal. In that case no sale total is added.
             if (string.IsNullOrEmpty(jsonData)) { return AddContentValues(_contentList, ListTagValues); }
 
-            JObject searchResult = JObject.Parse(jsonData);
-            string productBuilder = String.Empty;
+            JObject listJson = JObject.Parse(jsonData);
+            string renderedRows = String.Empty;
 
             double saleTotalPrice = 0;
 
-            if (searchResult != null && searchResult.HasValues)
+            if (listJson != null && listJson.HasValues)
             {
-                foreach (var property in searchResult)
+                foreach (var property in listJson)
                 {
                     try
                     {
@@ -291,7 +291,7 @@ namespace ZENTATRO.HitCall.UI.Classes
                                 }
                             }
 
-                            productBuilder += AddContentValues(_contentList, ListTagValues);
+                            renderedRows += AddContentValues(_contentList, ListTagValues);
 
                             if (isProductData)
                             {
@@ -313,7 +313,7 @@ namespace ZENTATRO.HitCall.UI.Classes
                 TagValues.Add("##sale_total_price##", saleTotalPrice.ToString("0.00"));
             }
 
-            return productBuilder;
+            return renderedRows;
         }
     }
 }

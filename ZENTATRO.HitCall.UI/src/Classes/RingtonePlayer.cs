@@ -72,7 +72,7 @@ namespace ZENTATRO.HitCall.UI.Classes
                 // rather than clamped.
                 if (_volumeProvider == null) return;
 
-                if (volume >= 0 && volume <= 1.0f)
+                if (volume >= 0 && volume <= MAX_VOLUME)
                 {
                     _volumeProvider.Volume = volume;
                 }

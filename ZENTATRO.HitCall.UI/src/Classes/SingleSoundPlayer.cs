@@ -10,7 +10,7 @@ namespace ZENTATRO.HitCall.UI.Classes
     {
         public static readonly float DEFAULT_VOLUME = 0.5f;
         
-        private int SelecteDeviceNumber;
+        private int _deviceNumber;
         private WaveOut Player;
         private WaveFileReader Reader;
         private NAudio.Wave.SampleProviders.VolumeSampleProvider _volumeProvider;
@@ -22,7 +22,7 @@ namespace ZENTATRO.HitCall.UI.Classes
         /// </summary>
         public SingleSoundPlayer(int deviceNumber = -1)
         {
-            SelecteDeviceNumber = deviceNumber;
+            _deviceNumber = deviceNumber;
             CreatePlayer();
         }
 
@@ -30,7 +30,7 @@ namespace ZENTATRO.HitCall.UI.Classes
         {
             if (fileStream != null)
             {
-                SelecteDeviceNumber = deviceNumber;
+                _deviceNumber = deviceNumber;
                 // The reader owns the stream position; PlaybackStopped rewinds it so the next Play
                 // starts from the beginning.
                 Reader = new WaveFileReader(fileStream);
@@ -42,7 +42,7 @@ namespace ZENTATRO.HitCall.UI.Classes
             }
             else
             {
-                SelecteDeviceNumber = deviceNumber;
+                _deviceNumber = deviceNumber;
                 CreatePlayer();
             }
         }
@@ -53,7 +53,7 @@ namespace ZENTATRO.HitCall.UI.Classes
             {
                 Player = new WaveOut();
                 Player.PlaybackStopped += Player_PlaybackStopped;
-                Player.DeviceNumber = this.SelecteDeviceNumber;
+                Player.DeviceNumber = this._deviceNumber;
             }
         }
 
@@ -97,7 +97,7 @@ namespace ZENTATRO.HitCall.UI.Classes
         {
             try
             {
-                this.SelecteDeviceNumber = deviceNumber;
+                this._deviceNumber = deviceNumber;
                 // The handler is detached before disposal so the old player's stop cannot rewind
                 // or signal through this instance.
                 StopAndDisposePlayer();

@@ -246,17 +246,17 @@ namespace ZENTATRO.HitCall.UI.Services
                 {
                     // Throws if a stored product has a null ProductCode; the first match by code
                     // wins when codes repeat.
-                    var VektoriProduct = _storage.Products.FirstOrDefault(p => p.ProductCode.Equals(hitcallProduct.ProductCode));
-                    if (VektoriProduct != null)
+                    var vektoriProduct = _storage.Products.FirstOrDefault(p => p.ProductCode.Equals(hitcallProduct.ProductCode));
+                    if (vektoriProduct != null)
                     {
-                        hitcallProduct.Name = VektoriProduct.Name;
-                        hitcallProduct.VektoriProductId = VektoriProduct.Id;
-                        hitcallProduct.TaxId = VektoriProduct.TaxId;
+                        hitcallProduct.Name = vektoriProduct.Name;
+                        hitcallProduct.VektoriProductId = vektoriProduct.Id;
+                        hitcallProduct.TaxId = vektoriProduct.TaxId;
                         // Each field keeps the campaign's own value when the CRM leaves it empty;
                         // Tax.Rate.Value throws if Tax exists but Rate is null.
-                        hitcallProduct.Vat = VektoriProduct.Tax != null ? (double)VektoriProduct.Tax.Rate.Value : hitcallProduct.Vat;
-                        hitcallProduct.Price = VektoriProduct.Price.HasValue ? (double)VektoriProduct.Price.Value : hitcallProduct.Price;
-                        hitcallProduct.PriceWithVat = VektoriProduct.PriceVat.HasValue ? (double)VektoriProduct.PriceVat.Value : hitcallProduct.PriceWithVat;
+                        hitcallProduct.Vat = vektoriProduct.Tax != null ? vektoriProduct.Tax.Rate.Value : hitcallProduct.Vat;
+                        hitcallProduct.Price = vektoriProduct.Price.HasValue ? vektoriProduct.Price.Value : hitcallProduct.Price;
+                        hitcallProduct.PriceWithVat = vektoriProduct.PriceVat.HasValue ? vektoriProduct.PriceVat.Value : hitcallProduct.PriceWithVat;
                         products.Add(hitcallProduct);
                     }
                 }

@@ -1,4 +1,5 @@
 using ZENTATRO.HitCall.Data;
+using ZENTATRO.HitCall.UI.Classes.BookingHelpers;
 using ZENTATRO.HitCall.UI.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -42,20 +43,20 @@ namespace ZENTATRO.HitCall.UI.Views
         {
             var template = new ItemsPanelTemplate();
             var grid = new FrameworkElementFactory(typeof(Grid));
-            bool firstRow = true;
+            bool firstColumn = true;
 
-            for (var i = 0; i < 335 + 2; i++)
+            for (var i = 0; i < BookingConstants.RESERVE_LIST_COLUMNS; i++)
             {
-                var cdef1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-                if (firstRow)
+                var columnDefinition = new FrameworkElementFactory(typeof(ColumnDefinition));
+                if (firstColumn)
                 {
-                    cdef1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-                    firstRow = false;
+                    columnDefinition.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
+                    firstColumn = false;
                 }
-                grid.AppendChild(cdef1);
+                grid.AppendChild(columnDefinition);
             }
 
-            for (var i = 0; i < 100; i++)
+            for (var i = 0; i < BookingConstants.RESERVE_LIST_ROWS; i++)
             {
                 var rowDef = new FrameworkElementFactory(typeof(RowDefinition));
                 grid.AppendChild(rowDef);
@@ -167,7 +168,7 @@ namespace ZENTATRO.HitCall.UI.Views
                     // A whole-day header tag has its day digit at position 3, as in "day4"; only
                     // that one character is read.
                     var day = item.Tag.ToString().Substring(3, 1);
-                    int num = 0;
+                    int num;
                     if (int.TryParse(day, out num))
                     {
                         viewModel.FullSingleDaySelected(num);
@@ -192,29 +193,29 @@ namespace ZENTATRO.HitCall.UI.Views
             {
                 if (item.Tag != null && item.Tag.ToString().Contains("time"))
                 {
-                    int time = -1;
+                    int time;
                     var tagParts = item.Tag.ToString().Split(new char[] { ' ' });
                     // A time tag holds "name:value" pairs split by spaces; the first pair gives
                     // the time slot and the following pairs may name a day or a resource, e.g.
                     // "time:14 day:3 res:2" gives time 14, day 3 and resource 2.
-                    var temp = tagParts[0].Split(new char[] { ':' });
+                    var timePair = tagParts[0].Split(new char[] { ':' });
                     int dayValue = -1;
 
-                    if (temp.Count() > 1)
+                    if (timePair.Count() > 1)
                     {
                         if (tagParts.Count() > 1 && tagParts[1].Contains(":"))
                         {
                             for (int j = 1; j < tagParts.Count(); j++)
                             {
                                 var name = tagParts[j].Split(new char[] { ':' })[0];
-                                string preTemp = tagParts[j].Split(new char[] { ':' })[1];
+                                string pairValue = tagParts[j].Split(new char[] { ':' })[1];
 
                                 // In the day view day pairs are ignored, so dates stays empty and
                                 // every time cell competes for start and end.
                                 if (name.Contains("day") && !isDayView)
                                 {
-                                    int dayNumber = -1;
-                                    if (int.TryParse(preTemp.ToString(), out dayNumber))
+                                    int dayNumber;
+                                    if (int.TryParse(pairValue, out dayNumber))
                                     {
                                         // Day 0 is stored as 7 so that it sorts after days 1 to 6
                                         // when finding the earliest and latest day; the dates list
@@ -244,7 +245,7 @@ namespace ZENTATRO.HitCall.UI.Views
                                     int resNumber;
                                     if (name.Contains("res"))
                                     {
-                                        if (int.TryParse(preTemp.ToString(), out resNumber))
+                                        if (int.TryParse(pairValue, out resNumber))
                                         {
                                             if (!resources.Contains(resNumber))
                                             {
@@ -256,7 +257,7 @@ namespace ZENTATRO.HitCall.UI.Views
                             }
                         }
 
-                        if (int.TryParse(temp[1], out time))
+                        if (int.TryParse(timePair[1], out time))
                         {
                             // The || binds last, so startTime is also taken whenever it is still
                             // -1; otherwise a time replaces it only if smaller and on the earliest
@@ -314,8 +315,8 @@ namespace ZENTATRO.HitCall.UI.Views
                 var eventArg = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
                 eventArg.RoutedEvent = UIElement.MouseWheelEvent;
                 eventArg.Source = sender;
-                var par = ((Control)sender).Parent as UIElement;
-                par.RaiseEvent(eventArg);
+                var parent = ((Control)sender).Parent as UIElement;
+                parent.RaiseEvent(eventArg);
             }
         }
 

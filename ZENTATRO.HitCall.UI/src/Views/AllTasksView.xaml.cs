@@ -282,13 +282,13 @@ namespace ZENTATRO.HitCall.UI.Views
 
         private DataGridTemplateColumn CreateDialAfterColumn(DataGridColumn oldColumn)
         {
-            var imageColumn = new DataGridTemplateColumn
+            var dialAfterColumn = new DataGridTemplateColumn
             {
                 Header = oldColumn.Header,
                 SortMemberPath = oldColumn.SortMemberPath,
                 CellTemplate = Resources["redialTemplate"] as DataTemplate
             };
-            return imageColumn;
+            return dialAfterColumn;
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace ZENTATRO.HitCall.UI.Views
         /// </summary>
         private DataGridTemplateColumn CreateHyperlinkColumn(DataGridColumn oldColumn)
         {
-            var imageColumn = new DataGridTemplateColumn
+            var hyperlinkColumn = new DataGridTemplateColumn
             {
                 MaxWidth = 250,
                 Header = oldColumn.Header,
@@ -321,8 +321,8 @@ namespace ZENTATRO.HitCall.UI.Views
             link.AppendChild(linkTextBlock);
             textBlock.AppendChild(link);
             dataTemplate.VisualTree = textBlock;
-            imageColumn.CellTemplate = dataTemplate;
-            return imageColumn;
+            hyperlinkColumn.CellTemplate = dataTemplate;
+            return hyperlinkColumn;
         }
 
         /// <summary>

@@ -88,23 +88,23 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// </summary>
         private List<ListBoxItem> GetWeekDays(List<ListBoxItem> items, BookingTimeLimits timeLimits)
         {
-            var rowSize = 67;
+            var daySpan = 67;
             var dayIndex = 1;
             
-            for (int i = BookingConstants.RESERVE_FIRST_COLUMN; i < BookingConstants.RESERVE_LIST_COLUMN_LAST_INDEX; i += rowSize)
+            for (int i = BookingConstants.RESERVE_FIRST_COLUMN; i < BookingConstants.RESERVE_LIST_COLUMN_LAST_INDEX; i += daySpan)
             {
-                items.Add(_bookingHelper.CreateDayItem("", 1, i, 98, rowSize, null, Brushes.DarkGray));
-                GetHalfHours(items, i, rowSize, dayIndex, timeLimits);
-                GetDayHours(items, i, rowSize, dayIndex, timeLimits);
+                items.Add(_bookingHelper.CreateDayItem("", 1, i, 98, daySpan, null, Brushes.DarkGray));
+                GetHalfHours(items, i, daySpan, dayIndex, timeLimits);
+                GetDayHours(items, i, daySpan, dayIndex, timeLimits);
 
-                string dayNameLong = _bookingHelper.GetDayNameByIndex(dayIndex);
+                string shortDayName = _bookingHelper.GetDayNameByIndex(dayIndex);
 
-                ListBoxItem dayName = _bookingHelper.CreateDayItem(dayNameLong, 0, i, 1, rowSize, Brushes.White, Brushes.DarkGray,
+                ListBoxItem dayHeader = _bookingHelper.CreateDayItem(shortDayName, 0, i, 1, daySpan, Brushes.White, Brushes.DarkGray,
                     1, HorizontalAlignment.Center, VerticalAlignment.Center);
                 // UpdateWeekDates finds headers by this tag, so it must stay "day" plus the index.
-                dayName.Tag = "day" + dayIndex;
+                dayHeader.Tag = "day" + dayIndex;
 
-                items.Add(dayName);
+                items.Add(dayHeader);
 
                 dayIndex++;
             }
@@ -120,7 +120,6 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// <returns></returns>
         private List<ListBoxItem> GetFullHours(List<ListBoxItem> items, BookingTimeLimits timeLimits, int limit = 0)
         {
-            var column = 1;
             var columnSpan = BookingConstants.RESERVE_LIST_COLUMNS - limit;
 
             // A non-full end hour adds one hour row; for 8 to 17 with a half end, hours 8 to 17
@@ -131,7 +130,7 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
             {
                 // Each hour spans two half-hour rows after the header row: hour 9 starts at row
                 // 19.
-                var rowIndex = (hour * 2) + column;
+                var rowIndex = (hour * 2) + BookingConstants.RESERVE_FIRST_ROW;
                 var hourValue = hour;
                 ListBoxItem title = _bookingHelper.CreateDayItem(string.Format("{0:D2}:00", hourValue), rowIndex, 0, 2, 1,
                     Brushes.White, Brushes.DarkGray, 1, HorizontalAlignment.Center, VerticalAlignment.Center);
@@ -158,15 +157,14 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// <returns></returns>
         private List<ListBoxItem> GetHalfHours(List<ListBoxItem> items, BookingTimeLimits timeLimits, int limit = 0)
         {
-            var column = 1;
             var startHourSpan = (timeLimits.StartHour * 2);
             // Counted in half hours: start 8 and non-full end 17 give rows for halves 16 to 35.
             var endHourSpan = timeLimits.EndHourIsFull ? (timeLimits.EndHour * 2) : (timeLimits.EndHour * 2) + 2;
-            var columnSpan = 337 - limit;
+            var columnSpan = BookingConstants.RESERVE_LIST_COLUMNS - limit;
 
             for (var hour = startHourSpan; hour < endHourSpan; hour++)
             {
-                var rowIndex = hour + column;
+                var rowIndex = hour + BookingConstants.RESERVE_FIRST_ROW;
                 Brush background = null;
 
                 // A non-full start or end hour greys its outer half so the open range begins or
@@ -200,13 +198,12 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// <returns></returns>
         private List<ListBoxItem> GetHalfHours(List<ListBoxItem> items, int column, int columnSpan, int dayIndex, BookingTimeLimits timeLimits)
         {
-            var column1 = 1;
             var startHourSpan = (timeLimits.StartHour * 2);
             var endHourSpan = timeLimits.EndHourIsFull ? (timeLimits.EndHour * 2) : (timeLimits.EndHour * 2) + 2;
 
             for (var hour = startHourSpan; hour < endHourSpan; hour++)
             {
-                var rowIndex = hour + column1;
+                var rowIndex = hour + BookingConstants.RESERVE_FIRST_ROW;
                 Brush background = null;
                 
                 if (hour == startHourSpan && !timeLimits.StartHourIsFull)
@@ -229,12 +226,12 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
 
         private List<ListBoxItem> GetWeek(List<ListBoxItem> items, BookingTimeLimits timeLimits)
         {
-            var rowSize = 48;
+            var daySpan = 48;
             var dayIndex = 1;
             
-            for (int i = BookingConstants.RESERVE_FIRST_COLUMN; i < BookingConstants.RESERVE_LIST_COLUMN_LAST_INDEX; i += rowSize)
+            for (int i = BookingConstants.RESERVE_FIRST_COLUMN; i < BookingConstants.RESERVE_LIST_COLUMN_LAST_INDEX; i += daySpan)
             {
-                items.Add(_bookingHelper.CreateDayItem("", 1, i, 98, rowSize, null, Brushes.DarkGray));
+                items.Add(_bookingHelper.CreateDayItem("", 1, i, 98, daySpan, null, Brushes.DarkGray));
 
                 // The seventh column is Sunday, which GetDayNameByIndex and the tags number as 0.
                 if (dayIndex == 7)
@@ -242,17 +239,17 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                     dayIndex = 0;
                 }
 
-                GetHalfHours(items, i, rowSize, dayIndex, timeLimits);
-                GetDayHours(items, i, rowSize, dayIndex, timeLimits);
+                GetHalfHours(items, i, daySpan, dayIndex, timeLimits);
+                GetDayHours(items, i, daySpan, dayIndex, timeLimits);
 
-                var dayNameLong = _bookingHelper.GetDayNameByIndex(dayIndex);
+                var shortDayName = _bookingHelper.GetDayNameByIndex(dayIndex);
                 
-                ListBoxItem dayName = _bookingHelper.CreateDayItem(dayNameLong, 0, i, 1, rowSize, Brushes.White, Brushes.DarkGray,
+                ListBoxItem dayHeader = _bookingHelper.CreateDayItem(shortDayName, 0, i, 1, daySpan, Brushes.White, Brushes.DarkGray,
                     1, HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                dayName.Tag = "day" + dayIndex;
+                dayHeader.Tag = "day" + dayIndex;
                 
-                items.Add(dayName);
+                items.Add(dayHeader);
 
                 dayIndex++;
             }
@@ -262,12 +259,11 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
 
         private List<ListBoxItem> GetHourTitles(List<ListBoxItem> items, BookingTimeLimits timeLimits)
         {
-            var column = 1;
             var endHour = timeLimits.EndHourIsFull ? timeLimits.EndHour : timeLimits.EndHour + 1;
             
             for (int hour = timeLimits.StartHour; hour < endHour; hour++)
             {
-                var rowIndex = (hour * 2) + column;
+                var rowIndex = (hour * 2) + BookingConstants.RESERVE_FIRST_ROW;
                 var hourValue = hour;
 
                 ListBoxItem title = _bookingHelper.CreateDayItem(string.Format("{0:D2}:00", hourValue), rowIndex, 0, 2, 1,

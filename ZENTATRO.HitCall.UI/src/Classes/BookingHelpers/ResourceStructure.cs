@@ -158,15 +158,15 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 int timeLimitsStart = timeLimits.StartHour*60;
 
                 // compute how many columns starting day booking occupies
-                int endColumns = Math.Max(0, timeLimitsEnd - startSum)/30;
+                int startDayColumns = Math.Max(0, timeLimitsEnd - startSum)/30;
 
                 // compute how many columns ending day booking occupies
-                int startColumns = 0;
+                int endDayColumns = 0;
                 int endSum = end.Hour*60+end.Minute;
                 // An end at or before the day's start hour adds nothing for the last day.
                 if (endSum > timeLimitsStart)
                 {
-                    startColumns = (int) Math.Abs(endSum - timeLimitsStart)/30;
+                    endDayColumns = (int) Math.Abs(endSum - timeLimitsStart)/30;
                 }
 
                 // compute number of columns in days in between start and end days
@@ -177,7 +177,7 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 {
                     middleColumns = timeLimits.GetHoursCount()*2*(days - 1);
                 }
-                value = endColumns + startColumns + middleColumns;
+                value = startDayColumns + endDayColumns + middleColumns;
             }
             return value;
         }
@@ -304,10 +304,10 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 zIndex = 2;
                 borderBrush = Brushes.DarkOrange;
             }
-            Brush background = Brushes.Salmon;
-            Brush foreground = Brushes.White;
+            Brush background;
+            Brush foreground;
 
-            bool isTextSet = false;
+            bool isTextSet;
 
             // history item, draw toniced color
             if (isHistoryItem)
@@ -375,13 +375,13 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 if (rowPair.Key > 0)
                 {
                     int row = rowPair.Value;
-                    var wordWrapPanel = new TextBlock
+                    var wrappingText = new TextBlock
                     {
                         Text = string.Empty,
                         TextWrapping = TextWrapping.WrapWithOverflow
                     };
 
-                    ListBoxItem newItem = _bookingHelper.CreateDayItem(wordWrapPanel, row, column, 1, columnEnd, background, Brushes.LightGray,
+                    ListBoxItem newItem = _bookingHelper.CreateDayItem(wrappingText, row, column, 1, columnEnd, background, Brushes.LightGray,
                         1, HorizontalAlignment.Left, VerticalAlignment.Top);
                     _bookingHelper.SetNewReserveProperties(newItem, isValid, reserveBookingText, selectedResources);
 
@@ -437,13 +437,13 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 if (rowPair.Key > 0)
                 {
                     int row = rowPair.Value;
-                    var wordWrapPanel = new TextBlock
+                    var wrappingText = new TextBlock
                     {
                         Text = string.Empty,
                         TextWrapping = TextWrapping.WrapWithOverflow
                     };
 
-                    ListBoxItem newItem = _bookingHelper.CreateDayItem(wordWrapPanel, row, column, 1, columnEnd, background, Brushes.LightGray,
+                    ListBoxItem newItem = _bookingHelper.CreateDayItem(wrappingText, row, column, 1, columnEnd, background, Brushes.LightGray,
                         1, HorizontalAlignment.Left, VerticalAlignment.Top);
                     _bookingHelper.SetNewReserveProperties(newItem, isValid, reserveBookingText, selectedResources);
 
@@ -739,10 +739,10 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 zIndex = 2;
                 borderBrush = Brushes.DarkOrange;
             }
-            Brush background = Brushes.Salmon;
-            Brush foreground = Brushes.White;
+            Brush background;
+            Brush foreground;
 
-            bool isTextSet = false;
+            bool isTextSet;
 
             // history item, draw toniced color
             if (isHistoryItem)
@@ -794,11 +794,11 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
         /// <returns>Column width</returns>
         public int GetColumnLength(int dayHours, int days = 1)
         {
-            int canvaLength = 336;
+            int canvasLength = 336;
             int totalHorizontalHalfHours = dayHours*days;
             // Integer division: with a 336-unit canvas and 12 day hours, 336/12/2 = 14 per half
             // hour; the remainder is dropped, so the grid can fall short of 336.
-            return (int) (canvaLength/(float) totalHorizontalHalfHours/2f);
+            return (int) (canvasLength/(float) totalHorizontalHalfHours/2f);
         }
 
         /// <summary>
