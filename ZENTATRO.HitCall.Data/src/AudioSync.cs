@@ -162,15 +162,13 @@ namespace ZENTATRO.HitCall.Data
         private void CheckMicPacketGroup()
         {
             // get all sample averages
-            float total = packetValues[0];
-            // Packet 0 is summed but never compared against low, so only packets 1..9 decide
-            // silence.
+            float total = 0;
             bool silenceDetection = true;
             // Voice starts when the group's mean level reaches 10 (1% of full scale); silence
             // needs every checked packet at or below 5.
             int high = MAX_PACKETS;
             int low = 5;
-            for (int i = 1; i < packetValues.Count(); i++)
+            for (int i = 0; i < packetValues.Count(); i++)
             {
                 total += packetValues[i];
                 if (packetValues[i] > low) { silenceDetection = false; }
@@ -187,9 +185,7 @@ namespace ZENTATRO.HitCall.Data
             // if all packets stay under low limit, check silence denial
             else if (VoiceActive & silenceDetection)
             {
-                // With the limit at 6, voice ends on the 7th all-silent group. SilenceDenier is
-                // reset only when voice starts again, so silent groups keep counting across
-                // speech.
+                // With the limit at 6, voice ends on the 7th all-silent group in a row.
                 if (SilenceDenier < SILENCE_DENIER_COUNT)
                 {
                     // denier not reached, dont do anything
@@ -198,6 +194,11 @@ namespace ZENTATRO.HitCall.Data
                     // we hit counter limit without speaking, end voice detection
                     VoiceActive = false;
                 }
+            }
+            // a group that is not silent starts the count again
+            else if (VoiceActive)
+            {
+                SilenceDenier = 0;
             }
             // reset packets
             packetValues = new float[MAX_PACKETS];

@@ -142,8 +142,7 @@ namespace ZENTATRO.HitCall.Data
             
             // Full when the booking crosses midnight or covers the whole range. With range
             // 480–960, a booking of 08:00–16:00 passes because 480 <= 480 and 960 is not < 960.
-            // Day compares day of month only.
-            bool sameDayOrInRange = StartTime.Day != EndTime.Day ||
+            bool sameDayOrInRange = StartTime.Date != EndTime.Date ||
                                     ((resStart <= startRangeMinutes) && !(resEnd < endRangeMinutes));
 
             DateTime nextDay = selectedDay.AddDays(1);
@@ -163,7 +162,7 @@ namespace ZENTATRO.HitCall.Data
             int resStart = StartTime.Hour * 60 + StartTime.Minute;
             int resEnd = EndTime.Hour * 60 + EndTime.Minute;
 
-            return (StartTime.Day != EndTime.Day ||
+            return (StartTime.Date != EndTime.Date ||
                     ((resStart <= startRangeMinutes) && !(resEnd < endRangeMinutes)));
         }
 

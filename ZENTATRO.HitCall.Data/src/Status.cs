@@ -36,10 +36,7 @@ namespace ZENTATRO.HitCall.Data {
             Yes,
             No,
             Machine,
-            Unknown,
-            // the names the phone window uses: not reached, and hung up within seconds
-            OperatorNotAvailable = No,
-            AboutSeconds = Machine
+            Unknown
         }
         public int Id { get; set; }
         public string Name { get; set; }
@@ -73,14 +70,12 @@ namespace ZENTATRO.HitCall.Data {
 
         public static bool IsOrderOrOffer(Status status)
         {
-            // Includes Add_Booking_And_Order, but IsNotOrderOrOffer does not exclude it, so such a
-            // status makes both return true.
             return status != null && (status.Action == Status.ActionType.Add_Order || status.Action == Status.ActionType.Add_Offer || status.Action == Status.ActionType.Add_Booking_And_Order);
         }
 
         public static bool IsNotOrderOrOffer(Status status)
         {
-            return status != null && (status.Action != Status.ActionType.Add_Order && status.Action != Status.ActionType.Add_Offer);
+            return status != null && (status.Action != Status.ActionType.Add_Order && status.Action != Status.ActionType.Add_Offer && status.Action != Status.ActionType.Add_Booking_And_Order);
         }
 
         public static bool IsOffer(Status status)

@@ -465,10 +465,9 @@ namespace ZENTATRO.HitCall.Data
         public static string HumanReadableTime(double time)
         {
             TimeSpan span = TimeSpan.FromSeconds(time);
-            // Only the hour component is shown, so whole days drop out: 90000 s (25 h) gives
-            // "01:00:00".
+            // The total hours are shown, so whole days count: 90000 s (25 h) gives "25:00:00".
             return String.Format("{0:D2}:{1:D2}:{2:D2}",
-                span.Hours, span.Minutes, span.Seconds);
+                (int)span.TotalHours, span.Minutes, span.Seconds);
         }
 
         /// <summary>

@@ -673,12 +673,13 @@ namespace ZENTATRO.HitCall.Telephony
 
         private void AbtoPhone_OnEstablishedConnection(string addressFrom, string addressTo, int connectionId, int lineId)
         {
-            // A connection on lines 2 to 8 while line 1 is busy is only recorded. It does not
-            // change the active number or the call direction.
+            // A connection on lines 2 to 8 while line 1 is busy is recorded as a waiting call. It
+            // does not change the active number or the call direction.
             LineInfo line = GetLine(1);
             if (lineId != 1 && (line.calling == true || line.callEstablished == true))
             {
                 string number = parseSipAddressToPhoneNumber(addressFrom);
+                _waitingCalls.Add(connectionId, number);
                 line = GetLine(lineId);
                 line.conn.Add(connectionId, addressFrom);
             }

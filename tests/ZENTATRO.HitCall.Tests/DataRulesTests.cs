@@ -28,13 +28,20 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
+        public void ABookingAndOrderOutcomeIsAnOrderOrOffer()
+        {
+            var status = new Status { Action = Status.ActionType.Add_Booking_And_Order };
+
+            Assert.True(Status.IsOrderOrOffer(status));
+            Assert.False(Status.IsNotOrderOrOffer(status));
+        }
+
+        [Fact]
         public void AnAliasIsWrittenUnderTheNameItStandsFor()
         {
             var note = new Note("x", DateTime.MinValue, "Agent", NoteType.Redial);
 
             Assert.Contains("\"note_type\":\"RedialCallNote\"", JsonConvert.SerializeObject(note));
-            // the task save sends the answered state by name
-            Assert.Equal(new[] { "Yes", "No", "Machine" }, new[] { Status.Answered.Yes, Status.Answered.OperatorNotAvailable, Status.Answered.AboutSeconds }.Select(a => a.ToString()));
             Assert.Equal("lng_fetchingcontactsfromserver", LoadingBarText.FetchingTasks.GetDictionaryKey());
         }
 
@@ -79,6 +86,51 @@ namespace ZENTATRO.HitCall.Tests
             Assert.Equal(string.Empty, DateTime.MinValue.DateTimeToMySQL());
             Assert.Equal(DayOfWeek.Monday, friday.AddWeekdays(1).DayOfWeek);
             Assert.Equal(new DateTime(2026, 11, 23, 15, 5, 9), friday.AddWeekdays(-9));
+        }
+
+        [Fact]
+        public void ASummaryTimeOverADayKeepsItsHours()
+        {
+            Assert.Equal("25:00:00", JsonConvert.DeserializeObject<UserSummary>("{\"worktime\":90000}").Worktime);
+        }
+
+        [Fact]
+        public void ABookingOnTheSameDayOfAnotherMonthIsAFullDayBooking()
+        {
+            var booking = new ResourceTime { StartTimeStr = "2024-05-05 10:00:00", EndTimeStr = "2024-06-05 12:00:00" };
+
+            Assert.True(booking.IsFullDayReserveStrict(480, 960));
+            Assert.True(booking.IsFullDayReserve(new DateTime(2024, 5, 20), 480, 960));
+        }
+
+        /// <summary>16-bit packets of 160 samples at one level, as the microphone hands them on.</summary>
+        static void Packets(AudioSync sync, int count, short level)
+        {
+            byte[] packet = new byte[320];
+            for (int i = 0; i < packet.Length; i += 2)
+                BitConverter.GetBytes(level).CopyTo(packet, i);
+            for (int i = 0; i < count; i++)
+                sync.VolumeDetection(packet, packet.Length);
+        }
+
+        [Fact]
+        public void VoiceEndsOnlyAfterSevenSilentGroupsInARow()
+        {
+            var sync = new AudioSync();
+            sync.ResetSilenceDetection();
+            Packets(sync, 10, 16384);
+            Assert.True(sync.VoiceActive);
+
+            // speech whose first packet is loud and the rest quiet, each followed by a silent group
+            for (int i = 0; i < 7; i++)
+            {
+                Packets(sync, 1, 16384);
+                Packets(sync, 19, 0);
+                Assert.True(sync.VoiceActive);
+            }
+
+            Packets(sync, 70, 0);
+            Assert.False(sync.VoiceActive);
         }
 
         [Fact]

@@ -90,6 +90,20 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
+        public void ASecondVoipCallDuringACallWaitsUnderItsConnectionId()
+        {
+            var run = new VoipRun("agent");
+            run.Phone.Call("0401234567", false);
+            run.WaitFor(Phone.PhoneStatus.Connected);
+
+            run.Sdk.ReceiveCall("sip:0501234567@sip.hitcall.test");
+            Assert.Equal("0501234567", run.Incoming.Take());
+            var waiting = Assert.Single(run.Phone.WaitingCalls);
+            Assert.Equal(2, waiting.Key);
+            Assert.Equal("0501234567", waiting.Value);
+        }
+
+        [Fact]
         public void AFailedVoipRegistrationIsReported()
         {
             var run = new VoipRun("");

@@ -1071,6 +1071,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         private void CreateClosureFile(TaskPhoneCall model, Data.Status.Answered answered, PhoneCallEndedEventArgs e)
         {
             Log.Instance.WriteLog("CREATE CLOSURE ENTERED");
+            // syncEvent is a ManualResetEvent, so it is reset before each closure starts.
+            syncEvent.Reset();
             try
             {
                 int originalDuration = 0;

@@ -305,7 +305,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 							{
 								var status = Statuses.FirstOrDefault(s =>
 									s.Action == Status.ActionType.CallLater
-									&& s.CountAsAnswered == Status.Answered.OperatorNotAvailable
+									&& s.CountAsAnswered == Status.Answered.No
 									);
 
 								CurrentStatus = status;
@@ -315,7 +315,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 							else if (e.Duration > 0 && e.Duration < 5 && _callEndedByUser)
 							{
 								var status = Statuses.FirstOrDefault(s =>
-									s.CountAsAnswered == Status.Answered.AboutSeconds
+									s.CountAsAnswered == Status.Answered.Machine
 									);
 
 								CurrentStatus = status;
@@ -370,14 +370,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			// operator not available
 			if (e.Duration < 1)
 			{
-				answered = Status.Answered.OperatorNotAvailable;
+				answered = Status.Answered.No;
 			}
 			// call ended by user ~5 seconds after establishing connection.
 			else if (e.Duration <= 5 && _callEndedByUser)
 			{
 				_taskPhoneCall.AudioFile = e.Filename;
 				_taskPhoneCall.AudioFileCreated = DateTime.Now;
-				answered = Status.Answered.AboutSeconds;
+				answered = Status.Answered.Machine;
 			}
 			else
 			{
@@ -491,7 +491,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 			_taskPhoneCall.CallStartTime = ZENTATRO.HitCall.Data.Utils.DateTimeToMySQL(activity.StartTime);
 			_taskPhoneCall.CallEndTime = ZENTATRO.HitCall.Data.Utils.DateTimeToMySQL(activity.EndTime);
 			_taskPhoneCall.OnlineDuration = e.Duration.ToString();
-			// Any connected second counts as answered, independent of the AboutSeconds
+			// Any connected second counts as answered, independent of the Machine
 			// classification.
 			_taskPhoneCall.Answered = e.Duration > 0 ? true : false;
 			if (Status.IsCallRequestOrOffer(CurrentStatus))
