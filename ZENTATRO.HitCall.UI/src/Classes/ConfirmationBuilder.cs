@@ -295,10 +295,10 @@ namespace ZENTATRO.HitCall.UI.Classes
 
                             if (isProductData)
                             {
-                                // If the JSON lacks this key or holds a value that does not parse,
-                                // an exception skips the row. That row's text has already been
-                                // appended at this point, but its price is left out of the total.
-                                saleTotalPrice += double.Parse(property.Value["sale_product_total_price"].ToString());
+                                // The row's total is its "total" key. If the key is missing or its
+                                // value does not parse, an exception skips the row: its text has
+                                // already been appended, but its price is left out of the total.
+                                saleTotalPrice += double.Parse(property.Value["total"].ToString());
                             }
                         }
                     }

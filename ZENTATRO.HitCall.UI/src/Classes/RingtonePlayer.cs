@@ -57,6 +57,7 @@ namespace ZENTATRO.HitCall.UI.Classes
 
         void _player_PlaybackStopped(object sender, StoppedEventArgs e)
         {
+            IsPlaying = false;
             if (PlaybackStopped != null)
             {
                 PlaybackStopped(this, e);
@@ -87,6 +88,8 @@ namespace ZENTATRO.HitCall.UI.Classes
         public void ChangeDeviceNumber(int deviceNumber)
         {
             _deviceNumber = deviceNumber;
+            // Taken before the stop, which may raise PlaybackStopped and clear IsPlaying.
+            bool wasPlaying = IsPlaying;
 
             if (_player != null)
             {
@@ -96,7 +99,7 @@ namespace ZENTATRO.HitCall.UI.Classes
 
             CreatePlayer();
 
-            if (IsPlaying)
+            if (wasPlaying)
             {
                 Play();
             }

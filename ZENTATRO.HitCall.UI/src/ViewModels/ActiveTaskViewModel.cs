@@ -159,15 +159,13 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             ContactPhone phone;
             // Picks the first number in list order that has not been dialled and is not marked as
-            // not in use, so the order of AvailablePhoneNumbers sets the dialling priority.
+            // not in use, so the order of AvailablePhoneNumbers sets the dialling priority. Only
+            // digits, spaces, '-', '/' and '+' are accepted; a number with any other character is
+            // skipped.
             phone = AvailablePhoneNumbers.FirstOrDefault(p => p.Phone != null && 
                                                         p.HasBeenDialled == false &&
-                                                        p.NumberNotInUse == false);
-
-            // Only digits, spaces, '-', '/' and '+' are accepted. A number with any other
-            // character yields null, even if a later number in the list would be valid.
-            if(phone != null && !Regex.IsMatch(phone.Phone, @"^[0-9-/+ ]+$"))
-                phone = null;
+                                                        p.NumberNotInUse == false &&
+                                                        Regex.IsMatch(p.Phone, @"^[0-9-/+ ]+$"));
 
             return phone;
         }

@@ -844,9 +844,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             bool prevAllowSelection = AllowSelection;
             AllowSelection = false;
 
-            // The refresh is only queued, so AllowSelection is restored before the refresh runs.
-            // The lock does not cover the refresh itself.
-            Application.Current.Dispatcher.BeginInvoke(
+            // The refresh runs on the dispatcher before AllowSelection is restored, so the lock
+            // covers it.
+            Application.Current.Dispatcher.Invoke(
                 DispatcherPriority.Normal, new Action(() =>
                 {
                     if (view != null)

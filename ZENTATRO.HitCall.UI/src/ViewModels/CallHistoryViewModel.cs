@@ -566,7 +566,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         }
         
         /// <summary>
-        /// Property names are looked up case-insensitively on the contact's runtime type, and names
+        /// Property names are looked up by their Pascal case on the contact's runtime type, and names
         /// that are missing are skipped. The stored value has its area code removed before an exact
         /// comparison, so phonenumber must already be stripped the same way.
         /// </summary>
@@ -574,7 +574,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         {
             foreach (string fieldName in _phoneFieldNames)
             {
-                PropertyInfo pi = contact.GetType().GetProperty(fieldName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                PropertyInfo pi = contact.GetType().GetProperty(Utils.ToPascalCase(fieldName), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (pi != null)
                 {
                     object value = pi.GetValue(contact, null);
@@ -595,14 +595,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
         /// <summary>
         /// Returns up to amount items for the contact and campaign, in the current _calls order.
         /// Neighbouring entries with the same SavedCallId count once. prevId follows every item
-        /// that has a campaign, whether it matched or not. Because prevId starts at 0, a first
-        /// matching item with SavedCallId 0 is skipped. Example: with amount 10 the result stops
-        /// after the tenth distinct match.
+        /// that has a campaign, whether it matched or not. Because prevId starts at -1, the first
+        /// matching item is always taken. Example: with amount 10 the result stops after the
+        /// tenth distinct match.
         /// </summary>
         private List<CallHistoryItemViewModel> GetHistoryList(int contactId, int campaignId, int amount)
         {
             List<CallHistoryItemViewModel> historyList = new List<CallHistoryItemViewModel>();
-            int prevId = 0;
+            int prevId = -1;
 
             ObservableCollection<CallHistoryItemViewModel> calls = _calls;
             calls.OrderByDescending(x => x.Item.Id);

@@ -33,9 +33,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 var call_description = string.Empty;
                 if (!string.IsNullOrEmpty(_redialTime.Description))
                 {
-                    // Descriptions longer than 30 characters are cut to 20 plus "..."; a
-                    // 25-character text is shown whole. Lengths 21 to 30 are never cut.
-                    call_description = _redialTime.Description.Length > 30 ? _redialTime.Description.Substring(0, 20) + "..." : _redialTime.Description;
+                    // Descriptions longer than 20 characters are cut to 20 plus "...".
+                    call_description = _redialTime.Description.Length > 20 ? _redialTime.Description.Substring(0, 20) + "..." : _redialTime.Description;
 
                 }
 

@@ -2503,9 +2503,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             /* INFO! , match phone numbers with existing contact fields (phone/gsm/etc) instead of task contact fields */
             foreach (var pField in _phoneFieldNames)
             {
-                // Contact properties are matched by name ignoring case. For example "gsm2" finds a
-                // property named Gsm2.
-                PropertyInfo prop = contact.GetType().GetProperty(pField, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.IgnoreCase);
+                // Contact properties are matched by the Pascal case of the name. For example
+                // "contact_1_phone" finds a property named Contact1Phone.
+                PropertyInfo prop = contact.GetType().GetProperty(Utils.ToPascalCase(pField), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.IgnoreCase);
 
                 if (prop != null)
                 {
