@@ -1201,8 +1201,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             {
                 // A previous full-day pick ending at 00:00 the next day is kept as a full day on
                 // the new date.
-                var oldEnd = EndDate.DateValue;
-                var oldStart = StartDate.DateValue;
+                var oldEnd = EndDate.GetDateTimeValue();
+                var oldStart = StartDate.GetDateTimeValue();
                 if (oldEnd.Day - oldStart.Day == 1 && oldEnd.Hour == 0 && oldEnd.Minute == 0)
                 {
                     StartDate.DateValue = SelectedBookingDate.Value.Date;
@@ -1259,9 +1259,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                 .GroupBy(x => x.BookingId);
 
             List<int> hourList = new List<int>();
-            // Opening hours are whole hours from StartHour up to, but not including, EndHour. With
-            // min 480 and max 960 that is 8..15, eight hours.
-            InitializeAvailableHours(hourList, _timeHelper.StartHour, _timeHelper.EndHour);
+            // Opening hours are whole hours from StartHour up to, but not including, the grid's end
+            // hour. With min 480 and max 960 that is 8..15, eight hours; a half-hour closing at
+            // 16:30 adds hour 16.
+            InitializeAvailableHours(hourList, _timeHelper.StartHour, _timeHelper.GetEndHour());
             int firstHourCount = hourList.Count;
             bool hasSpecial = DayHasSpecialReserves(date);
             DayStatus fullStatus = hasSpecial ? DayStatus.FullSpecial : DayStatus.Full;
@@ -1289,14 +1290,14 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                             {
                                 // Reservation started on an earlier day, so every hour before its
                                 // end time on this day is taken. An end at 10:15 removes hour 10.
-                                if (resStart.Day < date.Day || resStart.Month < date.Month)
+                                if (resStart.Date < date.Date)
                                 {
                                     if (resEnd.Hour > hour || (resEnd.Hour == hour && resEnd.Minute > 0))
                                     {
                                         removableHours.Add(hour);
                                     }
                                 }
-                                else if (resEnd.Day > date.Day || resEnd.Month > date.Month)
+                                else if (resEnd.Date > date.Date)
                                 {
                                     if (resStart.Hour <= hour)
                                     {
@@ -2328,7 +2329,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             
             // A single clicked slot is widened to the default booking length: with 60 minutes,
             // halfCount is 2, so slot 16 becomes 08:00-09:00. The end is then clamped to the
-            // closing hour unless the day runs to 24.
+            // closing time, a half-hour one included, unless the day runs to 24.
             if ((max - min) == 1)
             {
                 int halfCount = (int)(_defaultBookingLength / 30.0);
@@ -2339,7 +2340,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     max = (_timeHelper.EndHour) * 2;
                     if (!_timeHelper.EndHourIsFull)
                     {
-                        EndDate.DateTimeMinuteValue = "30";
+                        max++;
                     }
                 }
             }
@@ -2368,8 +2369,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
             StartDate.DateTimeHourValue = startHour < 10 ? "0" + startHour : startHour.ToString();
 
-            // The end minute is set last and always overrides the "30" that the closing-hour clamp
-            // may have set; an odd max gives ":30", for example max 17 gives 08:30.
+            // The end minute is set last; an odd max gives ":30", for example max 17 gives 08:30.
             EndDate.DateTimeMinuteValue = max % 2 == 0 ? "00" : "30";
             StartDate.DateTimeMinuteValue = min % 2 == 0 ? "00" : "30";
 
@@ -2473,9 +2473,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             if (!date.Equals(DateTime.MinValue))
             {
                 int day = _bookingHelper.GetDayOfWeek(date);
-                // startDay is Monday of the selected day's week. This reads SelectedDay.Value even
-                // when the date came from SelectedBookingDate.
-                DateTime startDay = SelectedDay.Value.AddDays(-day + 1);
+                day = day == 0 ? 7 : day;
+                // startDay is Monday of the date's week.
+                DateTime startDay = date.AddDays(-day + 1);
                 DateTime endDay = DateTime.MinValue;
                 switch (ListView)
                 {
@@ -2483,12 +2483,12 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                         SelectedDateTitle = date.ToString("dd. MMMM yyyy", culture);
                         break;
                     case ListViewType.Weekdays:
-                        endDay = SelectedDay.Value.AddDays(-day + 5);
+                        endDay = date.AddDays(-day + 5);
                         bool monthChange = startDay.Month != endDay.Month;
                         SelectedDateTitle = _bookingHelper.GetMultipleDateTitle(monthChange, date, startDay, endDay);
                         break;
                     case ListViewType.Week:
-                        endDay = SelectedDay.Value.AddDays(-day + 7);
+                        endDay = date.AddDays(-day + 7);
                         bool monthChangeWeek = startDay.Month != endDay.Month;
                         SelectedDateTitle = _bookingHelper.GetMultipleDateTitle(monthChangeWeek, date, startDay, endDay);
                         break;

@@ -154,7 +154,7 @@ namespace ZENTATRO.HitCall.UI.Classes.BookingHelpers
                 // Without a single day the span runs across the week: the rest of the start day,
                 // full middle days and the head of the end day.
                 int startSum = start.Hour*60 + start.Minute;
-                int timeLimitsEnd = timeLimits.EndHour*60;
+                int timeLimitsEnd = timeLimits.GetEndHour()*60;
                 int timeLimitsStart = timeLimits.StartHour*60;
 
                 // compute how many columns starting day booking occupies
