@@ -841,9 +841,6 @@ namespace ZENTATRO.HitCall.Telephony
         {
             Log.Instance.WriteLog("INITWAVEOUT");
             InitWaveIn();
-            // This name is replaced below when a new writer is made. It remains in use only if a
-            // writer still exists from before.
-            incomingWavFilename = GetWavFilename();
             if (playerWaveProvider.BufferedBytes != 0)
             {
                 playerWaveProvider.ClearBuffer();

@@ -147,6 +147,20 @@ namespace ZENTATRO.HitCall.Tests
         }
 
         [Fact]
+        public void VoiceTurnedOnAgainDuringACallStillEndsTheCall()
+        {
+            Start();
+            Dial("0401234567");
+            // the far-side writer of the call is open: the recording keeps its file
+            phone.InitWaveOut();
+            modem.RemoteAnswer();
+            WaitUntil(() => phone.Status == Status.Connected);
+
+            phone.HangUp();
+            Assert.Equal("0401234567", Take(ended).PhoneNumber);
+        }
+
+        [Fact]
         public void AWithheldCallToABusyLineEndsWithTheNetworkCause()
         {
             Start();

@@ -350,10 +350,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     }
                 }
 
-                // Turning auto-call off always stops a pending call-ending timer.
+                // Turning auto-call off always stops a pending call-ending timer and deferred dial.
                 if (!_enableAutoCall)
                 {
                     StopCallEndingTimer();
+                    dialAgainWhenPhoneAvailable = false;
                 }
 
                 Log.Instance.WriteLog("EnableAutoCall is set to " + value);

@@ -27,9 +27,6 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
 
             CanChangeCampaign = false;
 
-            // The lookup callback fills these fields again, so values left over from the previous
-            // incoming call must not carry into this one.
-            _incomingCallData.ResetData();
             // Zero is passed to the server when no campaign is active.
             int activeCampaignId = ActiveCampaign != null ? ActiveCampaign.Id : 0; // Jos kampanja on otettu käyttöön
 
@@ -38,6 +35,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
             // becomes the incoming item.
             if (App.Phone.Status != PhoneStatus.Connected)
             {
+                // The lookup callback fills these fields again, so values left over from the
+                // previous incoming call must not carry into this one.
+                _incomingCallData.ResetData();
+
                 if(App.IsGSMPhone())
                 {
                     GSMPhone gPhone = (GSMPhone)App.Phone;
@@ -202,6 +203,9 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
                         e.PhoneNumber, activeCampaignId,
                         (Contact contact, Campaign campaign, List<Note> notes, Task task) =>
                         {
+                            // The missed call's own data, so the ongoing call's incoming data
+                            // stays as it is.
+                            IncomingCallData missedCallData = new IncomingCallData();
                             //Set notify view parameters
                             if (contact != null && contact.Id > 0)
                             {
@@ -225,17 +229,15 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
                                     CallHistoryItem item = CallHistory.GetHistoryItem(contact.Id, call.PhoneNumber);
 
                                     task = new Task();
-                                    // This reads activeCampaign rather than the activeCampaignId
-                                    // computed above, so it needs an active campaign to be set.
-                                    task.CampaignId = activeCampaign.Id;
+                                    task.CampaignId = activeCampaignId;
 
                                     if (item != null && item.Campaign != null)
                                     {
                                         Task incomingTask = CallHistory.GetTaskFromHistoryItem(item, true);
 
-                                        _incomingCallData.ContactId = contact.Id;
-                                        _incomingCallData.IncomingTask = incomingTask;
-                                        _incomingCallData.HistoryItem = item;
+                                        missedCallData.ContactId = contact.Id;
+                                        missedCallData.IncomingTask = incomingTask;
+                                        missedCallData.HistoryItem = item;
 
                                         if (incomingTask != null)
                                         {
@@ -245,10 +247,10 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
                                         // AddHistoryData may return a different instance, which is
                                         // why tempItem is reassigned here. The TaskId resets below
                                         // again stop the missed call from landing in the old task.
-                                        tempItem = CallHistoryViewModel.AddHistoryData(tempItem, _incomingCallData.HistoryItem);
+                                        tempItem = CallHistoryViewModel.AddHistoryData(tempItem, missedCallData.HistoryItem);
                                         tempItem.TaskId = 0;
 
-                                        _incomingCallData.HistoryItem.TaskId = 0;
+                                        missedCallData.HistoryItem.TaskId = 0;
                                     }
                                     else
                                     {
@@ -258,8 +260,8 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
                                 }
                                 else
                                 {
-                                    _incomingCallData.ContactId = contact.Id;
-                                    _incomingCallData.IncomingTask = task;
+                                    missedCallData.ContactId = contact.Id;
+                                    missedCallData.IncomingTask = task;
                                     tempItem.TaskId = task.Id;
                                 }
 
@@ -278,7 +280,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels {
 
                                 SetIncomingCallPhoneNumber(e.PhoneNumber, contact);
                                 task = new Task();
-                                task.CampaignId = activeCampaign.Id;
+                                task.CampaignId = activeCampaignId;
                                 task.Contact = contact;
 
                                 campaign = activeCampaign;

@@ -300,9 +300,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                {
 
                    App.Phone.IsIncomingCall = true;
-                   // callInfo.Contact is dereferenced here before the null check further down, so
-                   // a call item without a contact throws at this point.
-                   bool hasTask = _incomingCallData.HasTask(callInfo.Contact.Id);
+                   bool hasTask = callInfo.Contact != null && _incomingCallData.HasTask(callInfo.Contact.Id);
                    string answered_number = callInfo.Call.PhoneNumber;
 
                    CallStatus = string.Format(_service.Lang("lng_incomingcallanswered"), answered_number);
@@ -901,7 +899,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
             // A deferred dial runs first. Otherwise, when the call was ended by the timer and the
             // outcome is CheckCallHistory, the task is saved automatically with save disabled and
             // popups closed.
-            if (dialAgainWhenPhoneAvailable && CanCall && EnableAutoCall)
+            if (dialAgainWhenPhoneAvailable && CanCall)
             {
                 Application.Current.Dispatcher.Invoke((Action)(delegate
                 {

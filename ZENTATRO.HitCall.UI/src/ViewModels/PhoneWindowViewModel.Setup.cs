@@ -508,15 +508,15 @@ namespace ZENTATRO.HitCall.UI.ViewModels
                     // the UI thread.
                     CallHistory.SetCallHistory(buildedHistory, buildingStartTime);
                 }));
-
-                // After building CallHistory, continue to other communications with CRM -server
-                BuildingCallHistory = false;
             }
             catch (Exception ex)
             {
                 Log.Instance.WriteLog("Exception while Building CallHistory");
                 Log.Instance.logException(ex);
             }
+
+            // After building CallHistory, continue to other communications with CRM -server
+            BuildingCallHistory = false;
 
             // Start API request processing after building call history
             App.API.RequestQueue.startProcessingRequestQueue();

@@ -468,12 +468,11 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 					// While this flag is set, the ActiveTask setter does not undo or clean up the
 					// outgoing contactless task, so the manual call survives the switch. It must
-					// be reset right after so later task changes undo normally.
+					// be reset once the task is replaced so later task changes undo normally.
 					_keepManualCall = true;
 					setActiveCampaign(newCampaign, false);
 
 					Log.Instance.WriteLog("CAMPAIGN CHANGED " + newCampaign.ToString());
-					_keepManualCall = false;
 
 					//New campaign is active now, move call items to new campaign
 					Task genTask = new Task();
@@ -485,6 +484,7 @@ namespace ZENTATRO.HitCall.UI.ViewModels
 
 						
                     ActiveTask = new ActiveTaskViewModel(_service, genTask, newCampaign, false);
+                    _keepManualCall = false;
 
                     this.ActiveCallItem = tempActiveCallItem;
                     this.ActiveCallItem.Campaign = newCampaign;
