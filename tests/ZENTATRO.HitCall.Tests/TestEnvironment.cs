@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 // Every test shares the one data folder and database file of the program, so none run side by side.
@@ -9,6 +11,23 @@ namespace ZENTATRO.HitCall.Tests
 {
     static class TestEnvironment
     {
+        /// <summary>
+        /// Each call opens a NAudio WaveOut, whose finalizer calls WinMM; off Windows that throws
+        /// on the finalizer thread and ends the test run. Holding the finalizer thread from the
+        /// start keeps every finalizer from running in the tests.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void HoldFinalizers()
+        {
+            new FinalizerHold();
+            GC.Collect();
+        }
+
+        sealed class FinalizerHold
+        {
+            ~FinalizerHold() { Thread.Sleep(Timeout.Infinite); }
+        }
+
         /// <summary>
         /// FolderManager's ACL code throws on Linux when it creates the data folder itself,
         /// so the tests create it first.
