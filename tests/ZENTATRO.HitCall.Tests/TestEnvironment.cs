@@ -14,18 +14,37 @@ namespace ZENTATRO.HitCall.Tests
         /// <summary>
         /// Each call opens a NAudio WaveOut, whose finalizer calls WinMM; off Windows that throws
         /// on the finalizer thread and ends the test run. Holding the finalizer thread from the
-        /// start keeps every finalizer from running in the tests.
+        /// start keeps every finalizer from running in the tests; the initializer waits until it holds.
         /// </summary>
         [ModuleInitializer]
         internal static void HoldFinalizers()
         {
-            new FinalizerHold();
-            GC.Collect();
+            var held = new ManualResetEventSlim();
+            LeaveFinalizerHold(held);
+            while (!held.IsSet)
+            {
+                GC.Collect();
+                held.Wait(100);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void LeaveFinalizerHold(ManualResetEventSlim held)
+        {
+            new FinalizerHold(held);
         }
 
         sealed class FinalizerHold
         {
-            ~FinalizerHold() { Thread.Sleep(Timeout.Infinite); }
+            readonly ManualResetEventSlim held;
+
+            public FinalizerHold(ManualResetEventSlim held) { this.held = held; }
+
+            ~FinalizerHold()
+            {
+                held.Set();
+                Thread.Sleep(Timeout.Infinite);
+            }
         }
 
         /// <summary>
